@@ -381,8 +381,14 @@ namespace Hoardkeeper
       // An equipped item is taken off before it leaves the bag.
       if (it.m_equipped) p.UnequipItem(it, false);
       Chests.Claim(dest);
-      return Chests.Move(p.GetInventory(), dest.GetInventory(), it, it.m_stack) > 0;
+      LastTo = dest;
+      LastMoved = Chests.Move(p.GetInventory(), dest.GetInventory(), it, it.m_stack);
+      return LastMoved > 0;
     }
+
+    // The chest the last SendToChests moved into, and how much it moved.
+    static internal Container LastTo;
+    static internal int LastMoved;
 
     /// <summary>
     /// The order of these names must match the order of Plugin.SortOrder, because the enum value is

@@ -202,6 +202,15 @@ internal static class InventoryButtons
         return button;
     }
 
+    // Switches off the gamepad key hints inside a copied part; its UIGamePad parts go, their
+    // hint objects would stay.
+    internal static void NoHints(GameObject go)
+    {
+        foreach (UIGamePad pad in go.GetComponentsInChildren<UIGamePad>(true))
+            if (pad.m_hint != null)
+                pad.m_hint.SetActive(false);
+    }
+
     internal static void Label(Button b, string label)
     {
         TMP_Text t = b.GetComponentInChildren<TMP_Text>(true);

@@ -142,7 +142,7 @@ namespace Hoardkeeper
         private static Image _cover;
 
         /// <summary>
-        /// Refresh fetches the buttons of Ui.Column at most once a second, not every frame.
+        /// Refresh fetches the buttons of InventoryButtons.Column at most once a second, not every frame.
         /// </summary>
         private static float _colBtnsAt;
         private static Button[] _colBtns;
@@ -465,7 +465,7 @@ namespace Hoardkeeper
 
             // The search box sits at the top left. Any edit drops a right-click pick, refreshes
             // the status line at once, and scrolls back to the top.
-            _search = Ui.Field(gui, _panel, "Find item...");
+            _search = InventoryButtons.Field(gui, _panel, "Find item...");
             Place((RectTransform)_search.transform, Pad, -Pad, 150f, 28f);
             _search.onValueChanged.AddListener(s =>
             {
@@ -485,7 +485,7 @@ namespace Hoardkeeper
             y = Side(gui, "Fill tags", y, () => Tags.Fill(Player.m_localPlayer, Live(), null),
                      "Send every item to the chest tagged with its category (Food, Ores, Wood...), from your bag and from chests not tagged for it. Tag a chest with its Tags button");
 
-            _filterBtn = Ui.CloneButton(gui, _panel, "Filter: All", 150f, 28f, ToggleFilter,
+            _filterBtn = InventoryButtons.CloneButton(gui, _panel, "Filter: All", 150f, 28f, ToggleFilter,
                                         "Show only the chests with a tag");
             Place((RectTransform)_filterBtn.transform, Pad, y, 150f, 28f);
             // Saved so the tag filter popup opens level with its button.
@@ -494,14 +494,14 @@ namespace Hoardkeeper
 
             // Flips the GatherFromBag setting. Refresh rewrites this button's label every frame
             // from the setting's value.
-            _bagBtn = Ui.CloneButton(gui, _panel, "Bag: off", 150f, 28f,
+            _bagBtn = InventoryButtons.CloneButton(gui, _panel, "Bag: off", 150f, 28f,
                                      () => Plugin.GatherFromBag.Value = !Plugin.GatherFromBag.Value,
                                      "Gather also takes from your bag (never hotbar, locked, favorite or worn)");
             Place((RectTransform)_bagBtn.transform, Pad, y, 150f, 28f);
             y -= 32f;
             y = Side(gui, "Close", y, Close, "Close the Storage window (Shift + F)");
 
-            var keys = Ui.Text(gui, _panel, 13f, new Color(0.85f, 0.82f, 0.75f, 1f),
+            var keys = InventoryButtons.Text(gui, _panel, 13f, new Color(0.85f, 0.82f, 0.75f, 1f),
                                TextAlignmentOptions.TopLeft);
             keys.enableWordWrapping = true;
             keys.overflowMode = TextOverflowModes.Overflow;
@@ -521,7 +521,7 @@ namespace Hoardkeeper
             // spill past that because overflow is allowed.
             Place(keys.rectTransform, Pad + 2f, y - 6f, 148f, 300f);
 
-            _status = Ui.Text(gui, _panel, 15f, new Color(1f, 0.85f, 0.55f, 1f),
+            _status = InventoryButtons.Text(gui, _panel, 15f, new Color(1f, 0.85f, 0.55f, 1f),
                               TextAlignmentOptions.Left);
             var sr = _status.rectTransform;
             sr.anchorMin = new Vector2(0f, 1f);
@@ -532,7 +532,7 @@ namespace Hoardkeeper
             sr.offsetMin = new Vector2(170f, -34f);
             sr.offsetMax = new Vector2(-48f, -Pad + 0f);
 
-            var xb = Ui.CloneButton(gui, _panel, "X", 32f, 28f, Close, "Close the Storage window (Shift + F)");
+            var xb = InventoryButtons.CloneButton(gui, _panel, "X", 32f, 28f, Close, "Close the Storage window (Shift + F)");
             var xr = (RectTransform)xb.transform;
             xr.anchorMin = xr.anchorMax = new Vector2(1f, 1f);
             xr.pivot = new Vector2(1f, 1f);
@@ -550,7 +550,7 @@ namespace Hoardkeeper
             _notesBg.rectTransform.anchorMin = _notesBg.rectTransform.anchorMax = new Vector2(0.5f, 0.5f);
             _notesBg.rectTransform.pivot = new Vector2(0f, 1f);
             nbObj.SetActive(false);
-            _notes = Ui.Text(gui, _invRoot, 22f, new Color(1f, 0.88f, 0.6f, 1f),
+            _notes = InventoryButtons.Text(gui, _invRoot, 22f, new Color(1f, 0.88f, 0.6f, 1f),
                              TextAlignmentOptions.TopLeft);
             _notes.gameObject.name = "Hoardkeeper_Notes";
             _notes.enableWordWrapping = true;   // world-locked width, never fit to text: an auto-fitted
@@ -597,7 +597,7 @@ namespace Hoardkeeper
             sr2.scrollSensitivity = Plugin.ScrollSpeed.Value;
 
             // One name field, moved onto a card while its chest is renamed.
-            _rename = Ui.Field(gui, _panel, "Chest name");
+            _rename = InventoryButtons.Field(gui, _panel, "Chest name");
             _rename.characterLimit = 30;
             _rename.onEndEdit.AddListener(EndRename);
             _rename.gameObject.SetActive(false);
@@ -612,7 +612,7 @@ namespace Hoardkeeper
         /// </summary>
         private static float Side(InventoryGui gui, string label, float y, Action click, string tip)
         {
-            var b = Ui.CloneButton(gui, _panel, label, 150f, 28f, click, tip);
+            var b = InventoryButtons.CloneButton(gui, _panel, label, 150f, 28f, click, tip);
             Place((RectTransform)b.transform, Pad, y, 150f, 28f);
             return y - 32f;
         }
@@ -654,7 +654,7 @@ namespace Hoardkeeper
             {
                 string tag = options[i];
                 // Choosing All stores null in _tagFilter, which Passes reads as no tag filter.
-                var b = Ui.CloneButton(gui, _filterPop, tag, 72f, 26f,
+                var b = InventoryButtons.CloneButton(gui, _filterPop, tag, 72f, 26f,
                                        () => PickFilter(tag == "All" ? null : tag), null);
                 Place((RectTransform)b.transform, Pad + (i % 3) * 76f, -Pad - (i / 3) * 30f,
                       72f, 26f);
@@ -688,7 +688,7 @@ namespace Hoardkeeper
             {
                 // The All chip counts as current when no tag filter is set.
                 bool current = kv.Key == "All" ? _tagFilter == null : kv.Key == _tagFilter;
-                Ui.Label(kv.Value, current ? "<b><color=#ffcc55>" + kv.Key + "</color></b>" : kv.Key);
+                InventoryButtons.Label(kv.Value, current ? "<b><color=#ffcc55>" + kv.Key + "</color></b>" : kv.Key);
             }
         }
 
@@ -705,7 +705,7 @@ namespace Hoardkeeper
             }
             if (_filterBtn != null)
             {
-                Ui.Label(_filterBtn, tag == null ? "Filter: All"
+                InventoryButtons.Label(_filterBtn, tag == null ? "Filter: All"
                                                  : "Filter: <color=#ffcc55>" + tag + "</color>");
             }
             _statusAt = 0f;
@@ -872,7 +872,7 @@ namespace Hoardkeeper
             s.root.anchorMin = s.root.anchorMax = new Vector2(0f, 1f);
             s.root.pivot = new Vector2(0f, 1f);
             Skin.Card(obj.AddComponent<Image>(), skipped);
-            s.title = Ui.Text(gui, s.root, 16f,
+            s.title = InventoryButtons.Text(gui, s.root, 16f,
                               skipped ? new Color(0.6f, 0.6f, 0.6f, 1f) : new Color(1f, 0.82f, 0.45f, 1f),
                               TextAlignmentOptions.Left);
             Place(s.title.rectTransform, Pad, -3f, 240f, BtnH);
@@ -880,7 +880,7 @@ namespace Hoardkeeper
             // Skipped cards get no grid, so Refresh gives them a fixed 34-unit height.
             if (skipped)
             {
-                var use = Ui.CloneButton(gui, s.root, "Use", 52f, BtnH, () =>
+                var use = InventoryButtons.CloneButton(gui, s.root, "Use", 52f, BtnH, () =>
                 {
                     if (s.c != null)
                     {
@@ -896,7 +896,7 @@ namespace Hoardkeeper
             }
             else
             {
-                var skip = Ui.CloneButton(gui, s.root, "Skip", 50f, BtnH, () =>
+                var skip = InventoryButtons.CloneButton(gui, s.root, "Skip", 50f, BtnH, () =>
                 {
                     if (s.c != null)
                     {
@@ -971,7 +971,7 @@ namespace Hoardkeeper
         /// </summary>
         private static float Cmd(InventoryGui gui, Section s, string label, float w, float x, Action click, string tip)
         {
-            var b = Ui.CloneButton(gui, s.root, label, w, BtnH, () =>
+            var b = InventoryButtons.CloneButton(gui, s.root, label, w, BtnH, () =>
             {
                 if (s.c != null)
                 {
@@ -995,7 +995,7 @@ namespace Hoardkeeper
             foreach (var t in Tags.All)
             {
                 string tag = t;
-                var b = Ui.CloneButton(gui, s.chips, tag, ChipW, ChipH, () =>
+                var b = InventoryButtons.CloneButton(gui, s.chips, tag, ChipW, ChipH, () =>
                 {
                     if (s.c != null)
                     {
@@ -1043,7 +1043,7 @@ namespace Hoardkeeper
             var tags = Tags.Of(s.c);
             foreach (var kv in s.chipBtns)
             {
-                Ui.Label(kv.Value, tags.Contains(kv.Key) ? "<b><color=#ffcc55>" + kv.Key + "</color></b>"
+                InventoryButtons.Label(kv.Value, tags.Contains(kv.Key) ? "<b><color=#ffcc55>" + kv.Key + "</color></b>"
                                                          : "<color=#8a8a8a>" + kv.Key + "</color>");
             }
         }
@@ -1060,7 +1060,7 @@ namespace Hoardkeeper
             }
             var obj = UnityEngine.Object.Instantiate(src.gameObject, parent, false);
             obj.name = "Grid";
-            Ui.NoHints(obj);
+            InventoryButtons.NoHints(obj);
             obj.SetActive(true);
             var grid = obj.GetComponent<InventoryGrid>();
             // Instantiate only redirects references that point inside the copied object. If the
@@ -1530,7 +1530,7 @@ namespace Hoardkeeper
             gui.m_player.GetWorldCorners(corners);
             float top = corners[1].y;
             float left = corners[2].x + 150f * _panel.lossyScale.x;
-            var column = Ui.Column;
+            var column = InventoryButtons.Column;
             if (column != null && column.gameObject.activeInHierarchy)
             {
                 column.GetWorldCorners(corners);
@@ -1585,7 +1585,7 @@ namespace Hoardkeeper
             {
                 DialogOnTop(gui);
             }
-            Ui.Label(_bagBtn, Plugin.GatherFromBag.Value ? "Bag: on" : "Bag: off");
+            InventoryButtons.Label(_bagBtn, Plugin.GatherFromBag.Value ? "Bag: on" : "Bag: off");
             // When the rename field lost focus and was hidden without ending its edit, the stale
             // card reference is dropped.
             if (_renaming != null && !_rename.isFocused && !_rename.gameObject.activeSelf)
