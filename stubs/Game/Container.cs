@@ -1,0 +1,170 @@
+// Stand-in for the game's Container (a chest with its inventory and lid), TombStone, Piece and PrivateArea (a ward) (no game here).
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class Container : MonoBehaviour
+{
+    public enum PrivacySetting
+    {
+        Private,
+        Group,
+        Public
+    }
+
+    public string m_name = "Container";
+    public int m_width = 3;
+    public int m_height = 2;
+    public PrivacySetting m_privacy = PrivacySetting.Public;
+    // The lid: one child shown while the chest is open, the other while it is shut.
+    public GameObject m_open;
+    public GameObject m_closed;
+
+    private ZNetView m_nview;
+    private Piece m_piece;
+    private Inventory m_inventory;
+    private bool m_inUse;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        m_piece = GetComponent<Piece>();
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
+        if (m_open == null)
+        {
+            m_open = Lid("Open");
+        }
+        if (m_closed == null)
+        {
+            m_closed = Lid("Closed");
+        }
+        UpdateUseVisual();
+    }
+
+    private GameObject Lid(string name)
+    {
+        GameObject go = new GameObject(name);
+        go.transform.SetParent(transform, false);
+        return go;
+    }
+
+    // Keeps the lid in step with the use flag, which another owner may change.
+    private void Update()
+    {
+        UpdateUseVisual();
+    }
+
+    public Inventory GetInventory()
+    {
+        return m_inventory;
+    }
+
+    public bool IsInUse()
+    {
+        return m_inUse;
+    }
+
+    public void SetInUse(bool inUse)
+    {
+        m_inUse = inUse;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
+        }
+        UpdateUseVisual();
+    }
+
+    private void UpdateUseVisual()
+    {
+        bool open = m_nview != null && m_nview.IsValid()
+            && (m_nview.IsOwner() ? m_inUse : m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1);
+        if (m_open != null)
+        {
+            m_open.SetActive(open);
+        }
+        if (m_closed != null)
+        {
+            m_closed.SetActive(!open);
+        }
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetHoverText()
+    {
+        return Localization.instance.Localize(m_name) + "\n[E] Open";
+    }
+
+    // Opens the chest window when the user may: not somebody else's private chest, not inside a ward, not in use.
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold)
+        {
+            return false;
+        }
+        Player player = character as Player;
+        if (m_privacy == PrivacySetting.Private && m_piece != null && (player == null || m_piece.GetCreator() != player.GetPlayerID()))
+        {
+            Say("You can't open this");
+            return true;
+        }
+        if (!PrivateArea.CheckAccess(transform.position, 0f, true, false))
+        {
+            Say("This area is protected");
+            return true;
+        }
+        if (m_inUse || (!m_nview.IsOwner() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1))
+        {
+            Say("It's in use");
+            return true;
+        }
+        m_nview.ClaimOwnership();
+        InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    private static void Say(string text)
+    {
+        if (MessageHud.instance != null)
+        {
+            MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text);
+        }
+    }
+}
+
+// Marks a grave.
+public class TombStone : MonoBehaviour
+{
+}
+
+public class Piece : MonoBehaviour
+{
+    private long m_creator;
+
+    public long GetCreator()
+    {
+        return m_creator;
+    }
+
+    public void SetCreator(long uid)
+    {
+        m_creator = uid;
+    }
+}
+
+public class PrivateArea : MonoBehaviour
+{
+    public float m_radius = 10f;
+
+    // False inside any active ward (measured across the ground, as wards reach all the way up).
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
+    {
+        foreach (PrivateArea area in Object.FindObjectsOfType<PrivateArea>())
+        {
+            Vector3 d = area.transform.position - point;
+            if (new Vector2(d.x, d.z).magnitude < area.m_radius + radius)
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+}

@@ -1,0 +1,140 @@
+// Stand-in for Unity's Component, Behaviour and MonoBehaviour, and for the engine's messages to them
+// (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy, found by reflection).
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class Component : Object
+    {
+        // Engine bookkeeping; Instantiate copies only the fields of the classes below this one.
+        internal GameObject _owner;
+        internal bool _awoken, _started, _live;
+
+        public GameObject gameObject => _owner;
+        public Transform transform => _owner?.transform;
+
+        public override string name
+        {
+            get => _owner != null ? _owner.name : base.name;
+            set
+            {
+                if (_owner != null)
+                    _owner.name = value;
+            }
+        }
+
+        public T GetComponent<T>() => _owner.GetComponent<T>();
+        public Component GetComponent(Type type) => _owner.GetComponent(type);
+        public T[] GetComponents<T>() => _owner.GetComponents<T>();
+        public T GetComponentInChildren<T>(bool includeInactive = false) => _owner.GetComponentInChildren<T>(includeInactive);
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _owner.GetComponentsInChildren<T>(includeInactive);
+        public T GetComponentInParent<T>(bool includeInactive = false) => _owner.GetComponentInParent<T>(includeInactive);
+
+        // Called when the component stops being active and enabled (disabled, deactivated or destroyed).
+        internal virtual void Deactivated()
+        {
+        }
+
+        internal void Kill()
+        {
+            if (_dead || this is Transform)
+                return;
+            Life.Sleep(this);
+            if (_awoken)
+                Life.Send(this, "OnDestroy");
+            _owner._components.Remove(this);
+            MarkDestroyed();
+        }
+    }
+
+    public class Behaviour : Component
+    {
+        private bool _enabled = true;
+
+        public bool enabled
+        {
+            get => _enabled;
+            set
+            {
+                if (_enabled == value)
+                    return;
+                _enabled = value;
+                if (!_awoken || _owner == null || !_owner.activeInHierarchy)
+                    return;
+                if (value)
+                    Life.Wake(this);
+                else
+                    Life.Sleep(this);
+            }
+        }
+
+        public bool isActiveAndEnabled => _enabled && _owner != null && _owner.activeInHierarchy;
+    }
+
+    public class MonoBehaviour : Behaviour
+    {
+    }
+
+    // The engine's message calls. Exceptions are logged and the caller goes on, as Unity does.
+    internal static class Life
+    {
+        private static readonly Dictionary<(Type, string), MethodInfo> _cache = new Dictionary<(Type, string), MethodInfo>();
+
+        internal static MethodInfo Find(Type type, string message)
+        {
+            if (_cache.TryGetValue((type, message), out var m))
+                return m;
+            const BindingFlags flags = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            for (var t = type; m == null && t != null && t != typeof(Behaviour); t = t.BaseType)
+                m = t.GetMethod(message, flags, null, Type.EmptyTypes, null);
+            return _cache[(type, message)] = m;
+        }
+
+        // Whether the frame loop has anything to call on this type.
+        internal static bool Ticks(Type type)
+            => Find(type, "Start") != null || Find(type, "Update") != null || Find(type, "LateUpdate") != null;
+
+        internal static void Send(Component c, string message)
+        {
+            if (!(c is Behaviour))
+                return;
+            var m = Find(c.GetType(), message);
+            if (m == null)
+                return;
+            try
+            {
+                m.Invoke(c, null);
+            }
+            catch (TargetInvocationException e)
+            {
+                Debug.LogException(e.InnerException ?? e);
+            }
+        }
+
+        // The component's object is active in the hierarchy: Awake once, then OnEnable if enabled.
+        internal static void Wake(Component c)
+        {
+            if (!c._awoken)
+            {
+                c._awoken = true;
+                Send(c, "Awake");
+            }
+            if (c is Behaviour b && b.enabled && !c._live && !c._dead && c._owner.activeInHierarchy)
+            {
+                c._live = true;
+                Send(c, "OnEnable");
+            }
+        }
+
+        internal static void Sleep(Component c)
+        {
+            if (!c._live)
+                return;
+            c._live = false;
+            c.Deactivated();
+            Send(c, "OnDisable");
+        }
+    }
+}

@@ -1,0 +1,345 @@
+// Stand-in for Unity's GameObject (components, activation, hierarchy searches, tree copies for Instantiate)
+// and the RequireComponent attribute.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Reflection;
+using UnityEngine.Events;
+
+namespace UnityEngine
+{
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
+    public sealed class RequireComponent : Attribute
+    {
+        public Type m_Type0, m_Type1, m_Type2;
+
+        public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
+
+        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent)
+            => m_Type1 = requiredComponent2;
+
+        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
+            : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
+    }
+
+    public sealed class GameObject : Object
+    {
+        internal readonly List<Component> _components = new List<Component>();
+        internal bool _activeSelf = true;
+        private Transform _transform;
+
+        public GameObject() : this("New Game Object")
+        {
+        }
+
+        // A RectTransform among the types makes the transform a RectTransform.
+        public GameObject(string name, params Type[] components)
+        {
+            this.name = name;
+            bool rect = Array.IndexOf(components, typeof(RectTransform)) >= 0;
+            Attach(rect ? new RectTransform() : new Transform());
+            foreach (var t in components)
+                if (t != typeof(Transform) && t != typeof(RectTransform))
+                    AddComponent(t);
+        }
+
+        // For copies: built inactive, no messages until the copy is placed.
+        private GameObject(string name, bool rect)
+        {
+            this.name = name;
+            _activeSelf = false;
+            Attach(rect ? new RectTransform() : new Transform());
+        }
+
+        public Transform transform => _transform;
+        public GameObject gameObject => this;
+        public bool activeSelf => _activeSelf;
+
+        public bool activeInHierarchy
+        {
+            get
+            {
+                for (var t = _transform; t != null; t = t._parent)
+                    if (!t._owner._activeSelf || t._owner._dead)
+                        return false;
+                return true;
+            }
+        }
+
+        public void SetActive(bool value)
+        {
+            if (_activeSelf == value || _dead)
+                return;
+            bool was = activeInHierarchy;
+            _activeSelf = value;
+            if (activeInHierarchy != was)
+            {
+                if (was)
+                    SleepTree();
+                else
+                    WakeTree();
+            }
+        }
+
+        private void Attach(Component c)
+        {
+            c._owner = this;
+            _components.Add(c);
+            if (c is Transform t)
+                _transform = t;
+            if (c is Behaviour b && Life.Ticks(b.GetType()))
+                EngineLoop.Track(b);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type componentType)
+        {
+            if (componentType == typeof(Transform) || componentType == typeof(RectTransform))
+            {
+                if (componentType == typeof(RectTransform))
+                    UseRect();
+                return _transform;
+            }
+            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
+                foreach (var need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
+                    if (need != null && need != componentType && (need == typeof(RectTransform) || GetComponent(need) == null))
+                        AddComponent(need);
+            var c = (Component)Activator.CreateInstance(componentType, true);
+            Attach(c);
+            if (activeInHierarchy)
+                Life.Wake(c);
+            return c;
+        }
+
+        // UI parts need a RectTransform: swap the plain Transform for one, in the same place.
+        private void UseRect()
+        {
+            if (_transform is RectTransform)
+                return;
+            var old = _transform;
+            var rt = new RectTransform();
+            rt._owner = this;
+            rt._localScale = old._localScale;
+            rt._localRotation = old._localRotation;
+            rt._parent = old._parent;
+            if (old._parent != null)
+                old._parent._children[old._parent._children.IndexOf(old)] = rt;
+            foreach (var child in old._children)
+            {
+                child._parent = rt;
+                rt._children.Add(child);
+            }
+            _components[_components.IndexOf(old)] = rt;
+            _transform = rt;
+            old.MarkDestroyed();
+        }
+
+        public T GetComponent<T>()
+        {
+            foreach (var c in _components)
+                if (c is T t)
+                    return t;
+            return default;
+        }
+
+        public Component GetComponent(Type type)
+        {
+            foreach (var c in _components)
+                if (type.IsInstanceOfType(c))
+                    return c;
+            return null;
+        }
+
+        public T[] GetComponents<T>()
+        {
+            var list = new List<T>();
+            foreach (var c in _components)
+                if (c is T t)
+                    list.Add(t);
+            return list.ToArray();
+        }
+
+        public T GetComponentInChildren<T>(bool includeInactive = false)
+        {
+            var list = new List<T>();
+            Collect(this, includeInactive, list, true);
+            return list.Count > 0 ? list[0] : default;
+        }
+
+        // Self first, then depth-first in sibling order.
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
+        {
+            var list = new List<T>();
+            Collect(this, includeInactive, list, false);
+            return list.ToArray();
+        }
+
+        private static bool Collect<T>(GameObject g, bool includeInactive, List<T> into, bool first)
+        {
+            if (!includeInactive && !g.activeInHierarchy)
+                return false;
+            foreach (var c in g._components)
+                if (c is T t)
+                {
+                    into.Add(t);
+                    if (first)
+                        return true;
+                }
+            foreach (var child in g._transform._children)
+                if (Collect(child._owner, includeInactive, into, first))
+                    return true;
+            return false;
+        }
+
+        public T GetComponentInParent<T>(bool includeInactive = false)
+        {
+            for (var t = _transform; t != null; t = t._parent)
+                if (includeInactive || t._owner.activeInHierarchy)
+                {
+                    var c = t._owner.GetComponent<T>();
+                    if (c != null)
+                        return c;
+                }
+            return default;
+        }
+
+        // Awake and OnEnable for everything that just became active in the hierarchy.
+        internal void WakeTree()
+        {
+            foreach (var c in _components.ToArray())
+            {
+                if (!activeInHierarchy)
+                    return;
+                if (!c._dead)
+                    Life.Wake(c);
+            }
+            foreach (var child in _transform._children.ToArray())
+                if (child._owner._activeSelf && activeInHierarchy)
+                    child._owner.WakeTree();
+        }
+
+        internal void SleepTree()
+        {
+            foreach (var c in _components.ToArray())
+                Life.Sleep(c);
+            foreach (var child in _transform._children.ToArray())
+                if (child._owner._activeSelf)
+                    child._owner.SleepTree();
+        }
+
+        // Destroys the object, its children and its components, and detaches it.
+        internal void Kill()
+        {
+            if (_dead)
+                return;
+            if (activeInHierarchy)
+                SleepTree();
+            if (_transform._parent != null)
+                _transform._parent._children.Remove(_transform);
+            _transform._parent = null;
+            KillTree();
+        }
+
+        private void KillTree()
+        {
+            foreach (var child in _transform._children.ToArray())
+                child._owner.KillTree();
+            foreach (var c in _components.ToArray())
+            {
+                if (c._awoken && !(c is Transform))
+                    Life.Send(c, "OnDestroy");
+                c.MarkDestroyed();
+            }
+            MarkDestroyed();
+        }
+
+        // Instantiate: copies the tree with its components, points copied references into the original
+        // tree at the copies, then places the copy and wakes it if it is active in the hierarchy.
+        internal static GameObject CloneTree(GameObject original, Transform parent, bool worldPositionStays,
+            out Dictionary<Object, Object> map)
+        {
+            map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            var pairs = new List<KeyValuePair<Component, Component>>();
+            var root = Shell(original, map, pairs);
+            root.name = original.name + "(Clone)";
+            foreach (var p in pairs)
+                CopyFields(p.Key, p.Value, map);
+
+            var ot = original._transform;
+            root._transform.SetParent(parent, false);
+            if (worldPositionStays)
+            {
+                root._transform.position = ot.position;
+                root._transform.localScale = Transform.Div(ot.lossyScale,
+                    root._transform.Space != null ? root._transform.Space.lossyScale : Vector3.one);
+            }
+            root.SetActive(original._activeSelf);
+            return root;
+        }
+
+        private static GameObject Shell(GameObject o, Dictionary<Object, Object> map, List<KeyValuePair<Component, Component>> pairs)
+        {
+            var g = new GameObject(o.name, o._transform is RectTransform);
+            map[o] = g;
+            map[o._transform] = g._transform;
+            g._transform.CopyLayout(o._transform);
+            foreach (var c in o._components)
+            {
+                if (c is Transform)
+                    continue;
+                var copy = (Component)Activator.CreateInstance(c.GetType(), true);
+                g.Attach(copy);
+                map[c] = copy;
+                pairs.Add(new KeyValuePair<Component, Component>(c, copy));
+            }
+            foreach (var child in o._transform._children)
+            {
+                var cg = Shell(child._owner, map, pairs);
+                cg._transform._parent = g._transform;
+                g._transform._children.Add(cg._transform);
+                cg._activeSelf = child._owner._activeSelf;
+            }
+            return g;
+        }
+
+        private const BindingFlags Fields = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+
+        private static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
+        {
+            for (var t = from.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
+                foreach (var f in t.GetFields(Fields))
+                    f.SetValue(to, Remap(f.GetValue(from), map));
+        }
+
+        // References into the copied tree go to the copies; events start empty; lists and arrays are new
+        // ones (with their references remapped); anything else is shared.
+        private static object Remap(object v, Dictionary<Object, Object> map)
+        {
+            switch (v)
+            {
+                case null:
+                    return null;
+                case Object o:
+                    return map.TryGetValue(o, out var m) ? m : o;
+                case UnityEventBase e:
+                    return Activator.CreateInstance(e.GetType(), true);
+                case Array a:
+                    var arr = (Array)a.Clone();
+                    for (int i = 0; i < arr.Length; i++)
+                        if (arr.GetValue(i) is Object ao)
+                            arr.SetValue(Remap(ao, map), i);
+                    return arr;
+            }
+            var type = v.GetType();
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                var list = (IList)Activator.CreateInstance(type);
+                foreach (var item in (IList)v)
+                    list.Add(item is Object io ? Remap(io, map) : item);
+                return list;
+            }
+            return v;
+        }
+    }
+}

@@ -1,0 +1,320 @@
+// Stand-in for Unity's Transform and RectTransform (hierarchy, sibling order, and real 2D layout without rotation:
+// a RectTransform with no RectTransform parent lays out in the screen, where world units are screen pixels)
+// and RectTransformUtility.
+using System.Collections;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Transform : Component, IEnumerable
+    {
+        internal Transform _parent;
+        internal readonly List<Transform> _children = new List<Transform>();
+        internal Vector3 _localPosition;
+        internal Vector3 _localScale = Vector3.one;
+        internal Quaternion _localRotation = Quaternion.identity;
+
+        // The transform whose local space holds this one's localPosition (null: the world).
+        internal virtual Transform Space => _parent;
+
+        internal virtual Vector3 LocalPos
+        {
+            get => _localPosition;
+            set => _localPosition = value;
+        }
+
+        public Transform parent
+        {
+            get => _parent;
+            set => SetParent(value, true);
+        }
+
+        public Transform root
+        {
+            get
+            {
+                var t = this;
+                while (t._parent != null)
+                    t = t._parent;
+                return t;
+            }
+        }
+
+        public int childCount => _children.Count;
+        public Transform GetChild(int index) => _children[index];
+
+        public Vector3 localPosition
+        {
+            get => LocalPos;
+            set => LocalPos = value;
+        }
+
+        public Vector3 localScale
+        {
+            get => _localScale;
+            set => _localScale = value;
+        }
+
+        // Stored only: rotation plays no part in layout here.
+        public Quaternion localRotation
+        {
+            get => _localRotation;
+            set => _localRotation = value;
+        }
+
+        public Quaternion rotation
+        {
+            get => _localRotation;
+            set => _localRotation = value;
+        }
+
+        public Vector3 position
+        {
+            get => Space == null ? LocalPos : Space.ToWorld(LocalPos);
+            set => LocalPos = Space == null ? value : Space.FromWorld(value);
+        }
+
+        public Vector3 lossyScale => Space == null ? _localScale : Vector3.Scale(Space.lossyScale, _localScale);
+
+        public Vector3 TransformPoint(Vector3 p) => ToWorld(p);
+        public Vector3 InverseTransformPoint(Vector3 p) => FromWorld(p);
+
+        // A point in this transform's own space, in world space.
+        internal Vector3 ToWorld(Vector3 p)
+        {
+            var q = LocalPos + Vector3.Scale(_localScale, p);
+            return Space == null ? q : Space.ToWorld(q);
+        }
+
+        internal Vector3 FromWorld(Vector3 w)
+        {
+            var q = Space == null ? w : Space.FromWorld(w);
+            return Div(q - LocalPos, _localScale);
+        }
+
+        internal static Vector3 Div(Vector3 a, Vector3 b)
+            => new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
+
+        public void SetParent(Transform p) => SetParent(p, true);
+
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (ReferenceEquals(p, null) || p._dead)
+                p = null;
+            if (ReferenceEquals(p, _parent) || (p != null && p.IsChildOf(this)))
+                return;
+            var go = gameObject;
+            bool was = go.activeInHierarchy;
+            var pos = position;
+            var scale = lossyScale;
+            _parent?._children.Remove(this);
+            _parent = p;
+            p?._children.Add(this);
+            if (worldPositionStays)
+            {
+                _localScale = Div(scale, Space != null ? Space.lossyScale : Vector3.one);
+                position = pos;
+            }
+            if (go.activeInHierarchy != was)
+            {
+                if (was)
+                    go.SleepTree();
+                else
+                    go.WakeTree();
+            }
+        }
+
+        // Direct children by name; "a/b" walks down.
+        public Transform Find(string n)
+        {
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                Transform hit = null;
+                foreach (var c in t._children)
+                    if (c._owner.name == part)
+                    {
+                        hit = c;
+                        break;
+                    }
+                if (hit == null)
+                    return null;
+                t = hit;
+            }
+            return t;
+        }
+
+        // True for the transform itself too.
+        public bool IsChildOf(Transform p)
+        {
+            if (ReferenceEquals(p, null))
+                return false;
+            for (var t = this; t != null; t = t._parent)
+                if (ReferenceEquals(t, p))
+                    return true;
+            return false;
+        }
+
+        public int GetSiblingIndex() => _parent != null ? _parent._children.IndexOf(this) : EngineLoop.Roots().IndexOf(_owner);
+
+        public void SetSiblingIndex(int index)
+        {
+            if (_parent == null)
+                return;
+            var list = _parent._children;
+            list.Remove(this);
+            list.Insert(Mathf.Clamp(index, 0, list.Count), this);
+        }
+
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+
+        // Over a snapshot of the children, so the loop may move them.
+        public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
+
+        internal virtual void CopyLayout(Transform from)
+        {
+            _localPosition = from._localPosition;
+            _localScale = from._localScale;
+            _localRotation = from._localRotation;
+        }
+    }
+
+    public class RectTransform : Transform
+    {
+        public enum Axis { Horizontal, Vertical }
+
+        private Vector2 _anchorMin = new Vector2(0.5f, 0.5f);
+        private Vector2 _anchorMax = new Vector2(0.5f, 0.5f);
+        private Vector2 _pivot = new Vector2(0.5f, 0.5f);
+        private Vector2 _anchoredPosition;
+        private Vector2 _sizeDelta = new Vector2(100f, 100f);
+        private float _z;
+
+        public Vector2 anchorMin { get => _anchorMin; set => _anchorMin = value; }
+        public Vector2 anchorMax { get => _anchorMax; set => _anchorMax = value; }
+        public Vector2 pivot { get => _pivot; set => _pivot = value; }
+        public Vector2 anchoredPosition { get => _anchoredPosition; set => _anchoredPosition = value; }
+        public Vector2 sizeDelta { get => _sizeDelta; set => _sizeDelta = value; }
+
+        // The lower left corner's offset from the lower left anchor.
+        public Vector2 offsetMin
+        {
+            get => _anchoredPosition - Vector2.Scale(_sizeDelta, _pivot);
+            set
+            {
+                var d = value - offsetMin;
+                _sizeDelta -= d;
+                _anchoredPosition += Vector2.Scale(d, Vector2.one - _pivot);
+            }
+        }
+
+        // The upper right corner's offset from the upper right anchor.
+        public Vector2 offsetMax
+        {
+            get => _anchoredPosition + Vector2.Scale(_sizeDelta, Vector2.one - _pivot);
+            set
+            {
+                var d = value - offsetMax;
+                _sizeDelta += d;
+                _anchoredPosition += Vector2.Scale(d, _pivot);
+            }
+        }
+
+        // The rectangle in this transform's own space (its pivot at the origin).
+        public Rect rect
+        {
+            get
+            {
+                Box(out var aMin, out var aMax);
+                var size = aMax - aMin + (Fills ? Vector2.zero : _sizeDelta);
+                return new Rect(-size.x * _pivot.x, -size.y * _pivot.y, size.x, size.y);
+            }
+        }
+
+        internal override Transform Space => _parent as RectTransform;
+
+        // A root Canvas covers the screen, whatever its own values.
+        private bool Fills => !(_parent is RectTransform) && _owner != null && _owner.GetComponent<Canvas>() != null;
+
+        private void Box(out Vector2 aMin, out Vector2 aMax)
+        {
+            var pr = _parent is RectTransform p ? p.rect : new Rect(0f, 0f, Screen.width, Screen.height);
+            bool fills = Fills;
+            aMin = pr.min + Vector2.Scale(pr.size, fills ? Vector2.zero : _anchorMin);
+            aMax = pr.min + Vector2.Scale(pr.size, fills ? Vector2.one : _anchorMax);
+        }
+
+        internal override Vector3 LocalPos
+        {
+            get
+            {
+                Box(out var aMin, out var aMax);
+                var at = aMin + Vector2.Scale(aMax - aMin, _pivot) + (Fills ? Vector2.zero : _anchoredPosition);
+                return new Vector3(at.x, at.y, _z);
+            }
+            set
+            {
+                Box(out var aMin, out var aMax);
+                _anchoredPosition = (Vector2)value - (aMin + Vector2.Scale(aMax - aMin, _pivot));
+                _z = value.z;
+            }
+        }
+
+        // 0 bottom left, 1 top left, 2 top right, 3 bottom right.
+        public void GetLocalCorners(Vector3[] corners)
+        {
+            var r = rect;
+            corners[0] = new Vector3(r.xMin, r.yMin, 0f);
+            corners[1] = new Vector3(r.xMin, r.yMax, 0f);
+            corners[2] = new Vector3(r.xMax, r.yMax, 0f);
+            corners[3] = new Vector3(r.xMax, r.yMin, 0f);
+        }
+
+        public void GetWorldCorners(Vector3[] corners)
+        {
+            GetLocalCorners(corners);
+            for (int i = 0; i < 4; i++)
+                corners[i] = ToWorld(corners[i]);
+        }
+
+        // Sets the size along one axis, keeping the anchors.
+        public void SetSizeWithCurrentAnchors(Axis axis, float size)
+        {
+            Box(out var aMin, out var aMax);
+            int i = (int)axis;
+            var sd = _sizeDelta;
+            if (i == 0)
+                sd.x = size - (aMax.x - aMin.x);
+            else
+                sd.y = size - (aMax.y - aMin.y);
+            _sizeDelta = sd;
+        }
+
+        internal override void CopyLayout(Transform from)
+        {
+            base.CopyLayout(from);
+            if (from is RectTransform r)
+            {
+                _anchorMin = r._anchorMin;
+                _anchorMax = r._anchorMax;
+                _pivot = r._pivot;
+                _anchoredPosition = r._anchoredPosition;
+                _sizeDelta = r._sizeDelta;
+                _z = r._z;
+            }
+        }
+    }
+
+    public static class RectTransformUtility
+    {
+        // Screen space is world space here (no cameras).
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint)
+        {
+            var c = new Vector3[4];
+            rect.GetWorldCorners(c);
+            return screenPoint.x >= Mathf.Min(c[0].x, c[2].x) && screenPoint.x <= Mathf.Max(c[0].x, c[2].x)
+                && screenPoint.y >= Mathf.Min(c[0].y, c[2].y) && screenPoint.y <= Mathf.Max(c[0].y, c[2].y);
+        }
+    }
+}
