@@ -24,16 +24,41 @@ namespace Example
         readonly Dictionary<string, ItemDrop.ItemData> _kinds = new Dictionary<string, ItemDrop.ItemData>();
         readonly List<Container> _chests = new List<Container>();
         readonly List<GameObject> _world = new List<GameObject>();
-        readonly Player _player;
+        Player _player;
         Container _last;
 
         public Host()
         {
             new GameObject("MessageHud").AddComponent<MessageHud>();
             new GameObject("InventoryGui").AddComponent<InventoryGui>();
+            NewPlayer();
+            Chainloader.Start();
+            Step(3);
+        }
+
+        void NewPlayer()
+        {
             _player = new GameObject("Player").AddComponent<Player>();
             Player.m_localPlayer = _player;
-            Chainloader.Start();
+        }
+
+        // A new world: the screen shut, no popup, no keys held, no item kinds, chests or wards,
+        // and a new player with an empty bag.
+        public void Reset()
+        {
+            if (InventoryGui.IsVisible())
+                Exec("key Escape");
+            UnifiedPopup.Answer(false);
+            foreach (var k in new[] { KeyCode.LeftShift, KeyCode.LeftControl, KeyCode.LeftAlt })
+                Input.Release(k);
+            foreach (var go in _world)
+                UnityEngine.Object.Destroy(go);
+            UnityEngine.Object.Destroy(_player.gameObject);
+            _world.Clear();
+            _chests.Clear();
+            _kinds.Clear();
+            _last = null;
+            NewPlayer();
             Step(3);
         }
 
@@ -122,6 +147,7 @@ namespace Example
             sprite.name = a[1];
             var prefab = new GameObject(Opt(a, "prefab") ?? a[0]);
             prefab.SetActive(false);
+            _world.Add(prefab);
             Localization.instance.AddWord(a[0], a[1]);
             _kinds[a[0]] = new ItemDrop.ItemData
             {

@@ -1,0 +1,58 @@
+// One host world per test process: the example host, with the plug-in loaded once, shared by every
+// test; tests run one at a time and each starts from Reset.
+using System;
+using System.IO;
+using BepInEx;
+using Example;
+using Xunit;
+
+namespace Tests
+{
+    public sealed class World
+    {
+        public readonly Host Host;
+        public readonly string ConfigFile;
+
+        public World()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "hoardkeeper-tests-" + Environment.ProcessId);
+            Paths.ConfigPath = Path.Combine(dir, "BepInEx", "config");
+            ConfigFile = Path.Combine(Paths.ConfigPath, "dalvolin.Hoardkeeper.cfg");
+            Host = new Host();
+        }
+    }
+
+    [CollectionDefinition("world")]
+    public class WorldCollection : ICollectionFixture<World>
+    {
+    }
+
+    [Collection("world")]
+    public abstract class WorldTest
+    {
+        protected readonly World World;
+
+        protected WorldTest(World world)
+        {
+            World = world;
+            world.Host.Reset();
+        }
+
+        // Runs the command lines and returns what the host printed.
+        protected string Run(params string[] lines)
+        {
+            var old = System.Console.Out;
+            var sw = new StringWriter();
+            System.Console.SetOut(sw);
+            try
+            {
+                World.Host.Run(lines);
+            }
+            finally
+            {
+                System.Console.SetOut(old);
+            }
+            return sw.ToString();
+        }
+    }
+}
