@@ -113,7 +113,7 @@ namespace Example
                 case "slot": Slot(a, PointerEventData.InputButton.Left); return true;
                 case "rslot": Slot(a, PointerEventData.InputButton.Right); return true;
                 case "focus": Focus(string.Join(" ", a)); return true;
-                case "type": Input.Type(rest); Step(3); return true;
+                case "type": Input.Type(rest.Length > 1 && rest[0] == '"' && rest[^1] == '"' ? rest[1..^1] : rest); Step(3); return true;
                 case "enter": Input.Tap(KeyCode.Return); Step(3); return true;
                 case "open": _chests[(int)Num(a[0]) - 1].Interact(_player, false, false); Step(3); return true;
                 case "pickup": Pickup(a); return true;
