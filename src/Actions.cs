@@ -179,6 +179,7 @@ namespace Hoardkeeper
         // A chest with nothing in it gives no kinds to match, so it is skipped and never claimed.
         if (has.Count == 0) continue;
         bool any = false;
+        int before = moved;
         // The loop walks over a copy, because Move changes the inventory while we are going
         // through it.
         foreach (ItemDrop.ItemData it in new List<ItemDrop.ItemData>(mine.GetAllItems()))
@@ -188,7 +189,7 @@ namespace Hoardkeeper
           if (!any) { Chests.Claim(c); any = true; }
           moved += Chests.Move(mine, from, it, it.m_stack);
         }
-        if (any) ++boxes;
+        if (moved > before) ++boxes;
       }
       Plugin.Say(moved > 0
         ? "Stacked " + moved + " items into " + boxes + " chest" + (boxes == 1 ? "" : "s")
