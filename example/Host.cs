@@ -384,7 +384,7 @@ namespace Example
             bool shown = text != null && text.enabled && text.text.Length > 0;
             if (shown)
                 sb.Append(pad).Append(Plain(text.text).Replace("\n", "\n" + pad)).Append('\n');
-            foreach (Transform child in t)
+            foreach (var child in Kids(t))
                 Draw(sb, child, shown ? depth + 1 : depth);
         }
 
@@ -417,12 +417,23 @@ namespace Example
 
         // Helpers
 
+        // In the order the screen shows them (see Kids).
         static IEnumerable<T> Visible<T>() where T : Component
+            => EngineLoop.Roots().SelectMany(r => Walk(r.transform)).SelectMany(t => t.GetComponents<T>());
+
+        static IEnumerable<Transform> Walk(Transform t)
+            => t.gameObject.activeSelf ? new[] { t }.Concat(Kids(t).SelectMany(Walk)) : Enumerable.Empty<Transform>();
+
+        // A transform's children; a scrolled list's items as laid out, top to bottom, then left to right.
+        static IEnumerable<Transform> Kids(Transform t)
         {
-            foreach (var root in EngineLoop.Roots())
-                foreach (var c in root.GetComponentsInChildren<T>(false))
-                    if (c.gameObject.activeInHierarchy)
-                        yield return c;
+            var kids = t.Cast<Transform>();
+            var scroll = t.parent != null ? t.parent.GetComponentInParent<ScrollRect>() : null;
+            if (scroll == null || scroll.content != t)
+                return kids;
+            var c = new Vector3[4];
+            return kids.Select(k => { ((RectTransform)k).GetWorldCorners(c); return (k, top: Mathf.Round(c[1].y), left: c[1].x); })
+                       .OrderByDescending(k => k.top).ThenBy(k => k.left).Select(k => k.k).ToList();
         }
 
         static string Label(Button b)

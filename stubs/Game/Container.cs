@@ -93,7 +93,8 @@ public class Container : MonoBehaviour
         return Localization.instance.Localize(m_name) + "\n[E] Open";
     }
 
-    // Opens the chest window when the user may: not somebody else's private chest, not inside a ward, not in use.
+    // Opens the chest window when the user may: not somebody else's private chest, not inside a ward, not in use
+    // by another (the owner refuses other clients only, as the game's open request does).
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold)
@@ -111,7 +112,7 @@ public class Container : MonoBehaviour
             Say("This area is protected");
             return true;
         }
-        if (m_inUse || (!m_nview.IsOwner() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1))
+        if (!m_nview.IsOwner() && m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1)
         {
             Say("It's in use");
             return true;

@@ -230,7 +230,7 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
-    // The chest window shows while a chest is open: its title and its grid.
+    // The chest window shows while a chest is open: its title and its grid; the chest stays marked in use.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateContainer(Player player)
     {
@@ -240,6 +240,7 @@ public class InventoryGui : MonoBehaviour
             m_container.gameObject.SetActive(false);
             return;
         }
+        m_currentContainer.SetInUse(true);
         m_container.gameObject.SetActive(true);
         m_containerName.text = Localization.instance.Localize(m_currentContainer.GetInventory().GetName());
         m_containerGrid.UpdateInventory(m_currentContainer.GetInventory(), null, m_dragItem);
