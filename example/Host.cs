@@ -46,6 +46,7 @@ namespace Example
         // and a new player with an empty bag.
         public void Reset()
         {
+            EngineLoop.Click(null, PointerEventData.InputButton.Left);   // a click on nothing ends any edit
             if (InventoryGui.IsVisible())
                 Exec("key Escape");
             UnifiedPopup.Answer(false);
