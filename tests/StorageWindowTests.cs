@@ -144,5 +144,19 @@ namespace Tests
             Assert.Contains("[Name]", Run("enter", "key Escape", "open 1", "click Name", "key Tab", "screen"));
             Assert.DoesNotContain("[Name]", Run("enter", "key Tab", "screen"));
         }
+
+        [Fact]
+        public void NotesUnderTheBagRunNewestFirstAtMostSixFor8Seconds()
+        {
+            string screen = Last(Run("item wood Wood Material", "bag wood 5 at 0 1", "chest Box at 3 0 0", "put wood 1",
+                                     "key Shift+F", "hold Ctrl", "slot bag 0 1", "release Ctrl", "screen"));
+            Assert.Contains("\nWood x5 moved to chest Box\n", screen);
+            for (int i = 1; i <= 6; i++)
+                Storage.Note("note " + i);
+            screen = Last(Run("wait 7.5", "screen"));
+            InOrder(screen, "note 6", "note 5", "note 4", "note 3", "note 2", "note 1");
+            Assert.DoesNotContain("moved to chest", screen);
+            Assert.DoesNotContain("note", Last(Run("wait 0.6", "screen")));
+        }
     }
 }
