@@ -54,7 +54,7 @@ namespace UnityEngine
             var focused = TMP_InputField.Focused;
             if (focused != null && (target == null || !target.transform.IsChildOf(focused.transform)))
                 focused.DeactivateInputField();
-            if (target == null)
+            if (target == null || Covered(target))
                 return false;
             bool found = false;
             var data = new PointerEventData { button = button, position = Input.mousePosition };
@@ -72,6 +72,32 @@ namespace UnityEngine
                     }
                 }
             return found;
+        }
+
+        // Whether a raycast target drawn later (after target in its tree, outside it, with no CanvasGroup above
+        // turning raycasts off) lies over target's centre: Unity's raycaster gives the click to that one.
+        private static bool Covered(GameObject target)
+        {
+            if (!(target.transform is RectTransform rt))
+                return false;
+            var c = new Vector3[4];
+            rt.GetWorldCorners(c);
+            var at = (Vector2)((c[0] + c[2]) * 0.5f);
+            for (var t = target.transform; t._parent != null; t = t._parent)
+                for (int i = t.GetSiblingIndex() + 1; i < t._parent.childCount; i++)
+                    foreach (var g in t._parent.GetChild(i).gameObject.GetComponentsInChildren<UI.Graphic>())
+                        if (g.enabled && g.raycastTarget && Blocks(g.transform) && RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, at))
+                            return true;
+            return false;
+        }
+
+        private static bool Blocks(Transform t)
+        {
+            for (; t != null; t = t._parent)
+                foreach (var g in t.gameObject.GetComponents<CanvasGroup>())
+                    if (g.enabled && (!g.blocksRaycasts || g.ignoreParentGroups))
+                        return g.blocksRaycasts;
+            return true;
         }
     }
 
