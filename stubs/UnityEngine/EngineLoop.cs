@@ -74,8 +74,8 @@ namespace UnityEngine
             return found;
         }
 
-        // Whether a raycast target drawn later (after target in its tree, outside it, with no CanvasGroup above
-        // turning raycasts off) lies over target's centre: Unity's raycaster gives the click to that one.
+        // Whether a raycast target drawn later (after target in its tree, outside it) lies over target's centre:
+        // Unity's raycaster gives the click to that one.
         private static bool Covered(GameObject target)
         {
             if (!(target.transform is RectTransform rt))
@@ -86,13 +86,18 @@ namespace UnityEngine
             for (var t = target.transform; t._parent != null; t = t._parent)
                 for (int i = t.GetSiblingIndex() + 1; i < t._parent.childCount; i++)
                     foreach (var g in t._parent.GetChild(i).gameObject.GetComponentsInChildren<UI.Graphic>())
-                        if (g.enabled && g.raycastTarget && Blocks(g.transform) && RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, at))
+                        if (g.enabled && g.raycastTarget && Blocks(g.transform, at) && RectTransformUtility.RectangleContainsScreenPoint(g.rectTransform, at))
                             return true;
             return false;
         }
 
-        private static bool Blocks(Transform t)
+        // Not clipped away at the point by a RectMask2D above, nor turned off by a CanvasGroup.
+        private static bool Blocks(Transform t, Vector2 at)
         {
+            for (var m = t; m != null; m = m._parent)
+                if (m.gameObject.GetComponent<UI.RectMask2D>() is UI.RectMask2D mask && mask.enabled
+                    && !RectTransformUtility.RectangleContainsScreenPoint((RectTransform)m, at))
+                    return false;
             for (; t != null; t = t._parent)
                 foreach (var g in t.gameObject.GetComponents<CanvasGroup>())
                     if (g.enabled && (!g.blocksRaycasts || g.ignoreParentGroups))
