@@ -1,5 +1,4 @@
 // Stand-in for BepInEx's BepInEx.Logging (ManualLogSource, Logger): each log line goes to the console.
-using System;
 
 namespace BepInEx.Logging
 {
@@ -14,7 +13,6 @@ namespace BepInEx.Logging
 
         public void LogInfo(object data) => Write("Info", data);
         public void LogWarning(object data) => Write("Warning", data);
-        public void LogError(object data) => Write("Error", data);
 
         void Write(string level, object data)
         {

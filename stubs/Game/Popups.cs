@@ -41,11 +41,6 @@ public static class UnifiedPopup
         }
     }
 
-    public static bool IsVisible()
-    {
-        return s_shown.Count > 0;
-    }
-
     // Stand-in only: the player presses Yes or No on the popup in front; false when none is shown.
     public static bool Answer(bool yes)
     {

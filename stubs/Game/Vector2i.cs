@@ -9,9 +9,4 @@ public struct Vector2i
         this.x = x;
         this.y = y;
     }
-
-    public override string ToString()
-    {
-        return "(" + x + ", " + y + ")";
-    }
 }

@@ -1,5 +1,5 @@
 // Stand-in for Unity's Component, Behaviour and MonoBehaviour, and for the engine's messages to them
-// (Awake, OnEnable, Start, Update, LateUpdate, OnDisable, OnDestroy, found by reflection).
+// (Awake and Update, found by reflection).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -26,7 +26,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => _owner.GetComponent<T>();
-        public Component GetComponent(Type type) => _owner.GetComponent(type);
         public T[] GetComponents<T>() => _owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => _owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _owner.GetComponentsInChildren<T>(includeInactive);
@@ -42,8 +41,6 @@ namespace UnityEngine
             if (_dead || this is Transform)
                 return;
             Life.Sleep(this);
-            if (_awoken)
-                Life.Send(this, "OnDestroy");
             _owner._components.Remove(this);
             MarkDestroyed();
         }
@@ -94,7 +91,7 @@ namespace UnityEngine
 
         // Whether the frame loop has anything to call on this type.
         internal static bool Ticks(Type type)
-            => Find(type, "Start") != null || Find(type, "Update") != null || Find(type, "LateUpdate") != null;
+            => Find(type, "Update") != null;
 
         internal static void Send(Component c, string message)
         {
@@ -113,7 +110,7 @@ namespace UnityEngine
             }
         }
 
-        // The component's object is active in the hierarchy: Awake once, then OnEnable if enabled.
+        // The component's object is active in the hierarchy: Awake once, then live if enabled.
         internal static void Wake(Component c)
         {
             if (!c._awoken)
@@ -122,10 +119,7 @@ namespace UnityEngine
                 Send(c, "Awake");
             }
             if (c is Behaviour b && b.enabled && !c._live && !c._dead && c._owner.activeInHierarchy)
-            {
                 c._live = true;
-                Send(c, "OnEnable");
-            }
         }
 
         internal static void Sleep(Component c)
@@ -134,7 +128,6 @@ namespace UnityEngine
                 return;
             c._live = false;
             c.Deactivated();
-            Send(c, "OnDisable");
         }
     }
 }

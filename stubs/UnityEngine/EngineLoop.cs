@@ -9,29 +9,23 @@ namespace UnityEngine
 {
     public static class EngineLoop
     {
-        // Behaviours with Start, Update or LateUpdate, in creation order.
+        // Behaviours with Update, in creation order.
         private static readonly List<Behaviour> _ticking = new List<Behaviour>();
 
         internal static void Track(Behaviour b) => _ticking.Add(b);
 
-        // One frame: time moves on; Start (first time), Update, then LateUpdate on every enabled behaviour of an
-        // active object; then the frame's destroys; then the frame's taps and typed text are gone.
+        // One frame: time moves on; Update on every enabled behaviour of an active object (started first, the
+        // first time); then the frame's destroys; then the frame's taps and typed text are gone.
         public static void Step(float dt = 1f / 60f)
         {
             Time.Advance(dt);
             var frame = _ticking.ToArray();
             foreach (var b in frame)
                 if (!b._dead && !b._started && b.isActiveAndEnabled)
-                {
                     b._started = true;
-                    Life.Send(b, "Start");
-                }
             foreach (var b in frame)
                 if (!b._dead && b._started && b.isActiveAndEnabled)
                     Life.Send(b, "Update");
-            foreach (var b in frame)
-                if (!b._dead && b._started && b.isActiveAndEnabled)
-                    Life.Send(b, "LateUpdate");
             Object.FlushDestroys();
             Input.EndFrame();
             _ticking.RemoveAll(b => b._dead);
@@ -112,7 +106,6 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; private set; }
         public static float timeScale { get; set; } = 1f;
 
@@ -141,13 +134,9 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; set; }
         public static string inputString => _typed;
-        public static bool anyKey => _held.Count > 0 || _tapped.Count > 0;
-        public static bool anyKeyDown => _down.Count > 0;
 
         public static bool GetKey(KeyCode key) => _held.Contains(key) || _tapped.Contains(key);
         public static bool GetKeyDown(KeyCode key) => _down.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
 
         // Host side: down and held for the next frame only.
         public static void Tap(KeyCode key)
@@ -178,9 +167,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => System.Console.WriteLine(message);
-        public static void LogWarning(object message) => System.Console.WriteLine("Warning: " + message);
-        public static void LogError(object message) => System.Console.WriteLine("Error: " + message);
         public static void LogException(Exception exception) => System.Console.WriteLine("Exception: " + exception);
     }
 

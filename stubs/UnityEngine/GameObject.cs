@@ -14,12 +14,6 @@ namespace UnityEngine
         public Type m_Type0, m_Type1, m_Type2;
 
         public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) : this(requiredComponent)
-            => m_Type1 = requiredComponent2;
-
-        public RequireComponent(Type requiredComponent, Type requiredComponent2, Type requiredComponent3)
-            : this(requiredComponent, requiredComponent2) => m_Type2 = requiredComponent3;
     }
 
     public sealed class GameObject : Object
@@ -27,10 +21,6 @@ namespace UnityEngine
         internal readonly List<Component> _components = new List<Component>();
         internal bool _activeSelf = true;
         private Transform _transform;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         // A RectTransform among the types makes the transform a RectTransform.
         public GameObject(string name, params Type[] components)
@@ -52,7 +42,6 @@ namespace UnityEngine
         }
 
         public Transform transform => _transform;
-        public GameObject gameObject => this;
         public bool activeSelf => _activeSelf;
 
         public bool activeInHierarchy
@@ -204,7 +193,7 @@ namespace UnityEngine
             return default;
         }
 
-        // Awake and OnEnable for everything that just became active in the hierarchy.
+        // Awake (and live, if enabled) for everything that just became active in the hierarchy.
         internal void WakeTree()
         {
             foreach (var c in _components.ToArray())
@@ -246,11 +235,7 @@ namespace UnityEngine
             foreach (var child in _transform._children.ToArray())
                 child._owner.KillTree();
             foreach (var c in _components.ToArray())
-            {
-                if (c._awoken && !(c is Transform))
-                    Life.Send(c, "OnDestroy");
                 c.MarkDestroyed();
-            }
             MarkDestroyed();
         }
 

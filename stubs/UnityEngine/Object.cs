@@ -5,20 +5,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags
-    {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
-    }
-
     public class Object
     {
         private static int _nextId;
@@ -43,8 +29,6 @@ namespace UnityEngine
         }
 
         public virtual string name { get => _name; set => _name = value; }
-        public HideFlags hideFlags { get; set; }
-        public int GetInstanceID() => _id;
 
         internal void MarkDestroyed()
         {
@@ -66,7 +50,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => Alive(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
         public override int GetHashCode() => _id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
@@ -80,19 +63,8 @@ namespace UnityEngine
                 _doomed.Add(new KeyValuePair<Object, float>(obj, Time.time + t));
         }
 
-        public static void DestroyImmediate(Object obj)
-        {
-            if (Alive(obj))
-                Kill(obj);
-        }
-
-        public static void DontDestroyOnLoad(Object target)
-        {
-        }
-
         internal static void FlushDestroys()
         {
-            // Loops because OnDestroy may destroy more.
             while (true)
             {
                 var due = _doomed.FindAll(kv => kv.Value <= Time.time);
@@ -115,26 +87,8 @@ namespace UnityEngine
                 obj.MarkDestroyed();
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, true);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false);
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
             => (T)Clone(original, parent, worldPositionStays);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => Instantiate(original, position, rotation, null);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var copy = Clone(original, parent, false);
-            var t = copy is GameObject g ? g.transform : copy is Component c ? c.transform : null;
-            if (t != null)
-            {
-                t.position = position;
-                t.localRotation = rotation;
-            }
-            return (T)copy;
-        }
 
         private static Object Clone(Object original, Transform parent, bool worldPositionStays)
         {
@@ -163,18 +117,10 @@ namespace UnityEngine
                     list.Add(t);
             return list.ToArray();
         }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            var all = FindObjectsOfType<T>();
-            return all.Length > 0 ? all[0] : null;
-        }
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type) => (ScriptableObject)Activator.CreateInstance(type, true);
     }
 
     public static class Resources

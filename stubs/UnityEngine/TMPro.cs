@@ -62,8 +62,6 @@ namespace TMPro
         public virtual string text { get => _text; set => _text = value ?? ""; }
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
-        public float fontSizeMin { get; set; } = 18f;
-        public float fontSizeMax { get; set; } = 72f;
         public FontStyles fontStyle { get; set; }
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public bool enableWordWrapping { get; set; } = true;
@@ -72,8 +70,6 @@ namespace TMPro
         // In hundredths of an em, added between lines.
         public float lineSpacing { get; set; }
         public bool richText { get; set; } = true;
-
-        public void SetText(string sourceText) => text = sourceText;
 
         private string Plain => richText ? Tags.Replace(_text, "") : _text;
 
@@ -92,17 +88,6 @@ namespace TMPro
                         ? Math.Max(1, (int)Math.Ceiling(line.Length * fontSize * 0.5f / width))
                         : 1;
                 return lines * fontSize * 1.2f + (lines - 1) * fontSize * lineSpacing / 100f;
-            }
-        }
-
-        public float preferredWidth
-        {
-            get
-            {
-                int longest = 0;
-                foreach (var line in Plain.Split('\n'))
-                    longest = Math.Max(longest, line.Length);
-                return longest * fontSize * 0.5f;
             }
         }
     }
@@ -195,8 +180,6 @@ namespace TMPro
             get => _text;
             set => SetText(value, true);
         }
-
-        public void SetTextWithoutNotify(string input) => SetText(input, false);
 
         private void SetText(string value, bool notify)
         {

@@ -38,9 +38,6 @@ namespace UnityEngine
         private int At(int x, int y) => Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1);
 
         public void SetPixel(int x, int y, Color color) => _pixels[At(x, y)] = color;
-        public Color GetPixel(int x, int y) => _pixels[At(x, y)];
-        public Color[] GetPixels() => (Color[])_pixels.Clone();
-        public void SetPixels(Color[] colors) => colors.CopyTo(_pixels, 0);
 
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
         {
@@ -74,14 +71,5 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Material(Material source)
-        {
-            name = source.name;
-            color = source.color;
-            mainTexture = source.mainTexture;
-        }
-
-        public Color color { get; set; } = Color.white;
-        public Texture mainTexture { get; set; }
     }
 }

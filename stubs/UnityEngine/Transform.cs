@@ -29,25 +29,8 @@ namespace UnityEngine
             set => SetParent(value, true);
         }
 
-        public Transform root
-        {
-            get
-            {
-                var t = this;
-                while (t._parent != null)
-                    t = t._parent;
-                return t;
-            }
-        }
-
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
-
-        public Vector3 localPosition
-        {
-            get => LocalPos;
-            set => LocalPos = value;
-        }
 
         public Vector3 localScale
         {
@@ -62,12 +45,6 @@ namespace UnityEngine
             set => _localRotation = value;
         }
 
-        public Quaternion rotation
-        {
-            get => _localRotation;
-            set => _localRotation = value;
-        }
-
         public Vector3 position
         {
             get => Space == null ? LocalPos : Space.ToWorld(LocalPos);
@@ -75,9 +52,6 @@ namespace UnityEngine
         }
 
         public Vector3 lossyScale => Space == null ? _localScale : Vector3.Scale(Space.lossyScale, _localScale);
-
-        public Vector3 TransformPoint(Vector3 p) => ToWorld(p);
-        public Vector3 InverseTransformPoint(Vector3 p) => FromWorld(p);
 
         // A point in this transform's own space, in world space.
         internal Vector3 ToWorld(Vector3 p)
@@ -94,8 +68,6 @@ namespace UnityEngine
 
         internal static Vector3 Div(Vector3 a, Vector3 b)
             => new Vector3(b.x != 0f ? a.x / b.x : 0f, b.y != 0f ? a.y / b.y : 0f, b.z != 0f ? a.z / b.z : 0f);
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -182,8 +154,6 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public enum Axis { Horizontal, Vertical }
-
         private Vector2 _anchorMin = new Vector2(0.5f, 0.5f);
         private Vector2 _anchorMax = new Vector2(0.5f, 0.5f);
         private Vector2 _pivot = new Vector2(0.5f, 0.5f);
@@ -276,19 +246,6 @@ namespace UnityEngine
             GetLocalCorners(corners);
             for (int i = 0; i < 4; i++)
                 corners[i] = ToWorld(corners[i]);
-        }
-
-        // Sets the size along one axis, keeping the anchors.
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Box(out var aMin, out var aMax);
-            int i = (int)axis;
-            var sd = _sizeDelta;
-            if (i == 0)
-                sd.x = size - (aMax.x - aMin.x);
-            else
-                sd.y = size - (aMax.y - aMin.y);
-            _sizeDelta = sd;
         }
 
         internal override void CopyLayout(Transform from)

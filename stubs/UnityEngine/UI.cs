@@ -20,8 +20,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> _calls = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
 
         public void Invoke()
         {
@@ -35,8 +33,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
 
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
 
         public void Invoke(T0 arg0)
         {
@@ -55,16 +51,6 @@ namespace UnityEngine.EventSystems
     public interface IPointerClickHandler : IEventSystemHandler
     {
         void OnPointerClick(PointerEventData eventData);
-    }
-
-    public interface IPointerEnterHandler : IEventSystemHandler
-    {
-        void OnPointerEnter(PointerEventData eventData);
-    }
-
-    public interface IPointerExitHandler : IEventSystemHandler
-    {
-        void OnPointerExit(PointerEventData eventData);
     }
 
     public class PointerEventData
@@ -87,15 +73,11 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
-        public float scaleFactor { get; set; } = 1f;
 
         // The outermost Canvas above (or this one).
         public Canvas rootCanvas
@@ -112,8 +94,6 @@ namespace UnityEngine
                 return top;
             }
         }
-
-        public bool isRootCanvas => rootCanvas == this;
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -134,12 +114,10 @@ namespace UnityEngine.UI
         public virtual bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
@@ -151,13 +129,6 @@ namespace UnityEngine.UI
         public bool fillCenter { get; set; } = true;
         public bool preserveAspect { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
-        public float fillAmount { get; set; } = 1f;
-
-        public void SetNativeSize()
-        {
-            if (sprite != null && rectTransform != null)
-                rectTransform.sizeDelta = sprite.rect.size;
-        }
     }
 
     public struct Navigation
@@ -165,10 +136,6 @@ namespace UnityEngine.UI
         public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
 
         public Mode mode { get; set; }
-        public Selectable selectOnUp { get; set; }
-        public Selectable selectOnDown { get; set; }
-        public Selectable selectOnLeft { get; set; }
-        public Selectable selectOnRight { get; set; }
 
         public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
@@ -177,13 +144,6 @@ namespace UnityEngine.UI
     {
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
         public bool interactable { get; set; } = true;
-        public Graphic targetGraphic { get; set; }
-
-        public Image image
-        {
-            get => targetGraphic as Image;
-            set => targetGraphic = value;
-        }
 
         // Its own flag and every CanvasGroup above, up to one that ignores its parents.
         public virtual bool IsInteractable()
@@ -245,41 +205,16 @@ namespace UnityEngine.UI
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public bool inertia { get; set; } = true;
         public float scrollSensitivity { get; set; } = 1f;
-        public Scrollbar horizontalScrollbar { get; set; }
-        public Scrollbar verticalScrollbar { get; set; }
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class Scrollbar : Selectable
     {
-        public class ScrollEvent : UnityEvent<float>
-        {
-        }
-
-        private float _value;
-        private float _size = 0.2f;
-
-        public float value
-        {
-            get => _value;
-            set
-            {
-                float v = Mathf.Clamp01(value);
-                if (v == _value)
-                    return;
-                _value = v;
-                onValueChanged.Invoke(v);
-            }
-        }
-
-        public float size { get => _size; set => _size = Mathf.Clamp01(value); }
-        public ScrollEvent onValueChanged { get; set; } = new ScrollEvent();
     }
 
     [RequireComponent(typeof(RectTransform))]
     public class Mask : UIBehaviour
     {
-        public bool showMaskGraphic { get; set; } = true;
     }
 
     [RequireComponent(typeof(RectTransform))]
