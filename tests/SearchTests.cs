@@ -10,21 +10,6 @@ namespace Tests
         {
         }
 
-        // What the last `screen` printed.
-        static string Last(string output) => output.Substring(output.LastIndexOf("> screen"));
-
-        // The lines start in this order on the screen; fails when one is missing.
-        static void InOrder(string screen, params string[] lines)
-        {
-            int at = -1;
-            foreach (var l in lines)
-            {
-                int next = screen.IndexOf("\n" + l, at + 1, System.StringComparison.Ordinal);
-                Assert.True(next > at, "\"" + l + "\" not after the line before it in:\n" + screen);
-                at = next;
-            }
-        }
-
         static readonly string[] World4 =
         {
             "item wood Wood Material", "item fwood \"Fine wood\" Material", "item stone Stone Material",

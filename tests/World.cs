@@ -38,6 +38,21 @@ namespace Tests
             world.Host.Reset();
         }
 
+        // What the last `screen` printed.
+        protected static string Last(string output) => output.Substring(output.LastIndexOf("> screen"));
+
+        // The lines start in this order on the screen; fails when one is missing.
+        protected static void InOrder(string screen, params string[] lines)
+        {
+            int at = -1;
+            foreach (var l in lines)
+            {
+                int next = screen.IndexOf("\n" + l, at + 1, StringComparison.Ordinal);
+                Assert.True(next > at, "\"" + l + "\" not after the line before it in:\n" + screen);
+                at = next;
+            }
+        }
+
         // Runs the command lines and returns what the host printed.
         protected string Run(params string[] lines)
         {
