@@ -13,8 +13,6 @@ namespace Tests
         {
         }
 
-        static Container Chest(string name) => Object.FindObjectsOfType<Container>().First(c => c.m_name == name);
-
         static int Count(string chest, string token) => Chests.Count(Chest(chest).GetInventory(), "$" + token);
 
         static readonly string[] Window = { "key Tab", "key Shift+F", "wait 0.2" };

@@ -12,8 +12,6 @@ namespace Tests
         {
         }
 
-        static Container Chest(string name) => Object.FindObjectsOfType<Container>().First(c => c.m_name == name);
-
         static object Held() => typeof(InventoryGui).GetField("m_dragItem", BindingFlags.NonPublic | BindingFlags.Instance)
             .GetValue(InventoryGui.instance);
 

@@ -2,6 +2,7 @@
 // test; tests run one at a time and each starts from Reset.
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using Example;
 using Xunit;
@@ -37,6 +38,10 @@ namespace Tests
             World = world;
             world.Host.Reset();
         }
+
+        // The chest of that game name.
+        protected static Container Chest(string name)
+            => UnityEngine.Object.FindObjectsOfType<Container>().First(c => c.m_name == name);
 
         // What the last `screen` printed.
         protected static string Last(string output) => output.Substring(output.LastIndexOf("> screen"));
