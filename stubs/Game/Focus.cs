@@ -1,65 +1,35 @@
-// Stand-in for the game's Chat, Console, TextInput and Menu: each has the keyboard only while it exists and shows (no game here).
-using TMPro;
-using UnityEngine;
-
-public class Chat : MonoBehaviour
+// Stand-in for the game's Chat, Console, TextInput and Menu: none of them is up here, so none has the
+// keyboard (no game here).
+public class Chat
 {
-    public TMP_InputField m_input;
-
     public static Chat instance { get; private set; }
-
-    private void Awake()
-    {
-        instance = this;
-    }
 
     public bool HasFocus()
     {
-        return m_input != null && m_input.isFocused;
+        return false;
     }
 }
 
-public class Console : MonoBehaviour
+public static class Console
 {
-    private static Console m_instance;
-
-    private void Awake()
-    {
-        m_instance = this;
-    }
-
     public static bool IsVisible()
     {
-        return m_instance != null && m_instance.gameObject.activeInHierarchy;
+        return false;
     }
 }
 
-public class TextInput : MonoBehaviour
+public static class TextInput
 {
-    private static TextInput m_instance;
-
-    private void Awake()
-    {
-        m_instance = this;
-    }
-
     public static bool IsVisible()
     {
-        return m_instance != null && m_instance.gameObject.activeInHierarchy;
+        return false;
     }
 }
 
-public class Menu : MonoBehaviour
+public static class Menu
 {
-    private static Menu m_instance;
-
-    private void Awake()
-    {
-        m_instance = this;
-    }
-
     public static bool IsVisible()
     {
-        return m_instance != null && m_instance.gameObject.activeInHierarchy;
+        return false;
     }
 }

@@ -114,8 +114,6 @@ namespace TMPro
         private string _text = "";
         private TMP_Text _textComponent;
         private Graphic _placeholder;
-        private TMP_FontAsset _fontAsset;
-        private float _pointSize;
 
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
@@ -148,31 +146,8 @@ namespace TMPro
             }
         }
 
-        public TMP_FontAsset fontAsset
-        {
-            get => _fontAsset;
-            set
-            {
-                _fontAsset = value;
-                if (_textComponent != null)
-                    _textComponent.font = value;
-                if (_placeholder is TMP_Text p)
-                    p.font = value;
-            }
-        }
-
-        public float pointSize
-        {
-            get => _pointSize;
-            set
-            {
-                _pointSize = value;
-                if (_textComponent != null)
-                    _textComponent.fontSize = value;
-                if (_placeholder is TMP_Text p)
-                    p.fontSize = value;
-            }
-        }
+        public TMP_FontAsset fontAsset { get; set; }
+        public float pointSize { get; set; }
 
         // Setting a new value fires onValueChanged.
         public string text
