@@ -387,6 +387,11 @@ namespace Hoardkeeper
             {
                 _search.text = "";
             }
+            // With nothing searched, Tint takes the search marks off the bag.
+            if (InventoryGui.instance != null && Player.m_localPlayer != null)
+            {
+                Tint(InventoryGui.instance.m_playerGrid, Player.m_localPlayer.GetInventory());
+            }
             if (_panel != null)
             {
                 _panel.gameObject.SetActive(false);

@@ -33,6 +33,8 @@ namespace Tests
             screen = Last(Run("key Backspace", "key Backspace", "wait 0.2", "screen"));
             Assert.Contains("\n3 chests within 50 m   ", screen);
             InOrder(screen, "| Wood 10 | Stone 5 |", "Stone box", "| Stone 5 |", "Wood box", "| Wood 30 | . | Fine wood 20 |");
+            // Closing the window takes the marks off the bag.
+            Assert.Contains("| Wood 10 | Stone 5 |", Last(Run("type od", "wait 0.2", "click Close", "screen")));
         }
 
         [Fact]
