@@ -202,8 +202,7 @@ internal static class InventoryButtons
         return button;
     }
 
-    // Switches off the gamepad key hints inside a copied part; its UIGamePad parts go, their
-    // hint objects would stay.
+    // Switches off the gamepad key hint of every UIGamePad inside a copied part.
     internal static void NoHints(GameObject go)
     {
         foreach (UIGamePad pad in go.GetComponentsInChildren<UIGamePad>(true))

@@ -491,7 +491,7 @@ namespace Hoardkeeper
                      "Send every item to the chest tagged with its category (Food, Ores, Wood...), from your bag and from chests not tagged for it. Tag a chest with its Tags button");
 
             _filterBtn = InventoryButtons.CloneButton(gui, _panel, "Filter: All", 150f, 28f, ToggleFilter,
-                                        "Show only the chests with a tag");
+                                                      "Show only the chests with a tag");
             Place((RectTransform)_filterBtn.transform, Pad, y, 150f, 28f);
             // Saved so the tag filter popup opens level with its button.
             float filterY = y;
@@ -500,14 +500,14 @@ namespace Hoardkeeper
             // Flips the GatherFromBag setting. Refresh rewrites this button's label every frame
             // from the setting's value.
             _bagBtn = InventoryButtons.CloneButton(gui, _panel, "Bag: off", 150f, 28f,
-                                     () => Plugin.GatherFromBag.Value = !Plugin.GatherFromBag.Value,
-                                     "Gather also takes from your bag (never hotbar, locked, favorite or worn)");
+                                                   () => Plugin.GatherFromBag.Value = !Plugin.GatherFromBag.Value,
+                                                   "Gather also takes from your bag (never hotbar, locked, favorite or worn)");
             Place((RectTransform)_bagBtn.transform, Pad, y, 150f, 28f);
             y -= 32f;
             y = Side(gui, "Close", y, Close, "Close the Storage window (Shift + F)");
 
             var keys = InventoryButtons.Text(gui, _panel, 13f, new Color(0.85f, 0.82f, 0.75f, 1f),
-                               TextAlignmentOptions.TopLeft);
+                                             TextAlignmentOptions.TopLeft);
             keys.enableWordWrapping = true;
             keys.overflowMode = TextOverflowModes.Overflow;
             keys.lineSpacing = -6f;   // the standard line is roomy at this size
@@ -527,7 +527,7 @@ namespace Hoardkeeper
             Place(keys.rectTransform, Pad + 2f, y - 6f, 148f, 300f);
 
             _status = InventoryButtons.Text(gui, _panel, 15f, new Color(1f, 0.85f, 0.55f, 1f),
-                              TextAlignmentOptions.Left);
+                                            TextAlignmentOptions.Left);
             var sr = _status.rectTransform;
             sr.anchorMin = new Vector2(0f, 1f);
             sr.anchorMax = new Vector2(1f, 1f);
@@ -556,7 +556,7 @@ namespace Hoardkeeper
             _notesBg.rectTransform.pivot = new Vector2(0f, 1f);
             nbObj.SetActive(false);
             _notes = InventoryButtons.Text(gui, _invRoot, 22f, new Color(1f, 0.88f, 0.6f, 1f),
-                             TextAlignmentOptions.TopLeft);
+                                           TextAlignmentOptions.TopLeft);
             _notes.gameObject.name = "Hoardkeeper_Notes";
             _notes.enableWordWrapping = true;   // world-locked width, never fit to text: an auto-fitted
             _notes.overflowMode = TextOverflowModes.Overflow;   // box walked from its anchor with the scale
@@ -660,7 +660,7 @@ namespace Hoardkeeper
                 string tag = options[i];
                 // Choosing All stores null in _tagFilter, which Passes reads as no tag filter.
                 var b = InventoryButtons.CloneButton(gui, _filterPop, tag, 72f, 26f,
-                                       () => PickFilter(tag == "All" ? null : tag), null);
+                                                     () => PickFilter(tag == "All" ? null : tag), null);
                 Place((RectTransform)b.transform, Pad + (i % 3) * 76f, -Pad - (i / 3) * 30f,
                       72f, 26f);
                 _filterChips.Add(new KeyValuePair<string, Button>(tag, b));
@@ -711,7 +711,7 @@ namespace Hoardkeeper
             if (_filterBtn != null)
             {
                 InventoryButtons.Label(_filterBtn, tag == null ? "Filter: All"
-                                                 : "Filter: <color=#ffcc55>" + tag + "</color>");
+                                                               : "Filter: <color=#ffcc55>" + tag + "</color>");
             }
             _statusAt = 0f;
             ToTop();
@@ -878,8 +878,8 @@ namespace Hoardkeeper
             s.root.pivot = new Vector2(0f, 1f);
             Skin.Card(obj.AddComponent<Image>(), skipped);
             s.title = InventoryButtons.Text(gui, s.root, 16f,
-                              skipped ? new Color(0.6f, 0.6f, 0.6f, 1f) : new Color(1f, 0.82f, 0.45f, 1f),
-                              TextAlignmentOptions.Left);
+                                            skipped ? new Color(0.6f, 0.6f, 0.6f, 1f) : new Color(1f, 0.82f, 0.45f, 1f),
+                                            TextAlignmentOptions.Left);
             Place(s.title.rectTransform, Pad, -3f, 240f, BtnH);
 
             // Skipped cards get no grid, so Refresh gives them a fixed 34-unit height.
@@ -1049,7 +1049,7 @@ namespace Hoardkeeper
             foreach (var kv in s.chipBtns)
             {
                 InventoryButtons.Label(kv.Value, tags.Contains(kv.Key) ? "<b><color=#ffcc55>" + kv.Key + "</color></b>"
-                                                         : "<color=#8a8a8a>" + kv.Key + "</color>");
+                                                                       : "<color=#8a8a8a>" + kv.Key + "</color>");
             }
         }
 
