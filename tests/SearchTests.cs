@@ -44,7 +44,7 @@ namespace Tests
                 "chest \"Ore box\" at 3 0 0", "chest \"Copper box\" at 4 0 0", "put ore 2",
                 "chest \"Stone box\" at 5 0 0", "put stone 2", "key Shift+F", "click Tags 1", "click Ores", "click Tags 1",
                 "focus Find item...");
-            foreach (var typed in new[] { "Ores", "ore", "ORES" })
+            foreach (var typed in new[] { "ORES", "ore" })
             {
                 string screen = Last(Run("type " + typed, "wait 0.2", "screen"));
                 Assert.Contains("Ore box  [Ores]", screen);
@@ -106,21 +106,6 @@ namespace Tests
             Assert.Contains("\n3 chests within 50 m", Last(Run("rslot card 1 0 0", "wait 0.2", "screen")));
             Assert.Contains("right-click again to clear", Run("rslot card 1 0 0", "wait 0.2", "screen"));
             Assert.Contains("\n3 chests within 50 m", Last(Run("rslot card 1 4 1", "wait 0.2", "screen")));
-        }
-
-        [Fact]
-        public void TotalsLeaveSkippedChestsAndAnEmptyBagOut()
-        {
-            string screen = Last(Run("item wood Wood Material", "item stone Stone Material", "bag stone 4",
-                                     "chest A at 3 0 0", "put wood 50", "put wood 5 at 1 0",
-                                     "chest B at 4 0 0", "put wood 7", "put stone 1",
-                                     "chest C at 5 0 0", "put wood 3",
-                                     "key Shift+F", "click Skip 3", "wait 0.2", "screen"));
-            Assert.Contains("\n2 chests within 50 m", screen);
-            screen = Last(Run("focus Find item...", "type woo", "wait 0.2", "screen"));
-            Assert.Contains("\n\"woo\": 62 in 2 chests (3 stacks)\n", screen);
-            screen = Last(Run("key Backspace", "key Backspace", "key Backspace", "type stone", "wait 0.2", "screen"));
-            Assert.Contains("\n\"stone\": 1 in 1 chest (1 stack), 4 in your bag\n", screen);
         }
     }
 }

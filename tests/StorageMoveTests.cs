@@ -54,35 +54,36 @@ namespace Tests
                 "chest Empty at 5 0 0", "chest Full at 6 0 0 size 1x1", "put stone 50");
             foreach (var name in new[] { "Tagged", "TaggedFull", "TaggedHas" })
                 Tags.Toggle(Chest(name), "Wood");
-            var p = Player.m_localPlayer;
-            var inv = p.GetInventory();
-            string To(int x, params string[] chests)
-            {
-                bool sent = Actions.SendToChests(p, inv.GetItemAt(x, 1), chests.Select(Chest).ToList());
-                return sent ? Actions.LastTo.m_name : "none";
-            }
-            Assert.Equal("TaggedHas", To(0, "Empty", "Has", "Tagged", "TaggedFull", "TaggedHas"));
-            Assert.Equal("Tagged", To(1, "Empty", "Has", "TaggedFull", "Tagged"));
-            Assert.Equal("Has", To(2, "Empty", "TaggedFull", "Has"));
-            Assert.Equal("Empty", To(3, "Full", "TaggedFull", "Empty"));
+            var inv = Player.m_localPlayer.GetInventory();
+            bool To(int x, params string[] chests) =>
+                Actions.SendToChests(Player.m_localPlayer, inv.GetItemAt(x, 1), chests.Select(Chest).ToList());
+            Assert.True(To(0, "Empty", "Has", "Tagged", "TaggedFull", "TaggedHas"));
+            Assert.True(To(1, "Empty", "Has", "TaggedFull", "Tagged"));
+            Assert.True(To(2, "Empty", "TaggedFull", "Has"));
+            Assert.True(To(3, "Full", "TaggedFull", "Empty"));
             var said = new System.IO.StringWriter();
             var old = System.Console.Out;
             System.Console.SetOut(said);
             try
             {
-                Assert.Equal("none", To(4, "Full", "TaggedFull"));
+                Assert.False(To(4, "Full", "TaggedFull"));
             }
             finally
             {
                 System.Console.SetOut(old);
             }
             Assert.Contains("[message] No room in the chests", said.ToString());
-            Assert.Equal("none", To(6, "Empty"));                      // quest items stay
+            Assert.False(To(6, "Empty"));                              // quest items stay
+            // Each wood went to one chest: TaggedHas, Tagged, Has, then Empty.
+            InOrder(Run("show"), "  . | . | . | . | Wood 1 | Shield 1 (worn) | Key 1 | .", "Chest 1 Tagged at", "  Wood 1 |",
+                    "Chest 2 TaggedFull at", "  Wood 50", "Chest 3 TaggedHas at", "  Wood 6 |", "Chest 4 Has at", "  Wood 6 |",
+                    "Chest 5 Empty at", "  Wood 1 |", "Chest 6 Full at", "  Stone 50");
 
+            // Worn: taken off, then sent, here by Ctrl + click in the Storage window.
             var shield = inv.GetItemAt(5, 1);
-            Assert.Equal("Empty", To(5, "Empty"));                     // worn: taken off, then sent
+            string screen = Last(Run("key Tab", "key Shift+F", "hold LeftControl", "slot bag 5 1", "release LeftControl", "screen"));
+            Assert.Contains("\nShield x1 moved to chest Tagged\n", screen);
             Assert.False(shield.m_equipped);
-            Assert.Equal(1, Actions.LastMoved);
         }
     }
 }
