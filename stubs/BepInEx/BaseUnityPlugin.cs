@@ -1,4 +1,4 @@
-// Stand-in for BepInEx's BepInPlugin attribute, PluginInfo and BaseUnityPlugin (a MonoBehaviour with Config and Logger).
+// Stand-in for BepInEx's BepInPlugin attribute and BaseUnityPlugin (a MonoBehaviour with Config and Logger).
 using System;
 using System.IO;
 using BepInEx.Configuration;
@@ -21,23 +21,15 @@ namespace BepInEx
         }
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-    }
-
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = meta, Instance = this };
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"));
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta.Name);
         }
     }

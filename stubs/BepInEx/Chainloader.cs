@@ -10,12 +10,11 @@ namespace BepInEx.Bootstrap
 {
     public static class Chainloader
     {
-        static GameObject _manager;
         static readonly ManualLogSource Log = BepInEx.Logging.Logger.CreateLogSource("BepInEx");
 
         public static void Start()
         {
-            if (_manager == null) _manager = new GameObject("BepInEx_Manager");
+            GameObject manager = new GameObject("BepInEx_Manager");
             string self = typeof(BaseUnityPlugin).Assembly.GetName().Name;
             foreach (string file in Directory.GetFiles(Paths.PluginPath, "*.dll").OrderBy(f => f, StringComparer.Ordinal))
             {
@@ -33,7 +32,7 @@ namespace BepInEx.Bootstrap
                     var meta = (BepInPlugin)Attribute.GetCustomAttribute(t, typeof(BepInPlugin));
                     if (meta == null || t.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(t)) continue;
                     Log.LogInfo("Loading [" + meta.Name + " " + meta.Version + "]");
-                    _manager.AddComponent(t);
+                    manager.AddComponent(t);
                 }
             }
         }

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using IniParser.Model;
 using IniParser.Model.Configuration;
 using IniParser.Parser;
@@ -19,7 +18,7 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
-        public ConfigFile(string configPath, bool saveOnInit)
+        public ConfigFile(string configPath)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             try
@@ -30,7 +29,6 @@ namespace BepInEx.Configuration
             {
                 _stored = new IniData();
             }
-            if (saveOnInit) Save();
         }
 
         static IniDataParser Parser() => new IniDataParser(new IniParserConfiguration
@@ -42,12 +40,9 @@ namespace BepInEx.Configuration
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
         // The stored value under [section] key, else the default; then clamped, and the file written.
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            var old = _entries.FirstOrDefault(e => e.Definition.Section == section && e.Definition.Key == key);
-            if (old != null) return (ConfigEntry<T>)old;
-            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue,
-                configDescription ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
             string text = _stored[section]?[key];
             if (text != null)
             {
@@ -67,7 +62,7 @@ namespace BepInEx.Configuration
             {
                 if (!data.Sections.ContainsSection(e.Definition.Section)) data.Sections.AddSection(e.Definition.Section);
                 var kd = new KeyData(e.Definition.Key) { Value = ToText(e.BoxedValue) };
-                if (e.Description.Description.Length > 0) kd.Comments.Add("# " + e.Description.Description);
+                kd.Comments.Add("# " + e.Description.Description);
                 kd.Comments.Add(" Setting type: " + e.SettingType.Name);
                 kd.Comments.Add(" Default value: " + ToText(e.DefaultBoxed));
                 if (e.Description.AcceptableValues != null) kd.Comments.Add(" " + e.Description.AcceptableValues.ToDescriptionString());
@@ -85,13 +80,12 @@ namespace BepInEx.Configuration
             if (value is bool b) return b ? "true" : "false";
             if (value is Vector2 v) return v.x.ToString(Inv) + ", " + v.y.ToString(Inv);
             if (value is IFormattable f) return f.ToString(null, Inv);
-            return value?.ToString() ?? "";
+            return value.ToString();
         }
 
         internal static object FromText(string text, Type type)
         {
             text = text.Trim();
-            if (type == typeof(string)) return text;
             if (type == typeof(KeyboardShortcut)) return KeyboardShortcut.Deserialize(text);
             if (type.IsEnum)
             {
@@ -127,7 +121,7 @@ namespace BepInEx.Configuration
 
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description ?? "";
+            Description = description;
             AcceptableValues = acceptableValues;
         }
     }
@@ -153,15 +147,14 @@ namespace BepInEx.Configuration
     {
         T _value;
 
-        public T DefaultValue { get; }
         public override Type SettingType => typeof(T);
         public override object BoxedValue => _value;
-        internal override object DefaultBoxed => DefaultValue;
+        internal override object DefaultBoxed { get; }
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, description)
         {
-            DefaultValue = defaultValue;
+            DefaultBoxed = defaultValue;
             SetSilently(defaultValue);
         }
 
@@ -184,13 +177,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType)
-        {
-            ValueType = valueType;
-        }
-
         public abstract object Clamp(object value);
         public abstract string ToDescriptionString();
     }
@@ -200,9 +186,8 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue.CompareTo(maxValue) > 0) throw new ArgumentException("minValue must be lower than maxValue");
             MinValue = minValue;
             MaxValue = maxValue;
         }

@@ -21,7 +21,7 @@ namespace BepInEx.Configuration
         public KeyboardShortcut(KeyCode mainKey, params KeyCode[] modifiers)
         {
             MainKey = mainKey;
-            _modifiers = modifiers ?? Array.Empty<KeyCode>();
+            _modifiers = modifiers;
         }
 
         // True in the frame the main key goes down with exactly these modifiers held (no other Shift/Ctrl/Alt).

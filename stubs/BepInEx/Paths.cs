@@ -7,6 +7,6 @@ namespace BepInEx
     public static class Paths
     {
         public static string ConfigPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-        public static string PluginPath { get; set; } = AppContext.BaseDirectory;
+        public static string PluginPath { get; } = AppContext.BaseDirectory;
     }
 }

@@ -28,15 +28,9 @@ public class Container : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_piece = GetComponent<Piece>();
-        m_inventory = new Inventory(m_name, null, m_width, m_height);
-        if (m_open == null)
-        {
-            m_open = Lid("Open");
-        }
-        if (m_closed == null)
-        {
-            m_closed = Lid("Closed");
-        }
+        m_inventory = new Inventory(m_name, m_width, m_height);
+        m_open = Lid("Open");
+        m_closed = Lid("Closed");
         UpdateUseVisual();
     }
 
@@ -66,25 +60,15 @@ public class Container : MonoBehaviour
     public void SetInUse(bool inUse)
     {
         m_inUse = inUse;
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
-        }
+        m_nview.GetZDO().Set(ZDOVars.s_inUse, inUse ? 1 : 0);
         UpdateUseVisual();
     }
 
     private void UpdateUseVisual()
     {
-        bool open = m_nview != null && m_nview.IsValid()
-            && (m_nview.IsOwner() ? m_inUse : m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1);
-        if (m_open != null)
-        {
-            m_open.SetActive(open);
-        }
-        if (m_closed != null)
-        {
-            m_closed.SetActive(!open);
-        }
+        bool open = m_nview.IsOwner() ? m_inUse : m_nview.GetZDO().GetInt(ZDOVars.s_inUse, 0) == 1;
+        m_open.SetActive(open);
+        m_closed.SetActive(!open);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -97,12 +81,7 @@ public class Container : MonoBehaviour
     // by another (the owner refuses other clients only, as the game's open request does).
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
-        if (hold)
-        {
-            return false;
-        }
-        Player player = character as Player;
-        if (m_privacy == PrivacySetting.Private && m_piece != null && (player == null || m_piece.GetCreator() != player.GetPlayerID()))
+        if (m_privacy == PrivacySetting.Private && m_piece.GetCreator() != ((Player)character).GetPlayerID())
         {
             Say("You can't open this");
             return true;
@@ -124,10 +103,7 @@ public class Container : MonoBehaviour
 
     private static void Say(string text)
     {
-        if (MessageHud.instance != null)
-        {
-            MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text);
-        }
+        MessageHud.instance.ShowMessage(MessageHud.MessageType.Center, text);
     }
 }
 
@@ -156,7 +132,7 @@ public class PrivateArea : MonoBehaviour
     public float m_radius = 10f;
 
     // False inside any active ward (measured across the ground, as wards reach all the way up).
-    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
+    public static bool CheckAccess(Vector3 point, float radius, bool flash, bool wardCheck)
     {
         foreach (PrivateArea area in Object.FindObjectsOfType<PrivateArea>())
         {

@@ -2,7 +2,7 @@
 // keyboard (no game here).
 public class Chat
 {
-    public static Chat instance { get; private set; }
+    public static Chat instance { get; }
 
     public bool HasFocus()
     {

@@ -1,5 +1,4 @@
 // Stand-in for the game's Inventory: a width x height grid of item stacks with the game's slot rules (no game here).
-using System;
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -10,10 +9,7 @@ public class Inventory
     private readonly int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    // Called after every change.
-    public Action m_onChanged;
-
-    public Inventory(string name, Sprite bkg, int w, int h)
+    public Inventory(string name, int w, int h)
     {
         m_name = name;
         m_width = w;
@@ -93,7 +89,6 @@ public class Inventory
             m_inventory.Add(part);
             left -= part.m_stack;
         }
-        Changed(false, false);
         return true;
     }
 
@@ -124,7 +119,6 @@ public class Inventory
         {
             return false;
         }
-        Changed(false, false);
         return true;
     }
 
@@ -140,7 +134,6 @@ public class Inventory
         {
             m_inventory.Remove(item);
         }
-        Changed(false, false);
         return true;
     }
 
@@ -172,8 +165,6 @@ public class Inventory
                 Place(item, fromInventory, free[0].x, free[0].y);
             }
         }
-        fromInventory.Changed(false, false);
-        Changed(false, false);
     }
 
     // Moves amount of the item into slot (x, y): an empty slot, or a stack of the same kind (what has room).
@@ -219,8 +210,6 @@ public class Inventory
                 fromInventory.m_inventory.Remove(item);
             }
         }
-        fromInventory.Changed(false, false);
-        Changed(false, false);
         return true;
     }
 
@@ -230,11 +219,6 @@ public class Inventory
         fromInventory.m_inventory.Remove(item);
         item.m_gridPos = new Vector2i(x, y);
         m_inventory.Add(item);
-        if (fromInventory != this)
-        {
-            fromInventory.Changed(false, false);
-        }
-        Changed(false, false);
     }
 
     private static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b)
@@ -259,11 +243,8 @@ public class Inventory
         return free;
     }
 
+    // Tells the game's listeners of a change; none listen here.
     private void Changed(bool fromNetwork, bool quiet)
     {
-        if (!quiet && m_onChanged != null)
-        {
-            m_onChanged();
-        }
     }
 }

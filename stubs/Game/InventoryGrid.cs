@@ -97,7 +97,7 @@ public class InventoryGrid : MonoBehaviour
             : ZInput.GetKey(KeyCode.LeftControl) || ZInput.GetKey(KeyCode.RightControl) ? Modifier.Move
             : Modifier.Select;
         Vector2i pos = Pos(element);
-        if (m_onSelected != null && pos.x >= 0)
+        if (pos.x >= 0)
         {
             m_onSelected(this, m_inventory.GetItemAt(pos.x, pos.y), pos, mod);
         }
@@ -106,7 +106,7 @@ public class InventoryGrid : MonoBehaviour
     private void OnRightClick(UIInputHandler element)
     {
         Vector2i pos = Pos(element);
-        if (m_onRightClick != null && pos.x >= 0)
+        if (pos.x >= 0)
         {
             m_onRightClick(this, m_inventory.GetItemAt(pos.x, pos.y), pos);
         }
@@ -135,11 +135,11 @@ public class UIInputHandler : MonoBehaviour, IPointerClickHandler
 
     public void OnPointerClick(PointerEventData eventData)
     {
-        if (eventData.button == PointerEventData.InputButton.Left && m_onLeftClick != null)
+        if (eventData.button == PointerEventData.InputButton.Left)
         {
             m_onLeftClick(this);
         }
-        else if (eventData.button == PointerEventData.InputButton.Right && m_onRightClick != null)
+        else if (eventData.button == PointerEventData.InputButton.Right)
         {
             m_onRightClick(this);
         }

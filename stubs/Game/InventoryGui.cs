@@ -56,7 +56,6 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid = Grid("PlayerGrid", m_player, new Vector2(15f, -25f), new Vector2(560f, 280f), element);
         m_playerGrid.m_onSelected = (grid, item, pos, mod) => OnSelectedItem(grid, item, pos, mod);
         m_playerGrid.m_onRightClick = (grid, item, pos) => OnRightClickItem(grid, item, pos);
-        m_playerGrid.m_onReleased = OnReleasedItem;
 
         m_container = Part("Container", m_inventoryRoot, new Vector2(0f, 1f), new Vector2(280f, -450f), new Vector2(590f, 330f), typeof(Image));
         m_container.GetComponent<Image>().sprite = wood;
@@ -64,7 +63,6 @@ public class InventoryGui : MonoBehaviour
         m_containerGrid = Grid("ContainerGrid", m_container, new Vector2(15f, -40f), new Vector2(560f, 240f), element);
         m_containerGrid.m_onSelected = (grid, item, pos, mod) => OnSelectedItem(grid, item, pos, mod);
         m_containerGrid.m_onRightClick = (grid, item, pos) => OnRightClickItem(grid, item, pos);
-        m_containerGrid.m_onReleased = OnReleasedItem;
         Hint(m_containerGrid.gameObject);
 
         RectTransform take = Part("TakeAll", m_container, Vector2.zero, new Vector2(15f, 12f), new Vector2(110f, 30f), typeof(Image), typeof(Button), typeof(UITooltip));
@@ -72,7 +70,6 @@ public class InventoryGui : MonoBehaviour
         Stretch(label);
         label.GetComponent<TextMeshProUGUI>().text = "Take all";
         Hint(take.gameObject);
-        take.GetComponent<UITooltip>().Set("Take all", "Take everything from the chest");
         m_takeAllButton = take.GetComponent<Button>();
         m_takeAllButton.onClick.AddListener(OnTakeAll);
         m_container.gameObject.SetActive(false);
@@ -143,7 +140,7 @@ public class InventoryGui : MonoBehaviour
 
     public static bool IsVisible()
     {
-        return m_instance != null && m_instance.m_inventoryRoot.gameObject.activeInHierarchy;
+        return m_instance.m_inventoryRoot.gameObject.activeInHierarchy;
     }
 
     public bool IsContainerOpen()
@@ -166,10 +163,6 @@ public class InventoryGui : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hide()
     {
-        if (!m_inventoryRoot.gameObject.activeSelf)
-        {
-            return;
-        }
         CloseContainer();
         SetupDragItem(null, null, 1);
         m_splitDialog.gameObject.SetActive(false);
@@ -197,11 +190,6 @@ public class InventoryGui : MonoBehaviour
     public void Update()
     {
         Player player = Player.m_localPlayer;
-        if (player == null || player.IsDead())
-        {
-            Hide();
-            return;
-        }
         if (IsVisible())
         {
             if (ZInput.GetButtonDown("Inventory") || ZInput.GetKeyDown(KeyCode.Escape))
@@ -251,10 +239,6 @@ public class InventoryGui : MonoBehaviour
     public void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
     {
         Player player = Player.m_localPlayer;
-        if (player == null)
-        {
-            return;
-        }
         Inventory here = grid.GetInventory();
         if (m_dragItem != null)
         {
@@ -331,7 +315,7 @@ public class InventoryGui : MonoBehaviour
     public void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
     {
         Player player = Player.m_localPlayer;
-        if (player == null || item == null || grid != m_playerGrid)
+        if (item == null || grid != m_playerGrid)
         {
             return;
         }
@@ -400,15 +384,14 @@ public class InventoryGui : MonoBehaviour
 
     private void OnTakeAll()
     {
-        Player player = Player.m_localPlayer;
-        if (player == null || m_currentContainer == null)
+        if (m_currentContainer == null)
         {
             return;
         }
         Inventory from = m_currentContainer.GetInventory();
         foreach (ItemDrop.ItemData it in new List<ItemDrop.ItemData>(from.GetAllItems()))
         {
-            player.GetInventory().MoveItemToThis(from, it);
+            Player.m_localPlayer.GetInventory().MoveItemToThis(from, it);
         }
     }
 }

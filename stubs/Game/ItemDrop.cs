@@ -75,7 +75,7 @@ public class ItemDrop : MonoBehaviour
                 && other.m_quality == m_quality && other.m_worldLevel == m_worldLevel;
         }
 
-        public float GetWeight(int worldLevel = -1)
+        public float GetWeight(int worldLevel)
         {
             return m_shared.m_weight * m_stack;
         }

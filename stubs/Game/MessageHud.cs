@@ -5,12 +5,10 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2
+        Center
     }
 
     private static MessageHud m_instance;
-    private string m_last;
 
     public static MessageHud instance
     {
@@ -24,12 +22,6 @@ public class MessageHud : MonoBehaviour
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool insertFront = false, bool showIfSameAsLast = true)
     {
-        text = Localization.instance.Localize(text);
-        if (!showIfSameAsLast && text == m_last)
-        {
-            return;
-        }
-        m_last = text;
-        System.Console.WriteLine("[message] " + text + (amount > 1 ? " x" + amount : ""));
+        System.Console.WriteLine("[message] " + Localization.instance.Localize(text));
     }
 }

@@ -14,10 +14,10 @@ public class YesNoPopup : PopupBase
     public PopupButtonCallback yesCallback;
     public PopupButtonCallback noCallback;
 
-    public YesNoPopup(string header, string text, PopupButtonCallback yesCallback, PopupButtonCallback noCallback, bool localizeText = true, bool warning = false)
+    public YesNoPopup(string header, string text, PopupButtonCallback yesCallback, PopupButtonCallback noCallback, bool localizeText, bool warning)
     {
-        this.header = localizeText ? Localization.instance.Localize(header) : header;
-        this.text = localizeText ? Localization.instance.Localize(text) : text;
+        this.header = header;
+        this.text = text;
         this.yesCallback = yesCallback;
         this.noCallback = noCallback;
     }
@@ -49,11 +49,7 @@ public static class UnifiedPopup
         {
             return false;
         }
-        PopupButtonCallback answer = yes ? popup.yesCallback : popup.noCallback;
-        if (answer != null)
-        {
-            answer();
-        }
+        (yes ? popup.yesCallback : popup.noCallback)();
         return true;
     }
 }

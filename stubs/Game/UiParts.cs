@@ -4,16 +4,12 @@ using UnityEngine;
 
 public class UITooltip : MonoBehaviour
 {
-    public string m_topic = "";
-    public string m_text = "";
-
     // The object whose tooltip shows.
     private static GameObject m_hovered;
 
-    public void Set(string topic, string text, RectTransform anchor = null, Vector2 anchorOffset = default)
+    // What the tooltip says is not kept: nothing shows it here.
+    public void Set(string topic, string text, RectTransform anchor, Vector2 anchorOffset)
     {
-        m_topic = topic;
-        m_text = text;
     }
 
     public static void HideTooltip()

@@ -24,15 +24,12 @@ public class ZNetView : MonoBehaviour
 
     public bool IsOwner()
     {
-        return m_zdo != null && m_zdo.GetOwner() == ZDOMan.GetSessionID();
+        return m_zdo.GetOwner() == ZDOMan.GetSessionID();
     }
 
     public void ClaimOwnership()
     {
-        if (m_zdo != null)
-        {
-            m_zdo.SetOwner(ZDOMan.GetSessionID());
-        }
+        m_zdo.SetOwner(ZDOMan.GetSessionID());
     }
 }
 
@@ -65,17 +62,17 @@ public class ZDO
         m_owner = uid;
     }
 
-    public string GetString(string name, string defaultValue = "")
+    public string GetString(string name, string defaultValue)
     {
         return m_values.TryGetValue(Hash(name), out object v) && v is string s ? s : defaultValue;
     }
 
-    public int GetInt(int hash, int defaultValue = 0)
+    public int GetInt(int hash, int defaultValue)
     {
         return m_values.TryGetValue(hash, out object v) && v is int i ? i : defaultValue;
     }
 
-    public bool GetBool(string name, bool defaultValue = false)
+    public bool GetBool(string name, bool defaultValue)
     {
         return m_values.TryGetValue(Hash(name), out object v) && v is int i ? i != 0 : defaultValue;
     }
@@ -99,11 +96,9 @@ public class ZDO
 
 public static class ZDOMan
 {
-    private static long s_sessionID = 1;
-
     public static long GetSessionID()
     {
-        return s_sessionID;
+        return 1;
     }
 }
 
