@@ -13,23 +13,14 @@ namespace UnityEngine
         internal bool _awoken, _started, _live;
 
         public GameObject gameObject => _owner;
-        public Transform transform => _owner?.transform;
-
-        public override string name
-        {
-            get => _owner != null ? _owner.name : base.name;
-            set
-            {
-                if (_owner != null)
-                    _owner.name = value;
-            }
-        }
+        public Transform transform => _owner.transform;
+        public override string name => _owner.name;
 
         public T GetComponent<T>() => _owner.GetComponent<T>();
         public T[] GetComponents<T>() => _owner.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => _owner.GetComponentInChildren<T>(includeInactive);
+        public T GetComponentInChildren<T>(bool includeInactive) => _owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _owner.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => _owner.GetComponentInParent<T>(includeInactive);
+        public T GetComponentInParent<T>() => _owner.GetComponentInParent<T>();
 
         // Called when the component stops being active and enabled (disabled, deactivated or destroyed).
         internal virtual void Deactivated()
@@ -38,8 +29,6 @@ namespace UnityEngine
 
         internal void Kill()
         {
-            if (_dead || this is Transform)
-                return;
             Life.Sleep(this);
             _owner._components.Remove(this);
             MarkDestroyed();
@@ -58,7 +47,7 @@ namespace UnityEngine
                 if (_enabled == value)
                     return;
                 _enabled = value;
-                if (!_awoken || _owner == null || !_owner.activeInHierarchy)
+                if (!_awoken || !_owner.activeInHierarchy)
                     return;
                 if (value)
                     Life.Wake(this);
@@ -67,7 +56,7 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => _enabled && _owner != null && _owner.activeInHierarchy;
+        public bool isActiveAndEnabled => _enabled && _owner.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

@@ -16,15 +16,15 @@ namespace UnityEngine
 
         // One frame: time moves on; Update on every enabled behaviour of an active object (started first, the
         // first time); then the frame's destroys; then the frame's taps and typed text are gone.
-        public static void Step(float dt = 1f / 60f)
+        public static void Step(float dt)
         {
             Time.Advance(dt);
             var frame = _ticking.ToArray();
             foreach (var b in frame)
-                if (!b._dead && !b._started && b.isActiveAndEnabled)
+                if (!b._started && b.isActiveAndEnabled)
                     b._started = true;
             foreach (var b in frame)
-                if (!b._dead && b._started && b.isActiveAndEnabled)
+                if (b._started && b.isActiveAndEnabled)
                     Life.Send(b, "Update");
             Object.FlushDestroys();
             Input.EndFrame();
@@ -51,9 +51,9 @@ namespace UnityEngine
             if (target == null || Covered(target))
                 return false;
             bool found = false;
-            var data = new PointerEventData { button = button, position = Input.mousePosition };
+            var data = new PointerEventData { button = button };
             foreach (var c in target.GetComponents<Component>())
-                if (c is IPointerClickHandler h && !c._dead && (!(c is Behaviour b) || b.enabled))
+                if (c is IPointerClickHandler h && ((Behaviour)c).enabled)
                 {
                     found = true;
                     try
@@ -72,10 +72,8 @@ namespace UnityEngine
         // Unity's raycaster gives the click to that one.
         private static bool Covered(GameObject target)
         {
-            if (!(target.transform is RectTransform rt))
-                return false;
             var c = new Vector3[4];
-            rt.GetWorldCorners(c);
+            ((RectTransform)target.transform).GetWorldCorners(c);
             var at = (Vector2)((c[0] + c[2]) * 0.5f);
             for (var t = target.transform; t._parent != null; t = t._parent)
                 for (int i = t.GetSiblingIndex() + 1; i < t._parent.childCount; i++)
@@ -103,26 +101,21 @@ namespace UnityEngine
     public static class Time
     {
         public static float time { get; private set; }
-        public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static int frameCount { get; private set; }
-        public static float timeScale { get; set; } = 1f;
 
         internal static void Advance(float dt)
         {
-            frameCount++;
             unscaledDeltaTime = dt;
             unscaledTime += dt;
-            deltaTime = dt * timeScale;
-            time += deltaTime;
+            time += dt;
         }
     }
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width { get; } = 1920;
+        public static int height { get; } = 1080;
     }
 
     public static class Input
@@ -132,7 +125,7 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> _down = new HashSet<KeyCode>();
         private static string _typed = "";
 
-        public static Vector3 mousePosition { get; set; }
+        public static Vector3 mousePosition { get; }
         public static string inputString => _typed;
 
         public static bool GetKey(KeyCode key) => _held.Contains(key) || _tapped.Contains(key);

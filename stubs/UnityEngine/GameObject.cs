@@ -1,5 +1,4 @@
-// Stand-in for Unity's GameObject (components, activation, hierarchy searches, tree copies for Instantiate)
-// and the RequireComponent attribute.
+// Stand-in for Unity's GameObject (components, activation, hierarchy searches, tree copies for Instantiate).
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,14 +7,6 @@ using UnityEngine.Events;
 
 namespace UnityEngine
 {
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
-    public sealed class RequireComponent : Attribute
-    {
-        public Type m_Type0, m_Type1, m_Type2;
-
-        public RequireComponent(Type requiredComponent) => m_Type0 = requiredComponent;
-    }
-
     public sealed class GameObject : Object
     {
         internal readonly List<Component> _components = new List<Component>();
@@ -29,7 +20,7 @@ namespace UnityEngine
             bool rect = Array.IndexOf(components, typeof(RectTransform)) >= 0;
             Attach(rect ? new RectTransform() : new Transform());
             foreach (var t in components)
-                if (t != typeof(Transform) && t != typeof(RectTransform))
+                if (t != typeof(RectTransform))
                     AddComponent(t);
         }
 
@@ -84,44 +75,11 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
-            if (componentType == typeof(Transform) || componentType == typeof(RectTransform))
-            {
-                if (componentType == typeof(RectTransform))
-                    UseRect();
-                return _transform;
-            }
-            foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (need != null && need != componentType && (need == typeof(RectTransform) || GetComponent(need) == null))
-                        AddComponent(need);
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
             if (activeInHierarchy)
                 Life.Wake(c);
             return c;
-        }
-
-        // UI parts need a RectTransform: swap the plain Transform for one, in the same place.
-        private void UseRect()
-        {
-            if (_transform is RectTransform)
-                return;
-            var old = _transform;
-            var rt = new RectTransform();
-            rt._owner = this;
-            rt._localScale = old._localScale;
-            rt._localRotation = old._localRotation;
-            rt._parent = old._parent;
-            if (old._parent != null)
-                old._parent._children[old._parent._children.IndexOf(old)] = rt;
-            foreach (var child in old._children)
-            {
-                child._parent = rt;
-                rt._children.Add(child);
-            }
-            _components[_components.IndexOf(old)] = rt;
-            _transform = rt;
-            old.MarkDestroyed();
         }
 
         public T GetComponent<T>()
@@ -130,14 +88,6 @@ namespace UnityEngine
                 if (c is T t)
                     return t;
             return default;
-        }
-
-        public Component GetComponent(Type type)
-        {
-            foreach (var c in _components)
-                if (type.IsInstanceOfType(c))
-                    return c;
-            return null;
         }
 
         public T[] GetComponents<T>()
@@ -149,7 +99,7 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public T GetComponentInChildren<T>(bool includeInactive = false)
+        public T GetComponentInChildren<T>(bool includeInactive)
         {
             var list = new List<T>();
             Collect(this, includeInactive, list, true);
@@ -181,10 +131,10 @@ namespace UnityEngine
             return false;
         }
 
-        public T GetComponentInParent<T>(bool includeInactive = false)
+        public T GetComponentInParent<T>()
         {
             for (var t = _transform; t != null; t = t._parent)
-                if (includeInactive || t._owner.activeInHierarchy)
+                if (t._owner.activeInHierarchy)
                 {
                     var c = t._owner.GetComponent<T>();
                     if (c != null)
@@ -200,8 +150,7 @@ namespace UnityEngine
             {
                 if (!activeInHierarchy)
                     return;
-                if (!c._dead)
-                    Life.Wake(c);
+                Life.Wake(c);
             }
             foreach (var child in _transform._children.ToArray())
                 if (child._owner._activeSelf && activeInHierarchy)
@@ -220,8 +169,6 @@ namespace UnityEngine
         // Destroys the object, its children and its components, and detaches it.
         internal void Kill()
         {
-            if (_dead)
-                return;
             if (activeInHierarchy)
                 SleepTree();
             if (_transform._parent != null)
@@ -241,24 +188,15 @@ namespace UnityEngine
 
         // Instantiate: copies the tree with its components, points copied references into the original
         // tree at the copies, then places the copy and wakes it if it is active in the hierarchy.
-        internal static GameObject CloneTree(GameObject original, Transform parent, bool worldPositionStays,
-            out Dictionary<Object, Object> map)
+        internal static GameObject CloneTree(GameObject original, Transform parent)
         {
-            map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
+            var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             var pairs = new List<KeyValuePair<Component, Component>>();
             var root = Shell(original, map, pairs);
             root.name = original.name + "(Clone)";
             foreach (var p in pairs)
                 CopyFields(p.Key, p.Value, map);
-
-            var ot = original._transform;
             root._transform.SetParent(parent, false);
-            if (worldPositionStays)
-            {
-                root._transform.position = ot.position;
-                root._transform.localScale = Transform.Div(ot.lossyScale,
-                    root._transform.Space != null ? root._transform.Space.lossyScale : Vector3.one);
-            }
             root.SetActive(original._activeSelf);
             return root;
         }
@@ -297,8 +235,8 @@ namespace UnityEngine
                     f.SetValue(to, Remap(f.GetValue(from), map));
         }
 
-        // References into the copied tree go to the copies; events start empty; lists and arrays are new
-        // ones (with their references remapped); anything else is shared.
+        // References into the copied tree go to the copies; events start empty; lists are new ones (with
+        // their references remapped); anything else is shared.
         private static object Remap(object v, Dictionary<Object, Object> map)
         {
             switch (v)
@@ -309,12 +247,6 @@ namespace UnityEngine
                     return map.TryGetValue(o, out var m) ? m : o;
                 case UnityEventBase e:
                     return Activator.CreateInstance(e.GetType(), true);
-                case Array a:
-                    var arr = (Array)a.Clone();
-                    for (int i = 0; i < arr.Length; i++)
-                        if (arr.GetValue(i) is Object ao)
-                            arr.SetValue(Remap(ao, map), i);
-                    return arr;
             }
             var type = v.GetType();
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))

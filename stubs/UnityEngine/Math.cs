@@ -17,8 +17,7 @@ namespace UnityEngine
         public static Vector2 zero => new Vector2(0f, 0f);
         public static Vector2 one => new Vector2(1f, 1f);
 
-        public float sqrMagnitude => x * x + y * y;
-        public float magnitude => (float)Math.Sqrt(sqrMagnitude);
+        public float magnitude => (float)Math.Sqrt(x * x + y * y);
 
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
 
@@ -29,9 +28,8 @@ namespace UnityEngine
         public bool Equals(Vector2 o) => x == o.x && y == o.y;
         public override bool Equals(object o) => o is Vector2 v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(x, y);
-        public override string ToString() => ToString("F2");
-        public string ToString(string format)
-            => "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) + ")";
+        public override string ToString()
+            => "(" + x.ToString("F2", CultureInfo.InvariantCulture) + ", " + y.ToString("F2", CultureInfo.InvariantCulture) + ")";
     }
 
     public struct Vector3
@@ -47,69 +45,35 @@ namespace UnityEngine
 
         public static Vector3 one => new Vector3(1f, 1f, 1f);
 
-        public float sqrMagnitude => x * x + y * y + z * z;
-        public float magnitude => (float)Math.Sqrt(sqrMagnitude);
-
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
+        public static float Distance(Vector3 a, Vector3 b)
+        {
+            var d = a - b;
+            return (float)Math.Sqrt(d.x * d.x + d.y * d.y + d.z * d.z);
+        }
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
 
-        public override string ToString() => ToString("F2");
-        public string ToString(string format)
-            => "(" + x.ToString(format, CultureInfo.InvariantCulture) + ", " + y.ToString(format, CultureInfo.InvariantCulture) +
-               ", " + z.ToString(format, CultureInfo.InvariantCulture) + ")";
+        public override string ToString()
+            => "(" + x.ToString("F2", CultureInfo.InvariantCulture) + ", " + y.ToString("F2", CultureInfo.InvariantCulture) +
+               ", " + z.ToString("F2", CultureInfo.InvariantCulture) + ")";
     }
 
-    // Rotation is stored, never applied to layout.
+    // Rotation plays no part here and nothing reads it.
     public struct Quaternion
     {
-        public float x, y, z, w;
-
-        public Quaternion(float x, float y, float z, float w)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-            this.w = w;
-        }
-
-        public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
-
-        // Degrees; Unity's order: about z, then x, then y.
-        public static Quaternion Euler(float x, float y, float z)
-        {
-            return Axis(0f, 1f, 0f, y) * Axis(1f, 0f, 0f, x) * Axis(0f, 0f, 1f, z);
-        }
-
-        private static Quaternion Axis(float ax, float ay, float az, float degrees)
-        {
-            double h = degrees * Math.PI / 360.0;
-            float s = (float)Math.Sin(h);
-            return new Quaternion(ax * s, ay * s, az * s, (float)Math.Cos(h));
-        }
-
-        public static Quaternion operator *(Quaternion a, Quaternion b)
-        {
-            return new Quaternion(
-                a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
-                a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
-                a.w * b.z + a.z * b.w + a.x * b.y - a.y * b.x,
-                a.w * b.w - a.x * b.x - a.y * b.y - a.z * b.z);
-        }
+        public static Quaternion Euler(float x, float y, float z) => default;
     }
 
     public struct Color
     {
-        public float r, g, b, a;
+        // Only the alpha is read.
+        public float a;
 
         public Color(float r, float g, float b, float a)
         {
-            this.r = r;
-            this.g = g;
-            this.b = b;
             this.a = a;
         }
 
@@ -128,15 +92,14 @@ namespace UnityEngine
             _h = height;
         }
 
-        public float width { get => _w; set => _w = value; }
-        public float height { get => _h; set => _h = value; }
-        public Vector2 size { get => new Vector2(_w, _h); set { _w = value.x; _h = value.y; } }
+        public float width => _w;
+        public float height => _h;
+        public Vector2 size => new Vector2(_w, _h);
         public Vector2 min => new Vector2(xMin, yMin);
-        // Setting one edge keeps the opposite edge where it is.
-        public float xMin { get => Math.Min(_x, _x + _w); set { float m = xMax; _x = value; _w = m - value; } }
-        public float yMin { get => Math.Min(_y, _y + _h); set { float m = yMax; _y = value; _h = m - value; } }
-        public float xMax { get => Math.Max(_x, _x + _w); set => _w = value - _x; }
-        public float yMax { get => Math.Max(_y, _y + _h); set => _h = value - _y; }
+        public float xMin => Math.Min(_x, _x + _w);
+        public float yMin => Math.Min(_y, _y + _h);
+        public float xMax => Math.Max(_x, _x + _w);
+        public float yMax => Math.Max(_y, _y + _h);
     }
 
     public static class Mathf

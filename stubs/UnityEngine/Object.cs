@@ -1,6 +1,5 @@
 // Stand-in for Unity's UnityEngine.Object (null-like once destroyed, Destroy at the end of the frame, Instantiate,
-// FindObjectsOfType), ScriptableObject and Resources (no engine here).
-using System;
+// FindObjectsOfType) and Resources (no engine here).
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -10,7 +9,7 @@ namespace UnityEngine
         private static int _nextId;
         // Every live object by instance id, which is creation order.
         internal static readonly SortedDictionary<int, Object> Registry = new SortedDictionary<int, Object>();
-        private static readonly List<KeyValuePair<Object, float>> _doomed = new List<KeyValuePair<Object, float>>();
+        private static readonly List<Object> _doomed = new List<Object>();
 
         private int _id;
         private string _name = "";
@@ -18,13 +17,7 @@ namespace UnityEngine
 
         public Object()
         {
-            Register();
-        }
-
-        private void Register()
-        {
             _id = ++_nextId;
-            _dead = false;
             Registry.Add(_id, this);
         }
 
@@ -32,8 +25,6 @@ namespace UnityEngine
 
         internal void MarkDestroyed()
         {
-            if (_dead)
-                return;
             _dead = true;
             Registry.Remove(_id);
         }
@@ -52,75 +43,42 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
         public override int GetHashCode() => _id;
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
-        // Takes effect at the end of the frame (the end of the next EngineLoop.Step), or t seconds later.
-        public static void Destroy(Object obj) => Destroy(obj, 0f);
-
-        public static void Destroy(Object obj, float t)
+        // Takes effect at the end of the frame (the end of the next EngineLoop.Step).
+        public static void Destroy(Object obj)
         {
             if (Alive(obj))
-                _doomed.Add(new KeyValuePair<Object, float>(obj, Time.time + t));
+                _doomed.Add(obj);
         }
 
+        // GameObjects and components; nothing else is destroyed here.
         internal static void FlushDestroys()
         {
-            while (true)
-            {
-                var due = _doomed.FindAll(kv => kv.Value <= Time.time);
-                if (due.Count == 0)
-                    return;
-                _doomed.RemoveAll(kv => kv.Value <= Time.time);
-                foreach (var kv in due)
-                    if (Alive(kv.Key))
-                        Kill(kv.Key);
-            }
+            var due = _doomed.ToArray();
+            _doomed.Clear();
+            foreach (var o in due)
+                if (Alive(o))
+                {
+                    if (o is GameObject g)
+                        g.Kill();
+                    else
+                        ((Component)o).Kill();
+                }
         }
 
-        private static void Kill(Object obj)
-        {
-            if (obj is GameObject g)
-                g.Kill();
-            else if (obj is Component c)
-                c.Kill();
-            else
-                obj.MarkDestroyed();
-        }
+        // Copies of GameObjects only; worldPositionStays is always false here.
+        public static GameObject Instantiate(GameObject original, Transform parent, bool worldPositionStays)
+            => GameObject.CloneTree(original, parent);
 
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => (T)Clone(original, parent, worldPositionStays);
-
-        private static Object Clone(Object original, Transform parent, bool worldPositionStays)
-        {
-            if (!Alive(original))
-                throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is GameObject g)
-                return GameObject.CloneTree(g, parent, worldPositionStays, out _);
-            if (original is Component c)
-            {
-                GameObject.CloneTree(c.gameObject, parent, worldPositionStays, out var map);
-                return map[c];
-            }
-            var o = (Object)original.MemberwiseClone();
-            o.Register();
-            o.name = original.name + "(Clone)";
-            return o;
-        }
-
-        // Components (T may be any Component type) and GameObjects that are active in the hierarchy.
-        public static T[] FindObjectsOfType<T>() where T : Object
+        // Components on objects that are active in the hierarchy.
+        public static T[] FindObjectsOfType<T>() where T : Component
         {
             var list = new List<T>();
             foreach (var o in Registry.Values)
-                if (o is T t && (o is Component c ? c._owner != null && c._owner.activeInHierarchy
-                                                  : o is GameObject g && g.activeInHierarchy))
+                if (o is T t && t._owner.activeInHierarchy)
                     list.Add(t);
             return list.ToArray();
         }
-    }
-
-    public class ScriptableObject : Object
-    {
     }
 
     public static class Resources

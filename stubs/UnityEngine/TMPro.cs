@@ -10,78 +10,50 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    [Flags]
     public enum FontStyles
     {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        Underline = 4,
-        LowerCase = 8,
-        UpperCase = 16,
-        SmallCaps = 32,
-        Strikethrough = 64
+        Italic = 2
     }
 
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Top = 258,
-        TopRight = 260,
-        TopJustified = 264,
         Left = 513,
         Center = 514,
-        Right = 516,
-        Justified = 520,
-        BottomLeft = 1025,
-        Bottom = 1026,
-        BottomRight = 1028,
-        BottomJustified = 1032,
-        BaselineLeft = 2049,
-        Baseline = 2050,
-        BaselineRight = 2052,
-        MidlineLeft = 4097,
-        Midline = 4098,
-        MidlineRight = 4100,
-        CaplineLeft = 8193,
-        Capline = 8194,
-        CaplineRight = 8196
+        MidlineLeft = 4097
     }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
 
-    public class TMP_FontAsset : ScriptableObject
+    public class TMP_FontAsset : UnityEngine.Object
     {
     }
 
-    public abstract class TMP_Text : MaskableGraphic
+    public abstract class TMP_Text : Graphic
     {
         private static readonly Regex Tags = new Regex("<[^>]*>");
         private string _text = "";
 
-        public virtual string text { get => _text; set => _text = value ?? ""; }
+        public string text { get => _text; set => _text = value ?? ""; }
         public TMP_FontAsset font { get; set; }
-        public float fontSize { get; set; } = 36f;
+        public float fontSize { get; set; }
         public FontStyles fontStyle { get; set; }
-        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-        public bool enableWordWrapping { get; set; } = true;
+        public TextAlignmentOptions alignment { get; set; }
+        public bool enableWordWrapping { get; set; }
         public bool enableAutoSizing { get; set; }
         public TextOverflowModes overflowMode { get; set; }
         // In hundredths of an em, added between lines.
         public float lineSpacing { get; set; }
-        public bool richText { get; set; } = true;
-
-        private string Plain => richText ? Tags.Replace(_text, "") : _text;
 
         // An estimate: characters half an em wide, lines 1.2 em tall; wrapping at the rect's width when on.
         public float preferredHeight
         {
             get
             {
-                string s = Plain;
+                string s = Tags.Replace(_text, "");
                 if (s.Length == 0)
                     return 0f;
-                float width = rectTransform != null ? rectTransform.rect.width : 0f;
+                float width = rectTransform.rect.width;
                 int lines = 0;
                 foreach (var line in s.Split('\n'))
                     lines += enableWordWrapping && width > 0f
@@ -96,10 +68,9 @@ namespace TMPro
     {
     }
 
-    [RequireComponent(typeof(RectTransform))]
     public class TMP_InputField : Selectable, IPointerClickHandler
     {
-        public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
+        public enum LineType { SingleLine = 0 }
 
         public class OnChangeEvent : UnityEvent<string>
         {
@@ -115,9 +86,8 @@ namespace TMPro
         private TMP_Text _textComponent;
         private Graphic _placeholder;
 
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; } = new SubmitEvent();
         public RectTransform textViewport { get; set; }
         public LineType lineType { get; set; }
         // 0: no limit.
@@ -128,7 +98,6 @@ namespace TMPro
 
         public TMP_Text textComponent
         {
-            get => _textComponent;
             set
             {
                 _textComponent = value;
@@ -153,19 +122,17 @@ namespace TMPro
         public string text
         {
             get => _text;
-            set => SetText(value, true);
-        }
-
-        private void SetText(string value, bool notify)
-        {
-            value ??= "";
-            if (characterLimit > 0 && value.Length > characterLimit)
-                value = value.Substring(0, characterLimit);
-            bool changed = value != _text;
-            _text = value;
-            Show();
-            if (changed && notify)
-                onValueChanged.Invoke(value);
+            set
+            {
+                value ??= "";
+                if (characterLimit > 0 && value.Length > characterLimit)
+                    value = value.Substring(0, characterLimit);
+                bool changed = value != _text;
+                _text = value;
+                Show();
+                if (changed)
+                    onValueChanged.Invoke(value);
+            }
         }
 
         // The shown text follows text; the placeholder shows while it is empty.
@@ -177,21 +144,21 @@ namespace TMPro
                 _placeholder.enabled = _text.Length == 0;
         }
 
-        public override void Select() => ActivateInputField();
+        public void Select() => ActivateInputField();
 
-        // Takes the focus, ending another field's edit first. Needs an active, interactable field.
+        // Takes the focus, ending another field's edit first. Needs an active field.
         public void ActivateInputField()
         {
-            if (isFocused || !IsActive() || !IsInteractable())
+            if (isFocused || !IsActive())
                 return;
             _focused?.DeactivateInputField();
             // The other field's end of edit may have hidden this one.
-            if (IsActive() && IsInteractable())
+            if (IsActive())
                 _focused = this;
         }
 
         // Ends the edit: the focus goes, then onEndEdit(text).
-        public void DeactivateInputField(bool clearSelection = false)
+        public void DeactivateInputField()
         {
             if (!isFocused)
                 return;
@@ -230,20 +197,16 @@ namespace TMPro
                         if (sb.Length > 0)
                             sb.Length--;
                     }
-                    else if ((ch == '\n' || ch == '\r') ? lineType == LineType.MultiLineNewline : !char.IsControl(ch))
+                    else if (!char.IsControl(ch))
                     {
                         if (characterLimit <= 0 || sb.Length < characterLimit)
-                            sb.Append(ch == '\r' ? '\n' : ch);
+                            sb.Append(ch);
                     }
                 }
                 text = sb.ToString();
             }
-            if (isFocused && lineType != LineType.MultiLineNewline
-                && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)))
-            {
-                onSubmit.Invoke(_text);
+            if (isFocused && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)))
                 DeactivateInputField();
-            }
         }
     }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine
         internal readonly List<Transform> _children = new List<Transform>();
         internal Vector3 _localPosition;
         internal Vector3 _localScale = Vector3.one;
-        internal Quaternion _localRotation = Quaternion.identity;
 
         // The transform whose local space holds this one's localPosition (null: the world).
         internal virtual Transform Space => _parent;
@@ -23,11 +22,7 @@ namespace UnityEngine
             set => _localPosition = value;
         }
 
-        public Transform parent
-        {
-            get => _parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => _parent;
 
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
@@ -38,11 +33,10 @@ namespace UnityEngine
             set => _localScale = value;
         }
 
-        // Stored only: rotation plays no part in layout here.
+        // Not kept: rotation plays no part in layout here.
         public Quaternion localRotation
         {
-            get => _localRotation;
-            set => _localRotation = value;
+            set { }
         }
 
         public Vector3 position
@@ -96,24 +90,13 @@ namespace UnityEngine
             }
         }
 
-        // Direct children by name; "a/b" walks down.
+        // A direct child by name.
         public Transform Find(string n)
         {
-            var t = this;
-            foreach (var part in n.Split('/'))
-            {
-                Transform hit = null;
-                foreach (var c in t._children)
-                    if (c._owner.name == part)
-                    {
-                        hit = c;
-                        break;
-                    }
-                if (hit == null)
-                    return null;
-                t = hit;
-            }
-            return t;
+            foreach (var c in _children)
+                if (c._owner.name == n)
+                    return c;
+            return null;
         }
 
         // True for the transform itself too.
@@ -127,12 +110,11 @@ namespace UnityEngine
             return false;
         }
 
-        public int GetSiblingIndex() => _parent != null ? _parent._children.IndexOf(this) : EngineLoop.Roots().IndexOf(_owner);
+        // Only children (never roots) are asked or moved here.
+        public int GetSiblingIndex() => _parent._children.IndexOf(this);
 
         public void SetSiblingIndex(int index)
         {
-            if (_parent == null)
-                return;
             var list = _parent._children;
             list.Remove(this);
             list.Insert(Mathf.Clamp(index, 0, list.Count), this);
@@ -148,7 +130,6 @@ namespace UnityEngine
         {
             _localPosition = from._localPosition;
             _localScale = from._localScale;
-            _localRotation = from._localRotation;
         }
     }
 
@@ -205,7 +186,7 @@ namespace UnityEngine
         internal override Transform Space => _parent as RectTransform;
 
         // A root Canvas covers the screen, whatever its own values.
-        private bool Fills => !(_parent is RectTransform) && _owner != null && _owner.GetComponent<Canvas>() != null;
+        private bool Fills => !(_parent is RectTransform) && _owner.GetComponent<Canvas>() != null;
 
         private void Box(out Vector2 aMin, out Vector2 aMax)
         {
@@ -232,34 +213,25 @@ namespace UnityEngine
         }
 
         // 0 bottom left, 1 top left, 2 top right, 3 bottom right.
-        public void GetLocalCorners(Vector3[] corners)
-        {
-            var r = rect;
-            corners[0] = new Vector3(r.xMin, r.yMin, 0f);
-            corners[1] = new Vector3(r.xMin, r.yMax, 0f);
-            corners[2] = new Vector3(r.xMax, r.yMax, 0f);
-            corners[3] = new Vector3(r.xMax, r.yMin, 0f);
-        }
-
         public void GetWorldCorners(Vector3[] corners)
         {
-            GetLocalCorners(corners);
-            for (int i = 0; i < 4; i++)
-                corners[i] = ToWorld(corners[i]);
+            var r = rect;
+            corners[0] = ToWorld(new Vector3(r.xMin, r.yMin, 0f));
+            corners[1] = ToWorld(new Vector3(r.xMin, r.yMax, 0f));
+            corners[2] = ToWorld(new Vector3(r.xMax, r.yMax, 0f));
+            corners[3] = ToWorld(new Vector3(r.xMax, r.yMin, 0f));
         }
 
         internal override void CopyLayout(Transform from)
         {
             base.CopyLayout(from);
-            if (from is RectTransform r)
-            {
-                _anchorMin = r._anchorMin;
-                _anchorMax = r._anchorMax;
-                _pivot = r._pivot;
-                _anchoredPosition = r._anchoredPosition;
-                _sizeDelta = r._sizeDelta;
-                _z = r._z;
-            }
+            var r = (RectTransform)from;
+            _anchorMin = r._anchorMin;
+            _anchorMax = r._anchorMax;
+            _pivot = r._pivot;
+            _anchoredPosition = r._anchoredPosition;
+            _sizeDelta = r._sizeDelta;
+            _z = r._z;
         }
     }
 

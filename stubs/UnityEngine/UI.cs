@@ -44,36 +44,26 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public interface IEventSystemHandler
-    {
-    }
-
-    public interface IPointerClickHandler : IEventSystemHandler
+    public interface IPointerClickHandler
     {
         void OnPointerClick(PointerEventData eventData);
     }
 
     public class PointerEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0, Right = 1 }
 
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
     }
 
     public abstract class UIBehaviour : MonoBehaviour
     {
-        public virtual bool IsActive() => isActiveAndEnabled;
-    }
-
-    public abstract class BaseRaycaster : UIBehaviour
-    {
+        public bool IsActive() => isActiveAndEnabled;
     }
 }
 
 namespace UnityEngine
 {
-    [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
         public bool overrideSorting { get; set; }
@@ -98,8 +88,8 @@ namespace UnityEngine
 
     public sealed class CanvasGroup : Behaviour
     {
-        public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
+        public float alpha { get; set; }
+        public bool interactable { get; set; }
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
     }
@@ -107,68 +97,35 @@ namespace UnityEngine
 
 namespace UnityEngine.UI
 {
-    [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
-        public virtual Color color { get; set; } = Color.white;
-        public virtual bool raycastTarget { get; set; } = true;
-        public virtual Material material { get; set; }
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+        public Material material { get; set; }
         public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public abstract class MaskableGraphic : Graphic
+    public class Image : Graphic
     {
-    }
-
-    public class Image : MaskableGraphic
-    {
-        public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
+        public enum Type { }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public bool fillCenter { get; set; } = true;
+        public bool fillCenter { get; set; }
         public bool preserveAspect { get; set; }
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
     }
 
     public struct Navigation
     {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public enum Mode { None = 0 }
 
         public Mode mode { get; set; }
-
-        public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic };
     }
 
     public class Selectable : UIBehaviour
     {
-        public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public bool interactable { get; set; } = true;
-
-        // Its own flag and every CanvasGroup above, up to one that ignores its parents.
-        public virtual bool IsInteractable()
-        {
-            if (!interactable)
-                return false;
-            for (var t = transform; t != null; t = t._parent)
-            {
-                bool stop = false;
-                foreach (var g in t.gameObject.GetComponents<CanvasGroup>())
-                    if (g.enabled)
-                    {
-                        if (!g.interactable)
-                            return false;
-                        stop |= g.ignoreParentGroups;
-                    }
-                if (stop)
-                    break;
-            }
-            return true;
-        }
-
-        public virtual void Select()
-        {
-        }
+        public Navigation navigation { get; set; }
     }
 
     public class Button : Selectable, IPointerClickHandler
@@ -177,53 +134,42 @@ namespace UnityEngine.UI
         {
         }
 
-        private ButtonClickedEvent _onClick = new ButtonClickedEvent();
+        public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
 
-        public ButtonClickedEvent onClick
+        public void OnPointerClick(PointerEventData eventData)
         {
-            get => _onClick;
-            set => _onClick = value;
-        }
-
-        public virtual void OnPointerClick(PointerEventData eventData)
-        {
-            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable())
+            if (eventData.button != PointerEventData.InputButton.Left || !IsActive())
                 return;
             onClick.Invoke();
         }
     }
 
-    [RequireComponent(typeof(RectTransform))]
     public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
+        public enum MovementType { Clamped = 2 }
 
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
-        public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
-        public bool inertia { get; set; } = true;
-        public float scrollSensitivity { get; set; } = 1f;
+        public bool horizontal { get; set; }
+        public bool vertical { get; set; }
+        public MovementType movementType { get; set; }
+        public bool inertia { get; set; }
+        public float scrollSensitivity { get; set; }
     }
 
-    [RequireComponent(typeof(RectTransform))]
     public class Scrollbar : Selectable
     {
     }
 
-    [RequireComponent(typeof(RectTransform))]
     public class Mask : UIBehaviour
     {
     }
 
-    [RequireComponent(typeof(RectTransform))]
     public class RectMask2D : UIBehaviour
     {
     }
 
-    [RequireComponent(typeof(Canvas))]
-    public class GraphicRaycaster : BaseRaycaster
+    public class GraphicRaycaster : UIBehaviour
     {
     }
 }
