@@ -13,9 +13,6 @@ namespace Tests
 
         static string Bag(string output) => output.Substring(output.LastIndexOf("Bag:"));
 
-        static Container ChestAt(float x)
-            => Object.FindObjectsOfType<Container>().Single(c => c.transform.position.x == x);
-
         [Fact]
         public void StackButtonLeavesKeptItemsAndEmptyChests()
         {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using Hoardkeeper;
 using UnityEngine;
 using Xunit;
@@ -49,8 +48,7 @@ namespace Tests
             Assert.Contains("[message] Destroyed Helmet", output);
             Assert.False(helm.m_equipped);
             Assert.Contains("Bag:\n  . | . | . | . | . | . | . | .\n  . | . | . | . | . | . | . | .\n", output);
-            Assert.Null(typeof(InventoryGui).GetField("m_dragItem", BindingFlags.NonPublic | BindingFlags.Instance)
-                                            .GetValue(InventoryGui.instance));
+            Assert.Null(Held());
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using Hoardkeeper;
-using UnityEngine;
 using Xunit;
 
 namespace Tests
@@ -12,10 +11,7 @@ namespace Tests
         {
         }
 
-        // The chest at x, and its slots row by row as "Name stack" (empty slots left out).
-        static Inventory ChestAt(float x)
-            => Object.FindObjectsOfType<Container>().Single(c => c.transform.position.x == x).GetInventory();
-
+        // A chest's slots row by row as "Name stack" (empty slots left out).
         static string Slots(Inventory inv)
             => string.Join(", ", Enumerable.Range(0, inv.GetWidth() * inv.GetHeight())
                 .Select(i => inv.GetItemAt(i % inv.GetWidth(), i / inv.GetWidth()))
@@ -113,7 +109,7 @@ namespace Tests
                 "item coin Coins Misc value=1 weight=0.01", "item troph Trophy Trophy value=20 weight=1",
                 "chest at 5 0 0 size 5x2", "put wood 20", "put troph 1", "put coin 10", "put wood 50 at 3 0",
                 "put berry 5", "put axe 1", "put helm 1", "put arrow 40", "put sword 1", "put wood 10 quality=2");
-            var inv = ChestAt(5);
+            var inv = ChestAt(5).GetInventory();
             // Custom data keeps the 20 apart from the 50 of the same kind.
             inv.GetItemAt(0, 0).m_customData["mark"] = "1";
             var expect = new[]
@@ -147,7 +143,7 @@ namespace Tests
             Run("item wood Wood Material", "item sword Sword OneHandedWeapon", "chest at 5 0 0 size 4x2",
                 "put wood 30 at 0 0", "put wood 30 at 1 0", "put wood 30 at 2 0", "put wood 30 at 3 0 quality=2",
                 "put wood 30 at 0 1", "put wood 30 at 1 1", "put wood 30 at 2 1", "put sword 1 at 3 1");
-            var inv = ChestAt(5);
+            var inv = ChestAt(5).GetInventory();
             inv.GetItemAt(0, 1).m_customData["mark"] = "1";
             inv.GetItemAt(1, 1).m_worldLevel = 1;
             Sort(inv, kept: inv.GetItemAt(2, 1));
@@ -163,7 +159,7 @@ namespace Tests
             Run("item wood Wood Material", "item sword Sword OneHandedWeapon", "item arrow Arrow Ammo",
                 "item axe Axe Tool", "item berry Berries Consumable", "chest at 5 0 0 size 4x2",
                 "put wood 5 at 0 0", "put berry 5 at 1 0", "put axe 1 at 2 0", "put arrow 5 at 3 0", "put sword 1 at 0 1");
-            var inv = ChestAt(5);
+            var inv = ChestAt(5).GetInventory();
             Sort(inv, (x, y) => x == 1 && y == 0, inv.GetItemAt(0, 1));
             Assert.Equal("Arrow 5, ., Axe 1, Berries 5, Sword 1, Wood 5, ., .", Slots(inv));
             // Only two free cells: the items after them keep their places.

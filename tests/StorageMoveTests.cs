@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Hoardkeeper;
 using UnityEngine;
 using Xunit;
@@ -11,9 +10,6 @@ namespace Tests
         public StorageMoveTests(World world) : base(world)
         {
         }
-
-        static object Held() => typeof(InventoryGui).GetField("m_dragItem", BindingFlags.NonPublic | BindingFlags.Instance)
-            .GetValue(InventoryGui.instance);
 
         [Fact]
         public void ClicksSplitsAndCtrlClicksMoveBetweenCardsAndBag()

@@ -43,6 +43,15 @@ namespace Tests
         protected static Container Chest(string name)
             => UnityEngine.Object.FindObjectsOfType<Container>().First(c => c.m_name == name);
 
+        // The chest at x.
+        protected static Container ChestAt(float x)
+            => UnityEngine.Object.FindObjectsOfType<Container>().Single(c => c.transform.position.x == x);
+
+        // The item the inventory screen holds, if any.
+        protected static object Held()
+            => typeof(InventoryGui).GetField("m_dragItem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                                   .GetValue(InventoryGui.instance);
+
         // What the last `screen` printed.
         protected static string Last(string output) => output.Substring(output.LastIndexOf("> screen"));
 
