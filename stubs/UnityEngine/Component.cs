@@ -10,7 +10,7 @@ namespace UnityEngine
     {
         // Engine bookkeeping; Instantiate copies only the fields of the classes below this one.
         internal GameObject _owner;
-        internal bool _awoken, _started, _live;
+        internal bool _awoken, _started;
 
         public GameObject gameObject => _owner;
         public Transform transform => _owner.transform;
@@ -22,14 +22,15 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => _owner.GetComponentInParent<T>();
 
-        // Called when the component stops being active and enabled (disabled, deactivated or destroyed).
+        // Called when the component may have stopped being active and enabled (disabled, deactivated or
+        // destroyed), also when it already was not: overrides must allow repeats.
         internal virtual void Deactivated()
         {
         }
 
         internal void Kill()
         {
-            Life.Sleep(this);
+            Deactivated();
             _owner._components.Remove(this);
             MarkDestroyed();
         }
@@ -44,15 +45,9 @@ namespace UnityEngine
             get => _enabled;
             set
             {
-                if (_enabled == value)
-                    return;
                 _enabled = value;
-                if (!_awoken || !_owner.activeInHierarchy)
-                    return;
-                if (value)
-                    Life.Wake(this);
-                else
-                    Life.Sleep(this);
+                if (!value)
+                    Deactivated();
             }
         }
 
@@ -78,10 +73,6 @@ namespace UnityEngine
             return _cache[(type, message)] = m;
         }
 
-        // Whether the frame loop has anything to call on this type.
-        internal static bool Ticks(Type type)
-            => Find(type, "Update") != null;
-
         internal static void Send(Component c, string message)
         {
             if (!(c is Behaviour))
@@ -99,7 +90,7 @@ namespace UnityEngine
             }
         }
 
-        // The component's object is active in the hierarchy: Awake once, then live if enabled.
+        // The component's object is active in the hierarchy: Awake once.
         internal static void Wake(Component c)
         {
             if (!c._awoken)
@@ -107,16 +98,6 @@ namespace UnityEngine
                 c._awoken = true;
                 Send(c, "Awake");
             }
-            if (c is Behaviour b && b.enabled && !c._live && !c._dead && c._owner.activeInHierarchy)
-                c._live = true;
-        }
-
-        internal static void Sleep(Component c)
-        {
-            if (!c._live)
-                return;
-            c._live = false;
-            c.Deactivated();
         }
     }
 }

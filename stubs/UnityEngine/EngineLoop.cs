@@ -33,13 +33,7 @@ namespace UnityEngine
 
         // The root GameObjects alive, in creation order.
         public static List<GameObject> Roots()
-        {
-            var list = new List<GameObject>();
-            foreach (var o in Object.Registry.Values)
-                if (o is GameObject g && g.transform._parent == null)
-                    list.Add(g);
-            return list;
-        }
+            => new List<GameObject>(Array.FindAll(Resources.FindObjectsOfTypeAll<GameObject>(), g => g.transform._parent == null));
 
         // A mouse click on target. A focused input field outside target ends its edit first. True when some
         // enabled component of target handles clicks.

@@ -52,13 +52,7 @@ namespace UnityEngine
                 return;
             bool was = activeInHierarchy;
             _activeSelf = value;
-            if (activeInHierarchy != was)
-            {
-                if (was)
-                    SleepTree();
-                else
-                    WakeTree();
-            }
+            Follow(was);
         }
 
         private void Attach(Component c)
@@ -67,7 +61,7 @@ namespace UnityEngine
             _components.Add(c);
             if (c is Transform t)
                 _transform = t;
-            if (c is Behaviour b && Life.Ticks(b.GetType()))
+            if (c is Behaviour b && Life.Find(b.GetType(), "Update") != null)
                 EngineLoop.Track(b);
         }
 
@@ -101,34 +95,27 @@ namespace UnityEngine
 
         public T GetComponentInChildren<T>(bool includeInactive)
         {
-            var list = new List<T>();
-            Collect(this, includeInactive, list, true);
-            return list.Count > 0 ? list[0] : default;
+            var all = GetComponentsInChildren<T>(includeInactive);
+            return all.Length > 0 ? all[0] : default;
         }
 
         // Self first, then depth-first in sibling order.
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
             var list = new List<T>();
-            Collect(this, includeInactive, list, false);
+            Collect(this, includeInactive, list);
             return list.ToArray();
         }
 
-        private static bool Collect<T>(GameObject g, bool includeInactive, List<T> into, bool first)
+        private static void Collect<T>(GameObject g, bool includeInactive, List<T> into)
         {
             if (!includeInactive && !g.activeInHierarchy)
-                return false;
+                return;
             foreach (var c in g._components)
                 if (c is T t)
-                {
                     into.Add(t);
-                    if (first)
-                        return true;
-                }
             foreach (var child in g._transform._children)
-                if (Collect(child._owner, includeInactive, into, first))
-                    return true;
-            return false;
+                Collect(child._owner, includeInactive, into);
         }
 
         public T GetComponentInParent<T>()
@@ -143,8 +130,19 @@ namespace UnityEngine
             return default;
         }
 
-        // Awake (and live, if enabled) for everything that just became active in the hierarchy.
-        internal void WakeTree()
+        // After a change that may have turned activeInHierarchy from was: the tree wakes or sleeps.
+        internal void Follow(bool was)
+        {
+            if (activeInHierarchy == was)
+                return;
+            if (was)
+                SleepTree();
+            else
+                WakeTree();
+        }
+
+        // Awake for everything that just became active in the hierarchy.
+        private void WakeTree()
         {
             foreach (var c in _components.ToArray())
             {
@@ -157,10 +155,10 @@ namespace UnityEngine
                     child._owner.WakeTree();
         }
 
-        internal void SleepTree()
+        private void SleepTree()
         {
             foreach (var c in _components.ToArray())
-                Life.Sleep(c);
+                c.Deactivated();
             foreach (var child in _transform._children.ToArray())
                 if (child._owner._activeSelf)
                     child._owner.SleepTree();
@@ -219,8 +217,7 @@ namespace UnityEngine
             foreach (var child in o._transform._children)
             {
                 var cg = Shell(child._owner, map, pairs);
-                cg._transform._parent = g._transform;
-                g._transform._children.Add(cg._transform);
+                cg._transform.SetParent(g._transform, false);
                 cg._activeSelf = child._owner._activeSelf;
             }
             return g;

@@ -1,5 +1,6 @@
 // Stand-in for Unity's UnityEngine.Object (null-like once destroyed, Destroy at the end of the frame, Instantiate,
 // FindObjectsOfType) and Resources (no engine here).
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -12,7 +13,6 @@ namespace UnityEngine
         private static readonly List<Object> _doomed = new List<Object>();
 
         private int _id;
-        private string _name = "";
         internal bool _dead;
 
         public Object()
@@ -21,7 +21,7 @@ namespace UnityEngine
             Registry.Add(_id, this);
         }
 
-        public virtual string name { get => _name; set => _name = value; }
+        public virtual string name { get; set; } = "";
 
         internal void MarkDestroyed()
         {
@@ -72,13 +72,7 @@ namespace UnityEngine
 
         // Components on objects that are active in the hierarchy.
         public static T[] FindObjectsOfType<T>() where T : Component
-        {
-            var list = new List<T>();
-            foreach (var o in Registry.Values)
-                if (o is T t && t._owner.activeInHierarchy)
-                    list.Add(t);
-            return list.ToArray();
-        }
+            => Array.FindAll(Resources.FindObjectsOfTypeAll<T>(), t => t._owner.activeInHierarchy);
     }
 
     public static class Resources

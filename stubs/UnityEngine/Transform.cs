@@ -11,7 +11,6 @@ namespace UnityEngine
         internal Transform _parent;
         internal readonly List<Transform> _children = new List<Transform>();
         internal Vector3 _localPosition;
-        internal Vector3 _localScale = Vector3.one;
 
         // The transform whose local space holds this one's localPosition (null: the world).
         internal virtual Transform Space => _parent;
@@ -27,11 +26,7 @@ namespace UnityEngine
         public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
 
-        public Vector3 localScale
-        {
-            get => _localScale;
-            set => _localScale = value;
-        }
+        public Vector3 localScale { get; set; } = Vector3.one;
 
         // Not kept: rotation plays no part in layout here.
         public Quaternion localRotation
@@ -45,19 +40,19 @@ namespace UnityEngine
             set => LocalPos = Space == null ? value : Space.FromWorld(value);
         }
 
-        public Vector3 lossyScale => Space == null ? _localScale : Vector3.Scale(Space.lossyScale, _localScale);
+        public Vector3 lossyScale => Space == null ? localScale : Vector3.Scale(Space.lossyScale, localScale);
 
         // A point in this transform's own space, in world space.
         internal Vector3 ToWorld(Vector3 p)
         {
-            var q = LocalPos + Vector3.Scale(_localScale, p);
+            var q = LocalPos + Vector3.Scale(localScale, p);
             return Space == null ? q : Space.ToWorld(q);
         }
 
         internal Vector3 FromWorld(Vector3 w)
         {
             var q = Space == null ? w : Space.FromWorld(w);
-            return Div(q - LocalPos, _localScale);
+            return Div(q - LocalPos, localScale);
         }
 
         internal static Vector3 Div(Vector3 a, Vector3 b)
@@ -78,16 +73,10 @@ namespace UnityEngine
             p?._children.Add(this);
             if (worldPositionStays)
             {
-                _localScale = Div(scale, Space != null ? Space.lossyScale : Vector3.one);
+                localScale = Div(scale, Space != null ? Space.lossyScale : Vector3.one);
                 position = pos;
             }
-            if (go.activeInHierarchy != was)
-            {
-                if (was)
-                    go.SleepTree();
-                else
-                    go.WakeTree();
-            }
+            go.Follow(was);
         }
 
         // A direct child by name.
@@ -129,46 +118,41 @@ namespace UnityEngine
         internal virtual void CopyLayout(Transform from)
         {
             _localPosition = from._localPosition;
-            _localScale = from._localScale;
+            localScale = from.localScale;
         }
     }
 
     public class RectTransform : Transform
     {
-        private Vector2 _anchorMin = new Vector2(0.5f, 0.5f);
-        private Vector2 _anchorMax = new Vector2(0.5f, 0.5f);
-        private Vector2 _pivot = new Vector2(0.5f, 0.5f);
-        private Vector2 _anchoredPosition;
-        private Vector2 _sizeDelta = new Vector2(100f, 100f);
         private float _z;
 
-        public Vector2 anchorMin { get => _anchorMin; set => _anchorMin = value; }
-        public Vector2 anchorMax { get => _anchorMax; set => _anchorMax = value; }
-        public Vector2 pivot { get => _pivot; set => _pivot = value; }
-        public Vector2 anchoredPosition { get => _anchoredPosition; set => _anchoredPosition = value; }
-        public Vector2 sizeDelta { get => _sizeDelta; set => _sizeDelta = value; }
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchoredPosition { get; set; }
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
 
         // The lower left corner's offset from the lower left anchor.
         public Vector2 offsetMin
         {
-            get => _anchoredPosition - Vector2.Scale(_sizeDelta, _pivot);
+            get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);
             set
             {
                 var d = value - offsetMin;
-                _sizeDelta -= d;
-                _anchoredPosition += Vector2.Scale(d, Vector2.one - _pivot);
+                sizeDelta -= d;
+                anchoredPosition += Vector2.Scale(d, Vector2.one - pivot);
             }
         }
 
         // The upper right corner's offset from the upper right anchor.
         public Vector2 offsetMax
         {
-            get => _anchoredPosition + Vector2.Scale(_sizeDelta, Vector2.one - _pivot);
+            get => anchoredPosition + Vector2.Scale(sizeDelta, Vector2.one - pivot);
             set
             {
                 var d = value - offsetMax;
-                _sizeDelta += d;
-                _anchoredPosition += Vector2.Scale(d, _pivot);
+                sizeDelta += d;
+                anchoredPosition += Vector2.Scale(d, pivot);
             }
         }
 
@@ -178,8 +162,8 @@ namespace UnityEngine
             get
             {
                 Box(out var aMin, out var aMax);
-                var size = aMax - aMin + (Fills ? Vector2.zero : _sizeDelta);
-                return new Rect(-size.x * _pivot.x, -size.y * _pivot.y, size.x, size.y);
+                var size = aMax - aMin + (Fills ? Vector2.zero : sizeDelta);
+                return new Rect(-size.x * pivot.x, -size.y * pivot.y, size.x, size.y);
             }
         }
 
@@ -192,8 +176,8 @@ namespace UnityEngine
         {
             var pr = _parent is RectTransform p ? p.rect : new Rect(0f, 0f, Screen.width, Screen.height);
             bool fills = Fills;
-            aMin = pr.min + Vector2.Scale(pr.size, fills ? Vector2.zero : _anchorMin);
-            aMax = pr.min + Vector2.Scale(pr.size, fills ? Vector2.one : _anchorMax);
+            aMin = pr.min + Vector2.Scale(pr.size, fills ? Vector2.zero : anchorMin);
+            aMax = pr.min + Vector2.Scale(pr.size, fills ? Vector2.one : anchorMax);
         }
 
         internal override Vector3 LocalPos
@@ -201,13 +185,13 @@ namespace UnityEngine
             get
             {
                 Box(out var aMin, out var aMax);
-                var at = aMin + Vector2.Scale(aMax - aMin, _pivot) + (Fills ? Vector2.zero : _anchoredPosition);
+                var at = aMin + Vector2.Scale(aMax - aMin, pivot) + (Fills ? Vector2.zero : anchoredPosition);
                 return new Vector3(at.x, at.y, _z);
             }
             set
             {
                 Box(out var aMin, out var aMax);
-                _anchoredPosition = (Vector2)value - (aMin + Vector2.Scale(aMax - aMin, _pivot));
+                anchoredPosition = (Vector2)value - (aMin + Vector2.Scale(aMax - aMin, pivot));
                 _z = value.z;
             }
         }
@@ -226,11 +210,11 @@ namespace UnityEngine
         {
             base.CopyLayout(from);
             var r = (RectTransform)from;
-            _anchorMin = r._anchorMin;
-            _anchorMax = r._anchorMax;
-            _pivot = r._pivot;
-            _anchoredPosition = r._anchoredPosition;
-            _sizeDelta = r._sizeDelta;
+            anchorMin = r.anchorMin;
+            anchorMax = r.anchorMax;
+            pivot = r.pivot;
+            anchoredPosition = r.anchoredPosition;
+            sizeDelta = r.sizeDelta;
             _z = r._z;
         }
     }
