@@ -22,10 +22,9 @@ namespace BepInEx.Bootstrap
                 try
                 {
                     Assembly asm = Load(file);
-                    if (asm.GetName().Name != self && !asm.GetReferencedAssemblies().Any(r => r.Name == self)) continue;
+                    if (!asm.GetReferencedAssemblies().Any(r => r.Name == self)) continue;
                     types = asm.GetTypes();
                 }
-                catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
                 catch (Exception) { continue; }
                 foreach (Type t in types)
                 {

@@ -42,7 +42,7 @@ namespace BepInEx.Configuration
         // The stored value under [section] key, else the default; then clamped, and the file written.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
+            var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             string text = _stored[section]?[key];
             if (text != null)
             {
@@ -56,18 +56,17 @@ namespace BepInEx.Configuration
 
         public void Save()
         {
-            var config = Parser().Configuration;
-            var data = new IniData { Configuration = config };
+            var data = new IniData { Configuration = Parser().Configuration };
             foreach (ConfigEntryBase e in _entries)
             {
-                if (!data.Sections.ContainsSection(e.Definition.Section)) data.Sections.AddSection(e.Definition.Section);
-                var kd = new KeyData(e.Definition.Key) { Value = ToText(e.BoxedValue) };
+                if (!data.Sections.ContainsSection(e.Section)) data.Sections.AddSection(e.Section);
+                var kd = new KeyData(e.Key) { Value = ToText(e.BoxedValue) };
                 kd.Comments.Add("# " + e.Description.Description);
                 kd.Comments.Add(" Setting type: " + e.SettingType.Name);
                 kd.Comments.Add(" Default value: " + ToText(e.DefaultBoxed));
                 if (e.Description.AcceptableValues != null) kd.Comments.Add(" " + e.Description.AcceptableValues.ToDescriptionString());
                 else if (e.SettingType.IsEnum) kd.Comments.Add(" Acceptable values: " + string.Join(", ", Enum.GetNames(e.SettingType)));
-                data[e.Definition.Section].AddKey(kd);
+                data[e.Section].AddKey(kd);
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             File.WriteAllText(ConfigFilePath, data.ToString());
@@ -102,18 +101,6 @@ namespace BepInEx.Configuration
         }
     }
 
-    public class ConfigDefinition
-    {
-        public string Section { get; }
-        public string Key { get; }
-
-        public ConfigDefinition(string section, string key)
-        {
-            Section = section;
-            Key = key;
-        }
-    }
-
     public class ConfigDescription
     {
         public string Description { get; }
@@ -129,16 +116,18 @@ namespace BepInEx.Configuration
     public abstract class ConfigEntryBase
     {
         public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
+        public string Section { get; }
+        public string Key { get; }
         public ConfigDescription Description { get; }
         public abstract Type SettingType { get; }
         public abstract object BoxedValue { get; }
         internal abstract object DefaultBoxed { get; }
 
-        protected ConfigEntryBase(ConfigFile file, ConfigDefinition definition, ConfigDescription description)
+        protected ConfigEntryBase(ConfigFile file, string section, string key, ConfigDescription description)
         {
             ConfigFile = file;
-            Definition = definition;
+            Section = section;
+            Key = key;
             Description = description;
         }
     }
@@ -151,8 +140,8 @@ namespace BepInEx.Configuration
         public override object BoxedValue => _value;
         internal override object DefaultBoxed { get; }
 
-        internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(file, definition, description)
+        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, ConfigDescription description)
+            : base(file, section, key, description)
         {
             DefaultBoxed = defaultValue;
             SetSilently(defaultValue);

@@ -1,5 +1,4 @@
 // Stand-in for the game's Container (a chest with its inventory and lid), TombStone, Piece and PrivateArea (a ward) (no game here).
-using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Container : MonoBehaviour
@@ -41,12 +40,6 @@ public class Container : MonoBehaviour
         return go;
     }
 
-    // Keeps the lid in step with the use flag, which another owner may change.
-    private void Update()
-    {
-        UpdateUseVisual();
-    }
-
     public Inventory GetInventory()
     {
         return m_inventory;
@@ -71,7 +64,6 @@ public class Container : MonoBehaviour
         m_closed.SetActive(!open);
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
     {
         return Localization.instance.Localize(m_name) + "\n[E] Open";

@@ -71,17 +71,8 @@ public class Inventory
         {
             return false;
         }
-        int left = item.m_stack;
-        foreach (ItemDrop.ItemData it in m_inventory)
-        {
-            if (left > 0 && Stacks(it, item))
-            {
-                int n = Mathf.Min(left, it.m_shared.m_maxStackSize - it.m_stack);
-                it.m_stack += n;
-                left -= n;
-            }
-        }
-        for (int i = 0; left > 0; i++)
+        Fill(item);
+        for (int i = 0, left = item.m_stack; left > 0; i++)
         {
             ItemDrop.ItemData part = i == 0 ? item : item.Clone();
             part.m_stack = Mathf.Min(left, max);
@@ -92,7 +83,7 @@ public class Inventory
         return true;
     }
 
-    // A copy of amount of this item into slot (x, y): an empty slot, or a stack of the same kind with room for all of it.
+    // A copy (not worn) of amount of this item into slot (x, y): an empty slot, or a stack of the same kind with room for all of it.
     public bool AddItem(ItemDrop.ItemData item, int amount, int x, int y)
     {
         if (amount <= 0 || x < 0 || y < 0 || x >= m_width || y >= m_height)
@@ -108,6 +99,7 @@ public class Inventory
             }
             ItemDrop.ItemData copy = item.Clone();
             copy.m_stack = amount;
+            copy.m_equipped = false;
             copy.m_gridPos = new Vector2i(x, y);
             m_inventory.Add(copy);
         }
@@ -144,15 +136,7 @@ public class Inventory
         {
             return;
         }
-        foreach (ItemDrop.ItemData it in m_inventory)
-        {
-            if (item.m_stack > 0 && Stacks(it, item))
-            {
-                int n = Mathf.Min(item.m_stack, it.m_shared.m_maxStackSize - it.m_stack);
-                it.m_stack += n;
-                item.m_stack -= n;
-            }
-        }
+        Fill(item);
         if (item.m_stack <= 0)
         {
             fromInventory.m_inventory.Remove(item);
@@ -180,37 +164,13 @@ public class Inventory
         {
             return true;
         }
-        if (there == null)
+        if (there == null && amount == item.m_stack)
         {
-            if (amount == item.m_stack)
-            {
-                Place(item, fromInventory, x, y);
-            }
-            else
-            {
-                ItemDrop.ItemData part = item.Clone();
-                part.m_stack = amount;
-                part.m_equipped = false;
-                part.m_gridPos = new Vector2i(x, y);
-                m_inventory.Add(part);
-                item.m_stack -= amount;
-            }
+            Place(item, fromInventory, x, y);
+            return true;
         }
-        else
-        {
-            int n = Stacks(there, item) ? Mathf.Min(amount, there.m_shared.m_maxStackSize - there.m_stack) : 0;
-            if (n <= 0)
-            {
-                return false;
-            }
-            there.m_stack += n;
-            item.m_stack -= n;
-            if (item.m_stack <= 0)
-            {
-                fromInventory.m_inventory.Remove(item);
-            }
-        }
-        return true;
+        int n = there == null ? amount : Stacks(there, item) ? Mathf.Min(amount, there.m_shared.m_maxStackSize - there.m_stack) : 0;
+        return n > 0 && AddItem(item, n, x, y) && fromInventory.RemoveItem(item, n);
     }
 
     // Puts the item object at (x, y) here, taking it out of fromInventory; no checks (the stand-in's moves and swaps).
@@ -219,6 +179,20 @@ public class Inventory
         fromInventory.m_inventory.Remove(item);
         item.m_gridPos = new Vector2i(x, y);
         m_inventory.Add(item);
+    }
+
+    // Tops up the stacks of the same kind here from the item, as far as they have room; the item keeps the rest.
+    private void Fill(ItemDrop.ItemData item)
+    {
+        foreach (ItemDrop.ItemData it in m_inventory)
+        {
+            if (item.m_stack > 0 && Stacks(it, item))
+            {
+                int n = Mathf.Min(item.m_stack, it.m_shared.m_maxStackSize - it.m_stack);
+                it.m_stack += n;
+                item.m_stack -= n;
+            }
+        }
     }
 
     private static bool Stacks(ItemDrop.ItemData a, ItemDrop.ItemData b)

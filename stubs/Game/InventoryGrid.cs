@@ -1,7 +1,6 @@
 // Stand-in for the game's InventoryGrid (one slot element per grid cell), InventoryElement and UIInputHandler (no game here).
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -39,7 +38,6 @@ public class InventoryGrid : MonoBehaviour
     }
 
     // Makes the slots when the grid's size changes, then shows each slot's item; the held item is drawn faded.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateInventory(Inventory inventory, Player player, ItemDrop.ItemData dragItem)
     {
         m_inventory = inventory;
@@ -61,10 +59,7 @@ public class InventoryGrid : MonoBehaviour
                 for (int x = 0; x < w; x++)
                 {
                     GameObject go = Instantiate(m_elementPrefab, m_gridRoot, false);
-                    go.SetActive(true);
-                    RectTransform rt = (RectTransform)go.transform;
-                    rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0f, 1f);
-                    rt.anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
+                    ((RectTransform)go.transform).anchoredPosition = new Vector2(x * m_elementSpace, -y * m_elementSpace);
                     UIInputHandler input = go.GetComponent<UIInputHandler>();
                     input.m_onLeftClick = OnLeftClick;
                     input.m_onRightClick = OnRightClick;

@@ -1,7 +1,6 @@
 // Stand-in for the game's InventoryGui: the inventory screen (bag, chest window, held item, split dialog) as the game's prefab builds it (no game here).
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -54,15 +53,11 @@ public class InventoryGui : MonoBehaviour
         m_player = Part("Player", m_inventoryRoot, new Vector2(0f, 1f), new Vector2(280f, -110f), new Vector2(590f, 330f), typeof(Image));
         m_player.GetComponent<Image>().sprite = wood;
         m_playerGrid = Grid("PlayerGrid", m_player, new Vector2(15f, -25f), new Vector2(560f, 280f), element);
-        m_playerGrid.m_onSelected = (grid, item, pos, mod) => OnSelectedItem(grid, item, pos, mod);
-        m_playerGrid.m_onRightClick = (grid, item, pos) => OnRightClickItem(grid, item, pos);
 
         m_container = Part("Container", m_inventoryRoot, new Vector2(0f, 1f), new Vector2(280f, -450f), new Vector2(590f, 330f), typeof(Image));
         m_container.GetComponent<Image>().sprite = wood;
         m_containerName = Part("Name", m_container, new Vector2(0.5f, 1f), new Vector2(0f, -6f), new Vector2(300f, 30f), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
         m_containerGrid = Grid("ContainerGrid", m_container, new Vector2(15f, -40f), new Vector2(560f, 240f), element);
-        m_containerGrid.m_onSelected = (grid, item, pos, mod) => OnSelectedItem(grid, item, pos, mod);
-        m_containerGrid.m_onRightClick = (grid, item, pos) => OnRightClickItem(grid, item, pos);
         Hint(m_containerGrid.gameObject);
 
         RectTransform take = Part("TakeAll", m_container, Vector2.zero, new Vector2(15f, 12f), new Vector2(110f, 30f), typeof(Image), typeof(Button), typeof(UITooltip));
@@ -116,18 +111,19 @@ public class InventoryGui : MonoBehaviour
         e.m_icon = icon.GetComponent<Image>();
         e.m_amount = Part("Amount", slot, new Vector2(1f, 0f), new Vector2(-4f, 2f), new Vector2(50f, 20f), typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
         e.m_equiped = Part("Equipped", slot, new Vector2(0f, 0f), new Vector2(2f, 2f), new Vector2(12f, 12f), typeof(Image)).gameObject;
-        e.m_equiped.SetActive(false);
         return slot.gameObject;
     }
 
-    private static InventoryGrid Grid(string name, Transform parent, Vector2 pos, Vector2 size, GameObject element)
+    // A grid whose clicks come here.
+    private InventoryGrid Grid(string name, Transform parent, Vector2 pos, Vector2 size, GameObject element)
     {
         RectTransform rt = Part(name, parent, new Vector2(0f, 1f), pos, size, typeof(InventoryGrid));
         InventoryGrid grid = rt.GetComponent<InventoryGrid>();
         grid.m_elementPrefab = element;
-        grid.m_elementSpace = 70f;
         grid.m_gridRoot = Part("Root", rt, Vector2.zero, Vector2.zero, Vector2.zero);
         Stretch(grid.m_gridRoot);
+        grid.m_onSelected = (g, item, p, mod) => OnSelectedItem(g, item, p, mod);
+        grid.m_onRightClick = (g, item, p) => OnRightClickItem(g, item, p);
         return grid;
     }
 
@@ -148,7 +144,6 @@ public class InventoryGui : MonoBehaviour
         return m_currentContainer != null;
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Show(Container container, int activeGroup = 1)
     {
         m_inventoryRoot.gameObject.SetActive(true);
@@ -160,7 +155,6 @@ public class InventoryGui : MonoBehaviour
         }
     }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Hide()
     {
         CloseContainer();
@@ -186,7 +180,6 @@ public class InventoryGui : MonoBehaviour
     }
 
     // The game's keys: the Inventory button (Tab) opens and closes the screen, Escape closes it.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void Update()
     {
         Player player = Player.m_localPlayer;
@@ -212,14 +205,9 @@ public class InventoryGui : MonoBehaviour
         }
         UpdateContainer(player);
         m_playerGrid.UpdateInventory(player.GetInventory(), player, m_dragItem);
-        if (m_dragGo != null)
-        {
-            m_dragGo.transform.position = Input.mousePosition;
-        }
     }
 
     // The chest window shows while a chest is open: its title and its grid; the chest stays marked in use.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateContainer(Player player)
     {
         if (m_currentContainer == null)
@@ -235,7 +223,6 @@ public class InventoryGui : MonoBehaviour
     }
 
     // A left click on a slot: put the held item down (or swap), else pick up, split or send the stack across.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSelectedItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos, InventoryGrid.Modifier mod)
     {
         Player player = Player.m_localPlayer;
@@ -311,7 +298,6 @@ public class InventoryGui : MonoBehaviour
     }
 
     // A right click on a bag slot puts the item on or takes it off.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnRightClickItem(InventoryGrid grid, ItemDrop.ItemData item, Vector2i pos)
     {
         Player player = Player.m_localPlayer;
@@ -339,7 +325,6 @@ public class InventoryGui : MonoBehaviour
     }
 
     // Holds amount of the item from inventory (the item stays in its slot, drawn faded), or nothing when item is null.
-    [MethodImpl(MethodImplOptions.NoInlining)]
     private void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount)
     {
         if (m_dragGo != null)

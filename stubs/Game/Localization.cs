@@ -4,21 +4,10 @@ using System.Text.RegularExpressions;
 
 public class Localization
 {
-    private static Localization s_instance;
     private static readonly Regex s_token = new Regex(@"\$(\w+)");
     private readonly Dictionary<string, string> m_words = new Dictionary<string, string>();
 
-    public static Localization instance
-    {
-        get
-        {
-            if (s_instance == null)
-            {
-                s_instance = new Localization();
-            }
-            return s_instance;
-        }
-    }
+    public static Localization instance { get; } = new Localization();
 
     public void AddWord(string key, string value)
     {

@@ -1,6 +1,5 @@
 // Stand-in for the game's Character, Humanoid and Player: the local player, its bag and what it wears (no game here).
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Character : MonoBehaviour
@@ -38,7 +37,6 @@ public class Humanoid : Character
     }
 
     // Picks up the item lying on go: true when it all fit into the bag (the object then goes).
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Pickup(GameObject go, bool autoequip = true, bool autoPickupDelay = true)
     {
         if (!m_inventory.AddItem(go.GetComponent<ItemDrop>().m_itemData))
