@@ -185,6 +185,8 @@ namespace Hoardkeeper
             Clear(InventoryGui.instance);
             _open = false; _chosen = null;
             if (_search != null) _search.text = "";
+            // with nothing searched, Tint takes the search marks off the bag
+            if (InventoryGui.instance != null && Player.m_localPlayer != null) Tint(InventoryGui.instance.m_playerGrid, Player.m_localPlayer.GetInventory());
             if (_panel != null) _panel.gameObject.SetActive(false);
             if (_filterPop != null) _filterPop.gameObject.SetActive(false);
             if (_notes != null) _notes.gameObject.SetActive(false);
@@ -896,6 +898,8 @@ namespace Hoardkeeper
                 if (s.c == null || nv == null || !nv.IsValid() || Vector3.Distance(p.transform.position, s.c.transform.position) > limit)
                 {
                     if (s.c != null && !s.skipped) Chests.MarkInUse(s.c, false);
+                    // the shared rename field goes back under the panel, or it goes with the card
+                    if (_rename != null && _rename.transform.parent == s.root) { _rename.transform.SetParent(_panel, false); _rename.gameObject.SetActive(false); }
                     if (s.root != null) UnityEngine.Object.Destroy(s.root.gameObject);
                     _sections.RemoveAt(i);
                 }

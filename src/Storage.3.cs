@@ -232,6 +232,8 @@ namespace Hoardkeeper
             _open = false;
             _chosen = null;
             if (_search != null) _search.text = "";
+            // With nothing searched, Tint takes the search marks off the bag.
+            if (InventoryGui.instance != null && Player.m_localPlayer != null) Tint(InventoryGui.instance.m_playerGrid, Player.m_localPlayer.GetInventory());
             if (_panel != null) _panel.gameObject.SetActive(false);
         }
 
@@ -886,6 +888,8 @@ namespace Hoardkeeper
                 {
                     // Unmarked before the card goes, matching Clear.
                     if (s.Chest != null && !s.skipped) Chests.MarkInUse(s.Chest, false);
+                    // The rename box goes back to the panel first, or it goes with the card.
+                    if (_rename != null && _rename.transform.parent == s.root) { _rename.transform.SetParent(_panel, false); _rename.gameObject.SetActive(false); }
                     if (s.root != null) UnityEngine.Object.Destroy(s.root.gameObject);
                     _sections.RemoveAt(i);
                 }

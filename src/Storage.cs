@@ -1522,6 +1522,12 @@ namespace Hoardkeeper
                 }
                 if (s.root != null)
                 {
+                    // The shared name field goes back to the panel first, or it goes with the card.
+                    if (_rename != null && _rename.transform.parent == s.root)
+                    {
+                        _rename.transform.SetParent(_panel, false);
+                        _rename.gameObject.SetActive(false);
+                    }
                     UnityEngine.Object.Destroy(s.root.gameObject);
                 }
                 _sections.RemoveAt(i);

@@ -89,7 +89,8 @@ namespace Tests
         [Fact]
         public void ACardDropsPastTheRangePlusEightMetres()
         {
-            Run("chest Near at 5 0 0", "chest Edge at 45 0 0", "key Shift+F");
+            // The shared name field is left on the edge chest's card.
+            Run("chest Near at 5 0 0", "chest Edge at 45 0 0", "key Shift+F", "click Name 2", "enter");
             // 57 m from the edge chest: still within reach.
             string output = Run("player at -12 0 0", "wait 0.2", "screen");
             Assert.Contains("Edge\n", Last(output));
@@ -98,6 +99,8 @@ namespace Tests
             Assert.Contains("Near\n", Last(output));
             Assert.Contains("Edge at (45.00, 0.00, 0.00), lid shut", output);
             Assert.Contains("Near at (5.00, 0.00, 0.00), lid open", output);
+            // The name field didn't go with the dropped card.
+            Assert.Contains("> enter\n[message] Chest named 1\n", Run("click Name", "type 1", "enter"));
         }
 
         [Fact]
