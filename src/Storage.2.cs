@@ -58,8 +58,8 @@ namespace Hoardkeeper
         private static readonly FieldInfo TipHoveredF = AccessTools.Field(typeof(UITooltip), "m_hovered");
         private static bool _tipLogged;
 
-        private static readonly Vector3[] _cs = new Vector3[4];
-        private static readonly Vector3[] _vc = new Vector3[4];
+        private static readonly Vector3[] _corners = new Vector3[4];
+        private static readonly Vector3[] _viewCorners = new Vector3[4];
 
         // item names, translated once each
         private static readonly Dictionary<string, string> _shown = new Dictionary<string, string>();
@@ -908,22 +908,21 @@ namespace Hoardkeeper
             // the panel next to the bag. The bag's width: the game's buttons and
             // tab row are siblings of the grid, within its panel but wider, and
             // the window has no business being under them
-            Vector3[] c = _cs;
-            gui.m_player.GetWorldCorners(c);
-            float top = c[1].y;
+            gui.m_player.GetWorldCorners(_corners);
+            float top = _corners[1].y;
             // Without the command column, the window starts 150 px (scaled) to the right of the
             // bag grid.
-            float left = c[2].x + 150f * _panel.lossyScale.x;
+            float left = _corners[2].x + 150f * _panel.lossyScale.x;
             RectTransform col = Ui.Column;
             if (col != null && col.gameObject.activeInHierarchy)
             {
-                col.GetWorldCorners(c);
-                left = c[2].x;
+                col.GetWorldCorners(_corners);
+                left = _corners[2].x;
                 // the window's left edge has to clear the furthest button of the column
                 foreach (Button b in col.GetComponentsInChildren<Button>())
                 {
-                    ((RectTransform)b.transform).GetWorldCorners(c);
-                    left = Mathf.Max(left, c[2].x);
+                    ((RectTransform)b.transform).GetWorldCorners(_corners);
+                    left = Mathf.Max(left, _corners[2].x);
                 }
             }
             left += 12f;
@@ -942,8 +941,7 @@ namespace Hoardkeeper
             // A rename whose field is hidden and unfocused is forgotten.
             if (_renaming != null && !_rename.isFocused && !_rename.gameObject.activeSelf) _renaming = null;
             // the viewport's real bounds (it shrinks with the window)
-            Vector3[] v = _vc;
-            _viewport.GetWorldCorners(v);
+            _viewport.GetWorldCorners(_viewCorners);
             float vw = _content.rect.width;
             const float Cap = 448f;
             // Never fewer than two columns, so a card can be wider than 448. Example: a content
@@ -996,11 +994,11 @@ namespace Hoardkeeper
 
                 // only what's on screen draws; the rest catch up when a scroll shows them.
                 // A card not laid out yet has no real position, so it waits a frame.
-                s.root.GetWorldCorners(c);
+                s.root.GetWorldCorners(_corners);
                 // Overlap test: corner 0 is bottom-left and corner 1 top-left, so the card is
                 // visible when its bottom is under the viewport's top and its top is over the
                 // viewport's bottom.
-                bool inView = s.placed && c[0].y < v[1].y && c[1].y > v[0].y;
+                bool inView = s.placed && _corners[0].y < _viewCorners[1].y && _corners[1].y > _viewCorners[0].y;
                 if (inView)
                 {
                     var view = Chests.View(s.c);

@@ -376,16 +376,16 @@ namespace Hoardkeeper
             // frame.
             _content.sizeDelta = new Vector2(0f, 10f);
 
-            ScrollRect sr2 = go.AddComponent<ScrollRect>();
-            sr2.content = _content;
-            sr2.viewport = _viewport;
-            sr2.horizontal = false;
-            sr2.vertical = true;
+            ScrollRect scroll = go.AddComponent<ScrollRect>();
+            scroll.content = _content;
+            scroll.viewport = _viewport;
+            scroll.horizontal = false;
+            scroll.vertical = true;
             // Clamped, with no inertia, so the content can't be dragged past its ends and drift
             // back.
-            sr2.movementType = ScrollRect.MovementType.Clamped;
-            sr2.inertia = false;
-            sr2.scrollSensitivity = Plugin.ScrollSpeed.Value;
+            scroll.movementType = ScrollRect.MovementType.Clamped;
+            scroll.inertia = false;
+            scroll.scrollSensitivity = Plugin.ScrollSpeed.Value;
 
             _rename = InventoryButtons.Field(gui, _panel, "Chest name");
             // Names are capped at 30 characters. The field is shared by all cards and moved into

@@ -151,8 +151,8 @@ namespace Hoardkeeper
         /// Corner buffers reused by every GetWorldCorners call, so the per-frame layout allocates
         /// no arrays.
         /// </summary>
-        private static readonly Vector3[] _cs = new Vector3[4];
-        private static readonly Vector3[] _vc = new Vector3[4];
+        private static readonly Vector3[] _corners = new Vector3[4];
+        private static readonly Vector3[] _viewCorners = new Vector3[4];
 
         /// <summary>Whether the window is open.</summary>
         internal static bool IsOpen() { return _open; }
@@ -464,8 +464,8 @@ namespace Hoardkeeper
             _panelGroup.ignoreParentGroups = true;
             // The panel's own canvas and raycaster, with sorting not overridden, let it take
             // clicks under its own CanvasGroup while still drawing in the parent canvas's order.
-            var rival = obj.AddComponent<Canvas>();
-            rival.overrideSorting = false;
+            var canvas = obj.AddComponent<Canvas>();
+            canvas.overrideSorting = false;
             obj.AddComponent<GraphicRaycaster>();
 
             // The search box sits at the top left. Any edit drops a right-click pick, refreshes
@@ -575,10 +575,10 @@ namespace Hoardkeeper
             _viewport.offsetMin = new Vector2(166f, Pad);
             _viewport.offsetMax = new Vector2(-Pad, -40f);
             vpObj.AddComponent<RectMask2D>();
-            var vpMask = vpObj.AddComponent<Image>();
+            var vpImage = vpObj.AddComponent<Image>();
             // A nearly transparent image gives the viewport a surface that catches scroll-wheel
             // events over the gaps between cards.
-            vpMask.color = new Color(0f, 0f, 0f, 0.001f);
+            vpImage.color = new Color(0f, 0f, 0f, 0.001f);
 
             var cObj = new GameObject("Content", typeof(RectTransform));
             _content = (RectTransform)cObj.transform;
@@ -592,14 +592,14 @@ namespace Hoardkeeper
 
             // The ScrollRect sits on the panel itself: vertical only, clamped, and without
             // inertia, with the wheel speed taken from the plugin's setting.
-            var sr2 = obj.AddComponent<ScrollRect>();
-            sr2.content = _content;
-            sr2.viewport = _viewport;
-            sr2.horizontal = false;
-            sr2.vertical = true;
-            sr2.movementType = ScrollRect.MovementType.Clamped;
-            sr2.inertia = false;
-            sr2.scrollSensitivity = Plugin.ScrollSpeed.Value;
+            var scroll = obj.AddComponent<ScrollRect>();
+            scroll.content = _content;
+            scroll.viewport = _viewport;
+            scroll.horizontal = false;
+            scroll.vertical = true;
+            scroll.movementType = ScrollRect.MovementType.Clamped;
+            scroll.inertia = false;
+            scroll.scrollSensitivity = Plugin.ScrollSpeed.Value;
 
             // One name field, moved onto a card while its chest is renamed.
             _rename = InventoryButtons.Field(gui, _panel, "Chest name");
@@ -1534,18 +1534,17 @@ namespace Hoardkeeper
             }
 
             // The panel sits right of the bag, or right of the column of buttons beside it.
-            var corners = _cs;
-            // corners[1] is the bag's top-left and corners[2] its top-right. The panel starts at
+            // _corners[1] is the bag's top-left and _corners[2] its top-right. The panel starts at
             // the bag's top, 150 scaled units right of the bag unless the button column is
             // showing.
-            gui.m_player.GetWorldCorners(corners);
-            float top = corners[1].y;
-            float left = corners[2].x + 150f * _panel.lossyScale.x;
+            gui.m_player.GetWorldCorners(_corners);
+            float top = _corners[1].y;
+            float left = _corners[2].x + 150f * _panel.lossyScale.x;
             var column = InventoryButtons.Column;
             if (column != null && column.gameObject.activeInHierarchy)
             {
-                column.GetWorldCorners(corners);
-                left = corners[2].x;
+                column.GetWorldCorners(_corners);
+                left = _corners[2].x;
                 // The column's buttons may reach past the column's own rectangle, so the panel
                 // starts right of the furthest one.
                 if (_colBtns == null || Time.unscaledTime >= _colBtnsAt)
@@ -1559,8 +1558,8 @@ namespace Hoardkeeper
                     {
                         continue;
                     }
-                    ((RectTransform)b.transform).GetWorldCorners(corners);
-                    left = Mathf.Max(left, corners[2].x);
+                    ((RectTransform)b.transform).GetWorldCorners(_corners);
+                    left = Mathf.Max(left, _corners[2].x);
                 }
             }
             // A 12-unit gap between the bag or the column and the panel.
@@ -1604,8 +1603,7 @@ namespace Hoardkeeper
                 _renaming = null;
             }
 
-            var vp = _vc;
-            _viewport.GetWorldCorners(vp);
+            _viewport.GetWorldCorners(_viewCorners);
             float width = _content.rect.width;
             // At least two cards per row, and more as long as each can be 440 wide. For example, a
             // 1000-wide view gives (1000 + 8) / 448 = 2.25, rounded down to 2.
@@ -1691,11 +1689,11 @@ namespace Hoardkeeper
                 s.h = y + rows * space * scale + 8f;
 
                 // Only cards in view are kept owned and redrawn.
-                s.root.GetWorldCorners(corners);
+                s.root.GetWorldCorners(_corners);
                 // A card counts as visible when its bottom is above the viewport's bottom and its
                 // top below the viewport's top, meaning any overlap. Cards not yet placed are
                 // treated as hidden.
-                bool visible = s.placed && corners[0].y < vp[1].y && corners[1].y > vp[0].y;
+                bool visible = s.placed && _corners[0].y < _viewCorners[1].y && _corners[1].y > _viewCorners[0].y;
                 if (!visible)
                 {
                     continue;
