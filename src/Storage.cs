@@ -116,7 +116,7 @@ namespace Hoardkeeper
         /// A cache for SearchTag: the text it last looked at, and the tag that text named (or
         /// null).
         /// </summary>
-        private static string _typedFor, _typedTag = null;
+        private static string _typedFor, _typedTag;
 
         private static bool _tipLogged;
         /// <summary>
@@ -535,7 +535,7 @@ namespace Hoardkeeper
             // The status line runs along the top, from just right of the side column to just left
             // of the X button.
             sr.offsetMin = new Vector2(170f, -34f);
-            sr.offsetMax = new Vector2(-48f, -Pad + 0f);
+            sr.offsetMax = new Vector2(-48f, -Pad);
 
             var xb = InventoryButtons.CloneButton(gui, _panel, "X", 32f, 28f, Close, "Close the Storage window (Shift + F)");
             var xr = (RectTransform)xb.transform;
@@ -659,10 +659,10 @@ namespace Hoardkeeper
             {
                 string tag = options[i];
                 // Choosing All stores null in _tagFilter, which Passes reads as no tag filter.
-                var b = InventoryButtons.CloneButton(gui, _filterPop, tag, 72f, 26f,
+                var b = InventoryButtons.CloneButton(gui, _filterPop, tag, 72f, ChipH,
                                                      () => PickFilter(tag == "All" ? null : tag), null);
                 Place((RectTransform)b.transform, Pad + (i % 3) * 76f, -Pad - (i / 3) * 30f,
-                      72f, 26f);
+                      72f, ChipH);
                 _filterChips.Add(new KeyValuePair<string, Button>(tag, b));
             }
             // The number of rows is rounded up. For example, 7 options give (7 + 2) / 3 = 3 rows,
@@ -1686,7 +1686,7 @@ namespace Hoardkeeper
                 gr.anchoredPosition = new Vector2(Pad, -y);
                 // The card's height follows the scaled grid. For example, 4 rows at 70 scaled by
                 // 0.857 give 58 + 240 + 8 = 306.
-                s.h = y + rows * space * scale + 8f;
+                s.h = y + rows * space * scale + Pad;
 
                 // Only cards in view are kept owned and redrawn.
                 s.root.GetWorldCorners(_corners);
