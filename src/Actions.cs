@@ -61,11 +61,11 @@ namespace Hoardkeeper
         case Plugin.SortOrder.NameZA: c = ByName(b, a); break;
         case Plugin.SortOrder.Quality: c = b.m_quality.CompareTo(a.m_quality); break;
         // The heavier item comes first, so the comparison is made with b on the left.
-        case Plugin.SortOrder.Weight: float lw = b.GetWeight(-1); c = lw.CompareTo(a.GetWeight(-1)); break;
+        case Plugin.SortOrder.Weight: c = b.GetWeight(-1).CompareTo(a.GetWeight(-1)); break;
         case Plugin.SortOrder.Amount: c = b.m_stack.CompareTo(a.m_stack); break;
         // This ranks by the value of the whole stack, unit value times count, with the highest
         // first.
-        case Plugin.SortOrder.Value: int lv = b.m_shared.m_value * b.m_stack; c = lv.CompareTo(a.m_shared.m_value * a.m_stack); break;
+        case Plugin.SortOrder.Value: c = (b.m_shared.m_value * b.m_stack).CompareTo(a.m_shared.m_value * a.m_stack); break;
         default: c = Group(a).CompareTo(Group(b)); break;
       }
       // Ties under the chosen order fall back to name, then to higher quality, then to the larger
@@ -82,14 +82,14 @@ namespace Hoardkeeper
       Func<int, int, bool> blocked, int firstRow)
     {
       List<ItemDrop.ItemData> all = inv.GetAllItems();
-      List<ItemDrop.ItemData> rows = new List<ItemDrop.ItemData>();
+      List<ItemDrop.ItemData> loose = new List<ItemDrop.ItemData>();
       foreach (ItemDrop.ItemData it in all)
-        if (!keep(it)) rows.Add(it);
+        if (!keep(it)) loose.Add(it);
 
       // Stacks of the same thing split up get put back together.
       {
         Dictionary<string, List<ItemDrop.ItemData>> stacks = new Dictionary<string, List<ItemDrop.ItemData>>();
-        foreach (ItemDrop.ItemData it in rows)
+        foreach (ItemDrop.ItemData it in loose)
         {
           // Items that can't stack, and items carrying custom data, are never merged, so that
           // per-item data can't end up on the wrong stack.
@@ -117,12 +117,12 @@ namespace Hoardkeeper
             // A copy left with nothing is dropped from both lists. Otherwise it would still be in
             // the grid with a stack of zero, and it would still take a slot when the items are
             // dealt out.
-            if (take == 0) { all.Remove(it); rows.Remove(it); }
+            if (take == 0) { all.Remove(it); loose.Remove(it); }
           }
         }
       }
 
-      rows.Sort(Compare);
+      loose.Sort(Compare);
 
       // Held slots are keyed as x*1000+y in a long. This stays unique as long as the grid is less
       // than 1000 rows tall.
@@ -134,10 +134,10 @@ namespace Hoardkeeper
       // held and blocked cells. If the free cells run out first, the remaining items keep the
       // positions they had.
       int i = 0;
-      for (int y = firstRow; y < inv.GetHeight() && i < rows.Count; ++y)
-        for (int x = 0; x < inv.GetWidth() && i < rows.Count; ++x)
+      for (int y = firstRow; y < inv.GetHeight() && i < loose.Count; ++y)
+        for (int x = 0; x < inv.GetWidth() && i < loose.Count; ++x)
           if (!kept.Contains(x * 1000L + y) && !blocked(x, y))
-            rows[i++].m_gridPos = new Vector2i(x, y);
+            loose[i++].m_gridPos = new Vector2i(x, y);
 
       Chests.Changed(inv);
     }

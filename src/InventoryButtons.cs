@@ -445,10 +445,10 @@ internal static class InventoryButtons
     }
 
     // Alt + right-click toggles a favourite, Alt + left-click a slot lock.
-    private static readonly System.Reflection.FieldInfo DragF
+    private static readonly FieldInfo DragF
         = AccessTools.Field(typeof(InventoryGui), "m_dragItem");
 
-    private static readonly System.Reflection.FieldInfo Elements
+    private static readonly FieldInfo Elements
         = AccessTools.Field(typeof(InventoryGrid), "m_elements");
 
     [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.OnRightClickItem))]

@@ -121,7 +121,7 @@ namespace Hoardkeeper
             }
             // The whole set is rewritten on every toggle. Empty names are skipped when it is read
             // back.
-            p.m_customData[FavKey] = string.Join(";", new List<string>(_favs).ToArray());
+            p.m_customData[FavKey] = string.Join(";", _favs);
         }
 
         internal static bool OutsideGrid(Player p, ItemDrop.ItemData it)

@@ -223,7 +223,7 @@ namespace Hoardkeeper
 
             // The chest is claimed before writing so the ZDO change is made by its owner.
             Chests.Claim(c);
-            view.GetZDO().Set(Key, string.Join(",", ordered.ToArray()));
+            view.GetZDO().Set(Key, string.Join(",", ordered));
         }
 
         // What a chest's tagged with, in the order of All.
@@ -244,7 +244,7 @@ namespace Hoardkeeper
                 }
             }
 
-            return string.Join(", ", ordered.ToArray());
+            return string.Join(", ", ordered);
         }
 
         // Every tagged chest gets what it's tagged for, taken out of your unkept items and from
