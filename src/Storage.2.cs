@@ -656,8 +656,8 @@ namespace Hoardkeeper
 
             // Clicks come here first, so Ctrl+click on a chest's item can be handled before the
             // stock selection code runs.
-            grid.m_onSelected = (g2, it, pos, mod) => OnSelected(g2, it, pos, mod);
-            grid.m_onRightClick = (g2, it, pos) => OnRightClick(g2, it);
+            grid.m_onSelected = (g, it, pos, mod) => OnSelected(g, it, pos, mod);
+            grid.m_onRightClick = (g, it, pos) => OnRightClick(g, it);
             // Releasing a stack over a chest grid runs the inventory screen's own private release
             // handler, bound to this gui instance, so drops behave as on the stock chest grid.
             grid.m_onReleased = (Action<InventoryGrid, ItemDrop.ItemData, Vector2i>)Delegate.CreateDelegate(
@@ -926,14 +926,14 @@ namespace Hoardkeeper
                 }
             }
             left += 12f;
-            float f = Mathf.Max(0.01f, _panel.lossyScale.x), g = Mathf.Max(0.01f, _panel.lossyScale.y);
+            float scaleX = Mathf.Max(0.01f, _panel.lossyScale.x), scaleY = Mathf.Max(0.01f, _panel.lossyScale.y);
             _panel.position = new Vector3(left, top, _panel.position.z);
             // Zero or less means fill to 30 px short of the screen's right edge, turned into local
             // units by the scale, at least 560. Example: screen 1920, left edge 1000, scale 1
             // gives a width of 890.
-            float w = Plugin.StorageWidth.Value > 0 ? Plugin.StorageWidth.Value : Mathf.Max(560f, (Screen.width - 30f - left) / f);
+            float w = Plugin.StorageWidth.Value > 0 ? Plugin.StorageWidth.Value : Mathf.Max(560f, (Screen.width - 30f - left) / scaleX);
             // Same for the height: down to 90 px above the bottom, at least 300.
-            float h = Plugin.StorageHeight.Value > 0 ? Plugin.StorageHeight.Value : Mathf.Max(300f, (top - 90f) / g);
+            float h = Plugin.StorageHeight.Value > 0 ? Plugin.StorageHeight.Value : Mathf.Max(300f, (top - 90f) / scaleY);
             _panel.sizeDelta = new Vector2(w, h);
             if (_panel.GetSiblingIndex() != _panel.parent.childCount - 1) _panel.SetAsLastSibling();
 

@@ -198,7 +198,7 @@ namespace Hoardkeeper
             {
                 // Put back whatever this window had on the cursor, before its grids and
                 // inventories are thrown away.
-                object d = DragInvF.GetValue(gui) as Inventory;
+                Inventory d = DragInvF.GetValue(gui) as Inventory;
                 // An item held from the player's own bag stays on the cursor. Anything held from a
                 // chest grid is dropped from the drag.
                 if (d != null && Player.m_localPlayer != null && d != Player.m_localPlayer.GetInventory())
@@ -922,15 +922,15 @@ namespace Hoardkeeper
             // The panel is placed in *world* units, and its size is set in the
             // panel's own units - so convert, or elements land in the wrong place
             // and, at a bigger UI scale, off the screen entirely.
-            float pw = Mathf.Max(0.01f, _panel.lossyScale.x);
-            float ph = Mathf.Max(0.01f, _panel.lossyScale.y);
+            float scaleX = Mathf.Max(0.01f, _panel.lossyScale.x);
+            float scaleY = Mathf.Max(0.01f, _panel.lossyScale.y);
             _panel.position = new Vector3(left, top, _panel.position.z);
             // Zero or below means automatic. For example, with a 1920 screen, left at 900 and
             // scale 1, the width is 1920 - 30 - 900 = 990. The width is never under 560.
             float w = Plugin.StorageWidth.Value > 0 ? Plugin.StorageWidth.Value
-                : Mathf.Max(560f, (Screen.width - 30f - left) / pw);
+                : Mathf.Max(560f, (Screen.width - 30f - left) / scaleX);
             float h = Plugin.StorageHeight.Value > 0 ? Plugin.StorageHeight.Value
-                : Mathf.Max(300f, (top - 90f) / ph);
+                : Mathf.Max(300f, (top - 90f) / scaleY);
             _panel.sizeDelta = new Vector2(w, h);
             // Kept on top of the inventory UI's other children each frame, in case something was
             // added after it.
@@ -943,7 +943,7 @@ namespace Hoardkeeper
             Vector3[] vc = new Vector3[4];
             _viewport.GetWorldCorners(vc);
             float bottom = Mathf.Min(vc[0].y, vc[1].y);
-            float top2 = Mathf.Max(vc[0].y, vc[1].y);
+            float viewTop = Mathf.Max(vc[0].y, vc[1].y);
 
             float area = _content.rect.width;                 // inside the padding
             // For example, a width of 900 gives floor(908 / 448) = 2 per row. Each card is then
@@ -996,7 +996,7 @@ namespace Hoardkeeper
                 // Drawn chests every frame, the others every 20th.
                 s.root.GetWorldCorners(c);
                 // A card is drawn when it overlaps the viewport's vertical span at all.
-                bool shownNow = c[0].y < top2 && c[1].y > bottom;
+                bool shownNow = c[0].y < viewTop && c[1].y > bottom;
                 // A grid still holding another inventory (or none) is drawn at once, whether or
                 // not it is seen.
                 if (shownNow || _frame % 20 == 0 || s.grid.GetInventory() != inv)
@@ -1014,7 +1014,7 @@ namespace Hoardkeeper
             }
 
             // Pack the cards in rows, each row as tall as its tallest card.
-            float y2 = 0f;
+            float down = 0f;
             // Cards go left to right in the order of _sections, so unskipped chests come first.
             for (int i = 0; i < _sections.Count; i += per)
             {
@@ -1024,14 +1024,14 @@ namespace Hoardkeeper
                 for (int j = 0; j < per && i + j < _sections.Count; j++)
                 {
                     Section s = _sections[i + j];
-                    s.root.anchoredPosition = new Vector2(j * (card + Pad), -y2);
+                    s.root.anchoredPosition = new Vector2(j * (card + Pad), -down);
                     s.root.sizeDelta = new Vector2(card, rowH);
                 }
                 // A gap follows each row, including the last. The content height below includes
                 // it.
-                y2 += rowH + Gap;
+                down += rowH + Gap;
             }
-            _content.sizeDelta = new Vector2(0f, y2);
+            _content.sizeDelta = new Vector2(0f, down);
 
             // The bag gets the same marks.
             Tint(gui.m_playerGrid, p.GetInventory());
