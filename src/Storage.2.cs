@@ -250,7 +250,7 @@ namespace Hoardkeeper
             // The panel has its own canvas, so it needs its own raycaster for clicks.
             go.AddComponent<GraphicRaycaster>(); // the buttons on it still work
 
-            _search = Ui.Field(gui, _panel, "Find item...");
+            _search = InventoryButtons.Field(gui, _panel, "Find item...");
             Place((RectTransform)_search.transform, Pad, -Pad, SideW - Pad, 28f);
             // A new search text clears a right-clicked item, refreshes the status at once and
             // scrolls back to the top.
@@ -264,19 +264,19 @@ namespace Hoardkeeper
             y = Side(gui, "Stack", y, () => Actions.QuickStack(Player.m_localPlayer), "Your items into the chests that hold the same item (Shift + Q)");
             y = Side(gui, "Fill tags", y, () => Tags.Fill(Player.m_localPlayer, Live(), null), "Send every item to the chest tagged with its category (Food, Ores, Wood...), from your bag and from chests not tagged for it. Tag a chest with its Tags button");
             // picks which chests are listed, by their tags
-            _filterBtn = Ui.CloneButton(gui, _panel, "Filter: All", SideW - Pad, 28f, ToggleFilter, "Show only the chests with a tag");
+            _filterBtn = InventoryButtons.CloneButton(gui, _panel, "Filter: All", SideW - Pad, 28f, ToggleFilter, "Show only the chests with a tag");
             Place((RectTransform)_filterBtn.transform, Pad, y, SideW - Pad, 28f);
             float filterY = y; // the filter list drops down from here
             // the bag button goes one row under the filter
             y -= 32f;
-            _bagBtn = Ui.CloneButton(gui, _panel, "Bag: off", SideW - Pad, 28f,
+            _bagBtn = InventoryButtons.CloneButton(gui, _panel, "Bag: off", SideW - Pad, 28f,
                 () => { Plugin.GatherFromBag.Value = !Plugin.GatherFromBag.Value; }, "Gather also takes from your bag (never hotbar, locked, favorite or worn)");
             Place((RectTransform)_bagBtn.transform, Pad, y, SideW - Pad, 28f);
             y -= 32f;
             y = Side(gui, "Close", y, Close, "Close the Storage window (Shift + F)");
 
             // what each key does, in the space under the buttons
-            TextMeshProUGUI hints = Ui.Text(gui, _panel, 13f, new Color(0.85f, 0.82f, 0.75f, 1f), TextAlignmentOptions.TopLeft);
+            TextMeshProUGUI hints = InventoryButtons.Text(gui, _panel, 13f, new Color(0.85f, 0.82f, 0.75f, 1f), TextAlignmentOptions.TopLeft);
             hints.enableWordWrapping = true;
             hints.overflowMode = TextOverflowModes.Overflow;
             hints.lineSpacing = -6f;
@@ -286,7 +286,7 @@ namespace Hoardkeeper
 
             // a line at the top: how many chests and the sort order (and, while
             // searching, how many of the item are there)
-            _status = Ui.Text(gui, _panel, 15f, new Color(1f, 0.85f, 0.55f, 1f), TextAlignmentOptions.Left);
+            _status = InventoryButtons.Text(gui, _panel, 15f, new Color(1f, 0.85f, 0.55f, 1f), TextAlignmentOptions.Left);
             RectTransform sr = _status.rectTransform;
             sr.anchorMin = new Vector2(0f, 1f); sr.anchorMax = new Vector2(1f, 1f);
             sr.pivot = new Vector2(0f, 1f);
@@ -294,7 +294,7 @@ namespace Hoardkeeper
             sr.offsetMin = new Vector2(SideW + 12f, -34f); sr.offsetMax = new Vector2(-48f, -8f);
 
             // the corner cross
-            Button closeBtn = Ui.CloneButton(gui, _panel, "X", 32f, 28f, Close, "Close the Storage window (Shift + F)");
+            Button closeBtn = InventoryButtons.CloneButton(gui, _panel, "X", 32f, 28f, Close, "Close the Storage window (Shift + F)");
             RectTransform cbr = (RectTransform)closeBtn.transform;
             cbr.anchorMin = cbr.anchorMax = new Vector2(1f, 1f); cbr.pivot = new Vector2(1f, 1f);
             cbr.anchoredPosition = new Vector2(-Pad, -6f);
@@ -315,7 +315,7 @@ namespace Hoardkeeper
             _notesBg.rectTransform.pivot = new Vector2(0f, 1f); // grows down
             nbg.SetActive(false);
 
-            _notes = Ui.Text(gui, _panel.parent, 22f, new Color(1f, 0.88f, 0.6f, 1f), TextAlignmentOptions.TopLeft);
+            _notes = InventoryButtons.Text(gui, _panel.parent, 22f, new Color(1f, 0.88f, 0.6f, 1f), TextAlignmentOptions.TopLeft);
             _notes.gameObject.name = "Hoardkeeper_Notes";
             _notes.enableWordWrapping = true;
             _notes.overflowMode = TextOverflowModes.Overflow; // room to grow, not clipped
@@ -356,7 +356,7 @@ namespace Hoardkeeper
             // The speed is read once, when the panel is built.
             scroll.scrollSensitivity = Plugin.ScrollSpeed.Value;
 
-            _rename = Ui.Field(gui, _panel, "Chest name");
+            _rename = InventoryButtons.Field(gui, _panel, "Chest name");
             // Chest names are held to 30 characters.
             _rename.characterLimit = 30;
             _rename.onEndEdit.AddListener(EndRename);
@@ -367,7 +367,7 @@ namespace Hoardkeeper
 
         private static float Side(InventoryGui gui, string label, float y, Action click, string tip)
         {
-            Button b = Ui.CloneButton(gui, _panel, label, SideW - Pad, 28f, click, tip);
+            Button b = InventoryButtons.CloneButton(gui, _panel, label, SideW - Pad, 28f, click, tip);
             Place((RectTransform)b.transform, Pad, y, SideW - Pad, 28f);
             return y - 32f;
         }
@@ -394,10 +394,10 @@ namespace Hoardkeeper
             for (int i = 0; i < choices.Count; i++)
             {
                 string tag = choices[i];
-                Button b = Ui.CloneButton(gui, _filterPop, tag, 72f, 26f, () => PickFilter(tag == "All" ? null : tag), null);
+                Button b = InventoryButtons.CloneButton(gui, _filterPop, tag, 72f, ChipH, () => PickFilter(tag == "All" ? null : tag), null);
                 // Three per row on a 76 px pitch. Example: choice 4 goes in column 1 of row 1, at
                 // x 84 and y -38.
-                Place((RectTransform)b.transform, Pad + i % 3 * 76f, -Pad - i / 3 * 30f, 72f, 26f);
+                Place((RectTransform)b.transform, Pad + i % 3 * 76f, -Pad - i / 3 * 30f, 72f, ChipH);
                 _filterChips.Add(new KeyValuePair<string, Button>(tag, b));
             }
             // Rows rounded up: 7 choices make 3 rows.
@@ -416,14 +416,14 @@ namespace Hoardkeeper
             _filterPop.SetAsLastSibling();
             // The current filter is shown in bold and gold.
             foreach (KeyValuePair<string, Button> kv in _filterChips)
-                Ui.Label(kv.Value, (kv.Key == "All" ? _tagFilter == null : kv.Key == _tagFilter) ? "<b><color=#ffcc55>" + kv.Key + "</color></b>" : kv.Key);
+                InventoryButtons.Label(kv.Value, (kv.Key == "All" ? _tagFilter == null : kv.Key == _tagFilter) ? "<b><color=#ffcc55>" + kv.Key + "</color></b>" : kv.Key);
         }
 
         private static void PickFilter(string tag)
         {
             _tagFilter = tag; // null is All
             if (_filterPop != null) _filterPop.gameObject.SetActive(false);
-            if (_filterBtn != null) Ui.Label(_filterBtn, tag == null ? "Filter: All" : "Filter: <color=#ffcc55>" + tag + "</color>");
+            if (_filterBtn != null) InventoryButtons.Label(_filterBtn, tag == null ? "Filter: All" : "Filter: <color=#ffcc55>" + tag + "</color>");
             _statusAt = 0f;
             ToTop();
         }
@@ -496,19 +496,19 @@ namespace Hoardkeeper
             s.root.pivot = new Vector2(0f, 1f);
             Skin.Card(go.AddComponent<Image>(), skipped);
 
-            s.title = Ui.Text(gui, s.root, 16f, skipped ? new Color(0.6f, 0.6f, 0.6f, 1f) : new Color(1f, 0.82f, 0.45f, 1f), TextAlignmentOptions.Left);
+            s.title = InventoryButtons.Text(gui, s.root, 16f, skipped ? new Color(0.6f, 0.6f, 0.6f, 1f) : new Color(1f, 0.82f, 0.45f, 1f), TextAlignmentOptions.Left);
             Place(s.title.rectTransform, Pad, -3f, 240f, BtnH);
 
             if (skipped)
             {
-                Button use = Ui.CloneButton(gui, s.root, "Use", 52f, BtnH,
+                Button use = InventoryButtons.CloneButton(gui, s.root, "Use", 52f, BtnH,
                     () => { if (s.c == null) return; Chests.SetSkipped(c, false); Storage.Rebuild(); }, "Show this chest again and let the buttons use it");
                 Corner((RectTransform)use.transform, -6f, -3f, 52f);
                 s.btnW = 60f;
             }
             else
             {
-                Button skip = Ui.CloneButton(gui, s.root, "Skip", 50f, BtnH,
+                Button skip = InventoryButtons.CloneButton(gui, s.root, "Skip", 50f, BtnH,
                     () => { if (s.c == null) return; Chests.SetSkipped(c, true); Storage.Rebuild(); }, "Leave this chest out of Storage, Stack and Restock (only for you)");
                 Corner((RectTransform)skip.transform, -6f, -3f, 50f);
 
@@ -552,7 +552,7 @@ namespace Hoardkeeper
         private static float Cmd(InventoryGui gui, Section s, string label, float w, float x, Action click, string tip)
         {
             // Every command does nothing once the chest is gone.
-            Button b = Ui.CloneButton(gui, s.root, label, w, BtnH, () => { if (s.c != null) click(); }, tip);
+            Button b = InventoryButtons.CloneButton(gui, s.root, label, w, BtnH, () => { if (s.c != null) click(); }, tip);
             Place((RectTransform)b.transform, x, -28f, w, BtnH);
             // The next button starts 4 px after this one.
             return x + w + 4f;
@@ -568,7 +568,7 @@ namespace Hoardkeeper
             foreach (string tag in Tags.All)
             {
                 string t = tag;
-                Button b = Ui.CloneButton(gui, s.chips, tag, ChipW, 26f, () =>
+                Button b = InventoryButtons.CloneButton(gui, s.chips, tag, ChipW, ChipH, () =>
                 {
                     if (s.c == null) return;
                     Tags.Toggle(s.c, t);
@@ -597,7 +597,7 @@ namespace Hoardkeeper
             if (s.c == null) return;
             HashSet<string> mine = Tags.Of(s.c);
             foreach (KeyValuePair<string, Button> kv in s.chipBtns)
-                Ui.Label(kv.Value, mine.Contains(kv.Key) ? "<b><color=#ffcc55>" + kv.Key + "</color></b>" : "<color=#8a8a8a>" + kv.Key + "</color>");
+                InventoryButtons.Label(kv.Value, mine.Contains(kv.Key) ? "<b><color=#ffcc55>" + kv.Key + "</color></b>" : "<color=#8a8a8a>" + kv.Key + "</color>");
         }
 
         /// A chest's own grid under the title: a copy of the inventory screen's
@@ -913,7 +913,7 @@ namespace Hoardkeeper
             // Without the command column, the window starts 150 px (scaled) to the right of the
             // bag grid.
             float left = _corners[2].x + 150f * _panel.lossyScale.x;
-            RectTransform col = Ui.Column;
+            RectTransform col = InventoryButtons.Column;
             if (col != null && col.gameObject.activeInHierarchy)
             {
                 col.GetWorldCorners(_corners);
@@ -937,7 +937,7 @@ namespace Hoardkeeper
             _panel.sizeDelta = new Vector2(w, h);
             if (_panel.GetSiblingIndex() != _panel.parent.childCount - 1) _panel.SetAsLastSibling();
 
-            Ui.Label(_bagBtn, Plugin.GatherFromBag.Value ? "Bag: on" : "Bag: off");
+            InventoryButtons.Label(_bagBtn, Plugin.GatherFromBag.Value ? "Bag: on" : "Bag: off");
             // A rename whose field is hidden and unfocused is forgotten.
             if (_renaming != null && !_rename.isFocused && !_rename.gameObject.activeSelf) _renaming = null;
             // the viewport's real bounds (it shrinks with the window)

@@ -536,7 +536,7 @@ namespace Hoardkeeper
             {
                 // Copied into a local so each chip's lambda keeps its own tag.
                 string t = tag;
-                Button b = InventoryButtons.CloneButton(gui, s.chips, tag, ChipW, 26f,
+                Button b = InventoryButtons.CloneButton(gui, s.chips, tag, ChipW, ChipH,
                     new Action(delegate()
                     {
                         if (s.Chest != null) { Tags.Toggle(s.Chest, t); ChipLabels(s); }
@@ -554,7 +554,7 @@ namespace Hoardkeeper
             int per = Mathf.Max(1, Mathf.FloorToInt((width + 4f) / 70f));
             for (int i = 0; i < s.chipBtns.Count; i++)
                 Place(s.chipBtns[i].Value.transform as RectTransform,
-                    (i % per) * 70f, -(i / per) * 30f, ChipW, 26f);
+                    (i % per) * 70f, -(i / per) * 30f, ChipW, ChipH);
             int rows = (s.chipBtns.Count + per - 1) / per;
             float h = rows * 30f;
             // The chips stay inside the card's inner width. The returned height pushes the grid
