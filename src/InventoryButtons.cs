@@ -353,7 +353,7 @@ internal static class InventoryButtons
             __instance != InventoryGui.instance.m_playerGrid)
             return;
 
-        var elements = Elements.GetValue(__instance) as System.Collections.IList;
+        var elements = ElementsF.GetValue(__instance) as System.Collections.IList;
         if (elements == null)
             return;
 
@@ -448,7 +448,7 @@ internal static class InventoryButtons
     private static readonly FieldInfo DragF
         = AccessTools.Field(typeof(InventoryGui), "m_dragItem");
 
-    private static readonly FieldInfo Elements
+    private static readonly FieldInfo ElementsF
         = AccessTools.Field(typeof(InventoryGrid), "m_elements");
 
     [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.OnRightClickItem))]
